@@ -1,0 +1,10 @@
+using System.Windows.Controls;
+namespace Seldarix.Terminal.App.Views;
+
+public partial class CustomersReportTabView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; data and behaviour come from the bound view model.
+    /// </summary>
+    public CustomersReportTabView() { InitializeComponent(); }
+}

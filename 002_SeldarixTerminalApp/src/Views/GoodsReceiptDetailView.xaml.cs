@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace Seldarix.Terminal.App.Views;
+
+public partial class GoodsReceiptDetailView : UserControl
+{
+    /// <summary>
+    /// All behaviour of this view lives in its XAML bindings and view model.
+    /// </summary>
+    public GoodsReceiptDetailView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace Seldarix.Terminal.App.Views;
+
+public partial class ProductDetailView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; behaviour lives in the bound view model.
+    /// </summary>
+    public ProductDetailView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace Seldarix.Terminal.App.Views;
+
+public partial class ProductPriceListView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; behaviour lives in the bound view model.
+    /// </summary>
+    public ProductPriceListView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+using Seldarix.Terminal.App.ViewModels;
+
+namespace Seldarix.Terminal.App.Views;
+
+public partial class RolesView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; data and behaviour come from the bound view model.
+    /// </summary>
+    public RolesView() { InitializeComponent(); }
+}

@@ -1,0 +1,10 @@
+using System.Windows.Controls;
+namespace Seldarix.Terminal.App.Views;
+
+public partial class SalesReportTabView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; data and behaviour come from the bound view model.
+    /// </summary>
+    public SalesReportTabView() { InitializeComponent(); }
+}
