@@ -518,11 +518,11 @@ public class DeliveryReceiptPrinter : IDeliveryReceiptPrinter
             (double size, FontWeight weight, double tm, double rt, MediaBrush col)
                 = t.Style switch
                 {
-                    DeliveryReceiptTotalStyle.Emphasis
+                    DeliveryReceiptTotalStyle.Grand
                         => (13, FontWeights.Bold, 6, 1.5, Ink),
                     DeliveryReceiptTotalStyle.Balance
                         => (12.5, FontWeights.Bold, 2, 0, Ink),
-                    DeliveryReceiptTotalStyle.Refund
+                    DeliveryReceiptTotalStyle.Paid
                         => (11.5, FontWeights.Bold, 3, 0, Ink),
                     _ => (11.5, FontWeights.Normal, 2, 0, Soft)
                 };

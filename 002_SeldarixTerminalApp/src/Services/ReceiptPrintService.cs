@@ -72,11 +72,11 @@ public class ReceiptPrintService : IReceiptPrintService
         // Native driver path — the app draws the receipt itself and prints
         // through the driver's normal tasks. The ESC/POS commands are not used:
         // on driver-managed receipt printers they arrive as junk characters.
-        if (profile.Mode == PrintMode.WindowsDriver)
+        if (profile.Mode == PrintMode.Driver)
         {
             // The structured document (item rows, totals box, banner) needs
             // item-level data, which the plain text builder does not carry.
-            if (profile.Layout == DriverLayout.Structured)
+            if (profile.Layout == DriverLayout.FullPage)
             {
                 // The structured path takes a full model rather than lines; anonymised is true
                 // only for an explicit false override, and null falls back to the setting.
@@ -177,9 +177,9 @@ public class ReceiptPrintService : IReceiptPrintService
         // Mode 1 has no ESC/POS escape — paint the same structured receipt
         // through the driver, exactly as PrintReceipt does, so a test page
         // shows what a live structured print looks like.
-        if (profile.Mode == PrintMode.WindowsDriver)
+        if (profile.Mode == PrintMode.Driver)
         {
-            if (profile.Layout == DriverLayout.Structured)
+            if (profile.Layout == DriverLayout.FullPage)
             {
                 // Never anonymised, so the test page shows the permit notice as a normal receipt
                 // would.
@@ -205,7 +205,7 @@ public class ReceiptPrintService : IReceiptPrintService
     /// thermal modes derive it from the printer's paper width.
     /// </summary>
     private static int ColumnsFor(PrinterProfile profile)
-        => profile.Mode == PrintMode.WindowsDriver
+        => profile.Mode == PrintMode.Driver
             ? Math.Clamp(profile.DriverColumns, 24, 160)
             : ReceiptOptions.ColsFor(profile.PaperWidth);
 

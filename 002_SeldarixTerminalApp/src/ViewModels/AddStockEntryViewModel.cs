@@ -689,7 +689,7 @@ public sealed class AddStockEntryViewModel : ViewModelBase
             // Only the first five search results are examined. An exact name match beyond them is
             // not reported.
             var page = await _api.ListProductsAsync(
-                search: trimmed, page: 1, pageSize: 5);
+                search: trimmed, page: 1, perPage: 5);
             // The match is exact after trimming, ignoring case. A partial match does not count.
             var match = page.Data.FirstOrDefault(p =>
                 string.Equals(p.Name?.Trim(), trimmed, StringComparison.OrdinalIgnoreCase));

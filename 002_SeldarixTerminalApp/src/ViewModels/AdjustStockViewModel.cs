@@ -121,7 +121,7 @@ public sealed class AdjustStockViewModel : ViewModelBase
         if (q.Length == 0) { Results.Clear(); ShowResults = false; NoResults = false; return; }
         try
         {
-            var page = await _api.ListProductsAsync(q, active: null, status: null, page: 1, perPage: 8, cancellationToken: ct).ConfigureAwait(true);
+            var page = await _api.ListProductsAsync(q, page: 1, perPage: 8, ct: ct).ConfigureAwait(true);
             // A newer search may have started during the request. Dropping this result stops stale
             // rows from overwriting newer ones.
             if (ct.IsCancellationRequested) return;

@@ -312,7 +312,7 @@ public class CustomersViewModel : ViewModelBase
             string? status = _statusFilter == "all" ? null : _statusFilter;
             string? sortDir = _sortKey is null ? null : _sortDir;
             var result = await _api.ListCustomersAsync(
-                search, _page, PageSize, status: status, sort: _sortKey, sortDir: sortDir, ct: ct);
+                search, _page, PageSize, status: status, sortBy: _sortKey, sortDir: sortDir, ct: ct);
             // A superseded search returns here without touching the rows, so a stale response
             // never overwrites newer results.
             if (ct.IsCancellationRequested) return;

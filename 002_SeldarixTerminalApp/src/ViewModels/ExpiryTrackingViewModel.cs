@@ -513,8 +513,7 @@ public sealed class ExpiryTrackingViewModel : ViewModelBase, IDialogHost
             var r = await _api.ListExpiryBatchesAsync(
                 string.IsNullOrEmpty(_urgencyFilter) ? null : _urgencyFilter,
                 string.IsNullOrEmpty(_warehouseFilter) ? null : _warehouseFilter,
-                search: null,
-                query: string.IsNullOrWhiteSpace(_query) ? null : _query.Trim(),
+                search: string.IsNullOrWhiteSpace(_query) ? null : _query.Trim(),
                 page: _nePage,
                 perPage: NePageSize,
                 ct: ct).ConfigureAwait(true);
@@ -550,7 +549,7 @@ public sealed class ExpiryTrackingViewModel : ViewModelBase, IDialogHost
             var page = await _api.ListDisposalsAsync(
                 status: string.IsNullOrEmpty(_statusFilter) ? null : _statusFilter,
                 reason: string.IsNullOrEmpty(_reasonFilter) ? null : _reasonFilter,
-                warehouseId: null, query: null, page: _dPage, perPage: DispPageSize, ct: ct).ConfigureAwait(true);
+                warehouseId: null, page: _dPage, perPage: DispPageSize, ct: ct).ConfigureAwait(true);
             if (ct.IsCancellationRequested) return;
             _dTotal = page.Total;
             _dLastPage = Math.Max(1, page.LastPage);

@@ -286,7 +286,7 @@ public class MainViewModel : ViewModelBase
             // The outgoing user's till session ends first, while `_user` and
             // `_dashboardVm` still name them, before the new token is stored and
             // the shell is rebuilt.
-            _registerVm?.EndSession("", attemptServerClose: false);
+            _registerVm?.EndSession("", notify: false);
             // The new token is stored only after the old till session has ended, so that ending
             // still runs as the outgoing user.
             _settings.SetToken(_api.Context.Token);

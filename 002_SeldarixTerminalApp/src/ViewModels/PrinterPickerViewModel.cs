@@ -17,7 +17,7 @@ public class PrinterChoice
 
     public string Label => Profile.Label;
     public string Summary => $"{Profile.WindowsPrinter} · {Profile.PaperWidth} · "
-        + (Profile.Mode == PrintMode.Drawn ? "Standard" : "ESC/POS");
+        + (Profile.Mode == PrintMode.Driver ? "Standard" : "ESC/POS");
 }
 
 /// <summary>Post-sale dialog: choose a printer or skip the receipt.</summary>

@@ -280,7 +280,7 @@ public partial class ProductFormViewModel : ViewModelBase
             await Task.Delay(300, cts.Token);
             // `Search` is a substring match, so this may return near-misses (e.g. "Para 500").
             // Only an exact, case-insensitive match is a real duplicate.
-            var result = await _api.ListProductsAsync(search: trimmed, pageSize: 5, cancellationToken: cts.Token);
+            var result = await _api.ListProductsAsync(search: trimmed, perPage: 5, ct: cts.Token);
             // A newer keystroke may cancel after the search has returned. This check keeps that
             // late result from overwriting the newer state.
             if (cts.IsCancellationRequested) return;

@@ -193,7 +193,7 @@ public class ProductsViewModel : ViewModelBase, IDialogHost
         _categoriesLoaded = true;
 
         // At most 200 categories are offered; any beyond that can't be picked from this filter.
-        var cats = await _api.GetCategoriesAsync(limit: 200, ct).ConfigureAwait(true);
+        var cats = await _api.GetCategoriesAsync(perPage: 200, ct).ConfigureAwait(true);
         foreach (var c in cats)
         {
             // A null name shows as "—", but the id still filters correctly.
@@ -339,7 +339,7 @@ public class ProductsViewModel : ViewModelBase, IDialogHost
                 search: string.IsNullOrWhiteSpace(_searchText) ? null : _searchText,
                 categoryId: string.IsNullOrEmpty(_categoryFilter) ? null : _categoryFilter,
                 page: _page,
-                limit: PageSize,
+                perPage: PageSize,
                 ct: ct);
 
             // A superseded request drops its results, so a slower older response can't overwrite a

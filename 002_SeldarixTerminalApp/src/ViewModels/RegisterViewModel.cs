@@ -282,7 +282,7 @@ public class RegisterViewModel : ViewModelBase
             var info = ToDiscountInfo(AppliedDiscount);
             return AppliedDiscount.RequiresVatExemption
                 ? Cart.Sum(c => DiscountMath.ComputePreview(info, c.Line.LineTotal, c.Line.IsVatInclusive))
-                : DiscountMath.ComputePreview(info, Subtotal, gross: true);
+                : DiscountMath.ComputePreview(info, Subtotal, isVatInclusive: true);
         }
     }
 
@@ -435,7 +435,7 @@ public class RegisterViewModel : ViewModelBase
             bool pack = line.Line.SellUom == "pack";
             decimal basePrice = tier?.Price ?? source.Price;
             decimal price = pack ? Math.Round(basePrice * line.Line.PackSize, 2, MidpointRounding.AwayFromZero) : basePrice;
-            string? levelId = LinePriceLevel.For(tier, customTyped: false, hasCustomer: HasCustomer);
+            string? levelId = LinePriceLevel.For(tier, hasCustomPrice: false, isOrderChannel: HasCustomer);
             string? levelName = levelId == null ? null : tier!.Name;
 
             line.RepriceTo(price, levelId, levelName);
@@ -568,11 +568,11 @@ public class RegisterViewModel : ViewModelBase
         var modal = new AdvancedAddViewModel(
             row,
             _api,
-            allowLowStockOrdering: _settings.Settings.AllowLowStockOrdering,
+            allowOversell: _settings.Settings.AllowLowStockOrdering,
             discountTypes: _catalogSync.DiscountTypes,
             isOffline: IsOffline,
             canOverridePrice: CanOverridePrice,
-            allowBatchManagement: false,
+            isOrderChannel: HasCustomer,
             customerPriceLevelId: SelectedCustomer?.PreferredPriceLevelId,
             canOverrideBatch: CanOverrideBatch,
             ChannelDefaultPriceLevelId);
@@ -605,11 +605,11 @@ public class RegisterViewModel : ViewModelBase
         var modal = new AdvancedAddViewModel(
             row,
             _api,
-            allowLowStockOrdering: _settings.Settings.AllowLowStockOrdering,
+            allowOversell: _settings.Settings.AllowLowStockOrdering,
             discountTypes: _catalogSync.DiscountTypes,
             isOffline: IsOffline,
             canOverridePrice: CanOverridePrice,
-            allowBatchManagement: false,
+            isOrderChannel: HasCustomer,
             customerPriceLevelId: SelectedCustomer?.PreferredPriceLevelId,
             canOverrideBatch: CanOverrideBatch,
             ChannelDefaultPriceLevelId,
@@ -2253,7 +2253,7 @@ public class RegisterViewModel : ViewModelBase
         var effectiveModel = includeHeader ? deliveryModel : deliveryModel with { ShowHeader = false, ShowBirNotice = false };
         try
         {
-            if (profile is { Mode: PrintMode.Template })
+            if (profile is { Mode: PrintMode.Driver })
                 _deliveryPrinter.Print(effectiveModel, profile);
             else if (profile is null)
                 _printer.PrintReceipt(txn, isCash);
@@ -2284,7 +2284,7 @@ public class RegisterViewModel : ViewModelBase
             order, invoice, items, customerName, issued,
             header, s.DocShowBirNotice, s.DocFooter,
             amountTendered, changeGiven, paymentMethodName, paymentReference,
-            preparedBy: _user?.FullName,
+            receivedBy: _user?.FullName,
             deliveryAddress: deliveryAddress,
             contactPerson: contactPerson,
             email: email);
@@ -2333,7 +2333,7 @@ public class RegisterViewModel : ViewModelBase
     {
         try
         {
-            _formPrinter.Print(invoice, copyOfOriginal: false, pageIndices);
+            _formPrinter.Print(invoice, calibration: false, pageIndices);
             StatusMessage = "Invoice " + invoice.InvoiceNo + " sent to the form printer.";
         }
         catch (Exception ex)

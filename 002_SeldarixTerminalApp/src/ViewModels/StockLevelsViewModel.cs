@@ -545,13 +545,13 @@ public class StockLevelsViewModel : ViewModelBase, IDialogHost
             var page = await _api.ListInventoryAsync(
                 search: term,
                 categoryId: category,
-                lowOnly: lowOnly,
+                lowStock: lowOnly,
                 activityFrom: from,
                 activityTo: to,
                 page: _page,
                 perPage: PageSize,
-                outOfStockOnly: outOfStockOnly,
-                cancellationToken: ct);
+                outOfStock: outOfStockOnly,
+                ct: ct);
 
             // A cancelled load must not touch Rows, _total or the paging state, because a newer
             // load owns them. The finally block still clears IsLoading and re-raises the list

@@ -479,11 +479,10 @@ public sealed class StockMovementsViewModel : ViewModelBase
                 type: string.IsNullOrEmpty(_typeFilter) ? null : _typeFilter,
                 productId: string.IsNullOrEmpty(_selectedProductId) ? null : _selectedProductId,
                 warehouseId: string.IsNullOrEmpty(_warehouseFilter) ? null : _warehouseFilter,
-                search: null,
                 from: _from?.ToString("yyyy-MM-dd"),
                 to: _to?.ToString("yyyy-MM-dd"),
                 page: _page,
-                pageSize: PageSize,
+                perPage: PageSize,
                 ct: ct).ConfigureAwait(true);
             // Results that arrive after cancellation are discarded, so the previous rows stay in
             // place.

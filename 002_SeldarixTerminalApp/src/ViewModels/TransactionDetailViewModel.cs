@@ -857,7 +857,7 @@ public class TransactionDetailViewModel : ViewModelBase, IDialogHost
     {
         try
         {
-            _formPrinter.Print(invoice, duplicate: false, pageIndices);
+            _formPrinter.Print(invoice, calibration: false, pageIndices);
             ReprintStatus = $"Invoice {invoice.InvoiceNo} sent to the form printer.";
         }
         catch (Exception ex)
@@ -882,7 +882,7 @@ public class TransactionDetailViewModel : ViewModelBase, IDialogHost
                     : delivery.Value;
                 // A document-mode profile gets the full delivery receipt. Any other mode, or no
                 // profile, falls back to the thermal receipt built from the same order.
-                if (profile?.Mode == PrintMode.Document)
+                if (profile?.Mode == PrintMode.Driver)
                     _deliveryPrinter.Print(doc, profile);
                 else if (profile is null)
                     _printer.PrintReceipt(txn, isCash);
@@ -955,19 +955,19 @@ public class TransactionDetailViewModel : ViewModelBase, IDialogHost
         return DeliveryReceiptBuilder.Build(
             o, i, items,
             customerName: customerName,
-            issueDate: issueDate,
-            head: head,
+            orderDate: issueDate,
+            header: head,
             showBirNotice: settings.DocShowBirNotice,
-            footer: settings.DocFooter,
+            footerText: settings.DocFooter,
             amountTendered: amountTendered,
-            changeAmount: changeAmount,
+            changeGiven: changeAmount,
             paymentMethodName: first?.PaymentMethod?.Name,
-            paymentReferenceNo: first?.ReferenceNo,
-            cashierName: o.CreatedBy?.FullName,
-            customerAddress: o.Customer?.AddressLine,
-            customerContact: o.Customer?.Phone ?? o.Customer?.Mobile,
-            customerEmail: o.Customer?.Email,
-            returnRecords: _returnRecords);
+            paymentReference: first?.ReferenceNo,
+            receivedBy: o.CreatedBy?.FullName,
+            deliveryAddress: o.Customer?.AddressLine,
+            contactPerson: o.Customer?.Phone ?? o.Customer?.Mobile,
+            email: o.Customer?.Email,
+            returns: _returnRecords);
     }
 
     private static PosTransaction BuildReceiptFromOrder(Order o)

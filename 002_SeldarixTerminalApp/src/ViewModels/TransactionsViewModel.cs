@@ -989,7 +989,7 @@ public class TransactionsViewModel : ViewModelBase, IDialogHost
 
     private void PrintOrderFormPages(Invoice invoice, IReadOnlyList<int>? pageIndices)
     {
-        try { _formPrinter.Print(invoice, test: false, pageIndices); ReprintStatus = "Invoice " + invoice.InvoiceNo + " sent to the form printer."; }
+        try { _formPrinter.Print(invoice, calibration: false, pageIndices); ReprintStatus = "Invoice " + invoice.InvoiceNo + " sent to the form printer."; }
         catch (Exception ex) { ReportFormPrintError(ex); }
     }
 
@@ -1010,18 +1010,18 @@ public class TransactionsViewModel : ViewModelBase, IDialogHost
 
                 // A document-mode profile prints the delivery receipt; otherwise use the shared
                 // receipt service (thermal profile, or the default receipt printer).
-                if (profile is { Mode: PrintMode.Document })
+                if (profile is { Mode: PrintMode.Driver })
                     _deliveryPrinter.Print(d, profile);
                 else if (profile is null)
                     _printer.PrintReceipt(txn, isCash);
                 else
-                    _printer.PrintReceipt(txn, isCash, profile, headerChoice: includeHeader);
+                    _printer.PrintReceipt(txn, isCash, profile, showHeaderOverride: includeHeader);
             }
             else if (profile is null)
                 _printer.PrintReceipt(txn, isCash);
             else
                 // Thread the header choice through only when one was asked for — null otherwise.
-                _printer.PrintReceipt(txn, isCash, profile, headerChoice: headerChoice);
+                _printer.PrintReceipt(txn, isCash, profile, showHeaderOverride: headerChoice);
             ReprintStatus = profile is null ? "Receipt sent to the printer." : $"Receipt sent to {profile.Label}.";
         }
         catch (Exception ex)
@@ -1082,10 +1082,10 @@ public class TransactionsViewModel : ViewModelBase, IDialogHost
         var firstPayment = payments.FirstOrDefault();
         return DeliveryReceiptBuilder.Build(o, orderInvoice, items, customer, orderedAt,
             header, settings.DocShowBirNotice, settings.DocFooter, paidNow, change,
-            firstPayment?.PaymentMethod?.Name, firstPayment?.ReferenceNo, acceptedBy: o.CreatedBy?.FullName,
-            customerAddress: o.Customer?.AddressLine,
-            customerContact: o.Customer?.Phone ?? o.Customer?.Mobile, customerEmail: o.Customer?.Email,
-            returnRecords: _returnRecords);
+            firstPayment?.PaymentMethod?.Name, firstPayment?.ReferenceNo, receivedBy: o.CreatedBy?.FullName,
+            deliveryAddress: o.Customer?.AddressLine,
+            contactPerson: o.Customer?.Phone ?? o.Customer?.Mobile, email: o.Customer?.Email,
+            returns: _returnRecords);
     }
 
     /// <summary>The order's invoice figures, items and recorded payments shaped as a POS
