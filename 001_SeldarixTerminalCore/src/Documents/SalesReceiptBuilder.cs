@@ -65,7 +65,7 @@ public static class SalesReceiptBuilder
             OrderNoLabel = "Receipt No",
             OrderNo = string.IsNullOrWhiteSpace(txn.TransactionNo) ? "—" : txn.TransactionNo!,
             OrderDateLabel = "Date",
-            OrderDate = (txn.TransactedAt ?? DateTime.Now).ToString("MM/dd/yyyy HH:mm",
+            OrderDate = (txn.TransactedAt?.ToLocalTime() ?? DateTime.Now).ToString("MM/dd/yyyy HH:mm",
                 System.Globalization.CultureInfo.InvariantCulture),
             CustomerLabel = "Customer",
             CustomerName = EscPosReceiptBuilder.CustomerName(txn) is { Length: > 0 } n
