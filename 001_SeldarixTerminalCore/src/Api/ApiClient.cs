@@ -61,6 +61,19 @@ public class FlexibleBoolConverter : JsonConverter<bool>
         => writer.WriteBooleanValue(value);
 }
 
+/// <summary>Nullable variant of <see cref="FlexibleBoolConverter"/>: JSON null stays null.</summary>
+public class NullableFlexibleBoolConverter : JsonConverter<bool?>
+{
+    public override bool? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+        => reader.TokenType == JsonTokenType.Null ? null : FlexibleBoolConverter.ReadValue(ref reader);
+
+    public override void Write(Utf8JsonWriter writer, bool? value, JsonSerializerOptions options)
+    {
+        if (value is null) writer.WriteNullValue();
+        else writer.WriteBooleanValue(value.Value);
+    }
+}
+
 /// <summary>Decimal that may arrive as a JSON number or a numeric string.</summary>
 public class FlexibleDecimalConverter : JsonConverter<decimal>
 {
@@ -102,6 +115,24 @@ public class NullableFlexibleDecimalConverter : JsonConverter<decimal?>
         if (value is null) writer.WriteNullValue();
         else writer.WriteNumberValue(value.Value);
     }
+}
+
+/// <summary>
+/// DateTime read from ISO-8601 strings (with or without an offset); the kind is kept as
+/// written. A non-nullable date has no value for JSON null, so null fails the payload.
+/// </summary>
+public class FlexibleDateTimeConverter : JsonConverter<DateTime>
+{
+    public override DateTime Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+    {
+        if (reader.TokenType == JsonTokenType.Null)
+            throw new JsonException("Cannot convert null to DateTime.");
+        return DateTime.Parse(reader.GetString()!, System.Globalization.CultureInfo.InvariantCulture,
+            System.Globalization.DateTimeStyles.RoundtripKind);
+    }
+
+    public override void Write(Utf8JsonWriter writer, DateTime value, JsonSerializerOptions options)
+        => writer.WriteStringValue(value.ToString("O"));
 }
 
 /// <summary>

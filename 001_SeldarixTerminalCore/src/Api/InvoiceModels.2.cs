@@ -63,3 +63,21 @@ public class InvoiceItemVariant
     /// </summary>
     public string? Name { get; set; }
 }
+
+/// <summary>
+/// One invoice line: the order line's fields plus the invoice's own free-text description, the
+/// batch's lot and expiry flattened for printing, and the line's tax.
+/// </summary>
+public class InvoiceItem : OrderItem
+{
+    public string? Description { get; set; }
+
+    [JsonPropertyName("lot_number")]
+    public string? LotNumber { get; set; }
+
+    [JsonPropertyName("expiry_date")]
+    public DateTime? ExpiryDate { get; set; }
+
+    [JsonPropertyName("tax_amount")]
+    public decimal TaxAmount { get; set; }
+}

@@ -18,3 +18,9 @@ public record DiffLine(string Key, string Sign, string Mod, string Text);
 
 /// <summary>Eine Eskalations-Zeile: Gate, das das Bündel nicht freigibt.</summary>
 public record RiskLine(string Key, string Mod, string Text);
+
+/// <summary>Ein Modul der Matrix: Schlüssel, Anzeigename, Bereich und seine Gates.</summary>
+public record PermModule(string Key, string Name, string Area, IReadOnlyList<PermAction> Actions);
+
+/// <summary>Ein Gate: Freigabe-ID, Aktion, Beschriftung und Stufe (0 sehen, 1 ändern, 2 riskant).</summary>
+public record PermAction(string Id, string Action, string Label, int Tier);
