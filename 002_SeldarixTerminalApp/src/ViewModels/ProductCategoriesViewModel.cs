@@ -1,0 +1,384 @@
+using System.Collections.ObjectModel;
+using System.Windows.Input;
+using Seldarix.Terminal.Core.Api;
+
+namespace Seldarix.Terminal.App.ViewModels;
+
+/// <summary>Product category management: paginated list, a small create/rename form
+/// shown through the dialog overlay (<see cref="IDialogHost"/>), and a confirmed
+/// delete.</summary>
+public class ProductCategoriesViewModel : ViewModelBase, IDialogHost
+{
+    private const int PageSize = 15;
+
+    private readonly SeldarixApiClient _api;
+    private readonly ApiUser          _user;
+
+    private int _total;
+    private int _page = 1;
+    private int _lastPage = 1;
+
+    public ProductCategoriesViewModel(SeldarixApiClient api, ApiUser user)
+    {
+        _api  = api;
+        _user = user;
+        BackCommand          = new RelayCommand(_ => BackRequested?.Invoke());
+        NewCategoryCommand   = new RelayCommand(_ => OpenForm(null), _ => CanCreate);
+        EditCommand          = new RelayCommand(p => { if (p is ProductCategoryRow row) OpenForm(row.Category.Id); }, _ => CanUpdate);
+        AskDeleteCommand     = new RelayCommand(p => AskDelete(p as ProductCategoryRow), _ => CanDelete);
+        CancelDeleteCommand  = new RelayCommand(_ => DeleteTarget = null);
+        ConfirmDeleteCommand = new RelayCommand(_ => _ = ConfirmDeleteAsync(), _ => DeleteTarget != null && !IsDeleting);
+        PrevPageCommand      = new RelayCommand(_ => GoToPage(_page - 1), _ => CanPrevPage);
+        NextPageCommand      = new RelayCommand(_ => GoToPage(_page + 1), _ => CanNextPage);
+        RefreshCommand       = new RelayCommand(_ => _ = LoadAsync());
+    }
+
+    /// <summary>Raised when the operator goes back to Products.</summary>
+    public Action? BackRequested;
+
+    public bool CanCreate => _user.HasPermission("categories.create");
+    public bool CanUpdate => _user.HasPermission("categories.update");
+    public bool CanDelete => _user.HasPermission("categories.delete");
+
+    public ICommand BackCommand        { get; }
+    public ICommand NewCategoryCommand { get; }
+    public ICommand EditCommand        { get; }
+
+    // ── Create/edit dialog ────────────────────────────────────────────────────
+    private ProductCategoryFormViewModel? _categoryDialog;
+    private ProductCategoryFormViewModel? CategoryDialog
+    {
+        get => _categoryDialog;
+        set { if (SetProperty(ref _categoryDialog, value)) OnPropertyChanged(nameof(ActiveDialog)); }
+    }
+    public object? ActiveDialog => _categoryDialog;
+
+    /// <summary>A null ID opens the form in create mode; an ID opens it in edit mode.</summary>
+    private void OpenForm(string? categoryId)
+    {
+        var dialog = new ProductCategoryFormViewModel(_api, categoryId)
+        {
+            Cancelled = () => CategoryDialog = null,
+            Applied   = id => { CategoryDialog = null; _ = LoadAsync(); },
+        };
+        CategoryDialog = dialog;
+        _ = dialog.InitializeAsync();
+    }
+
+    // ── List ──────────────────────────────────────────────────────────────────
+    private bool _isLoading;
+    public bool IsLoading { get => _isLoading; private set => SetProperty(ref _isLoading, value); }
+
+    public ObservableCollection<ProductCategoryRow> Rows { get; } = new();
+
+    private string _loadError = "";
+    public string LoadError { get => _loadError; private set { if (SetProperty(ref _loadError, value)) OnPropertyChanged(nameof(HasLoadError)); } }
+    public bool HasLoadError => !string.IsNullOrEmpty(_loadError);
+
+    public bool IsEmpty => !IsLoading && _total == 0;
+
+    public ObservableCollection<PagerPage> Pages { get; } = new();
+
+    public bool HasPages => _lastPage > 1;
+    public bool CanPrevPage => _page > 1;
+    public bool CanNextPage => _page < _lastPage;
+
+    public string PageInfoText
+    {
+        get
+        {
+            if (_total == 0) return "No results";
+            var first = (_page - 1) * PageSize + 1;
+            var last  = first + Rows.Count - 1;
+            return $"Showing {first:N0}–{last:N0} of {_total:N0} results";
+        }
+    }
+
+    /// <summary>First, last and the current page with one neighbour each side; an ellipsis
+    /// marks each gap.</summary>
+    private void RebuildPages()
+    {
+        Pages.Clear();
+        var total = _lastPage;
+        var cur   = _page;
+        var show  = new SortedSet<int>();
+        for (var p = 1; p <= total; p++)
+            if (p == 1 || p == total || (p >= cur - 1 && p <= cur + 1)) show.Add(p);
+        int? prev = null;
+        foreach (var p in show)
+        {
+            if (prev is { } q && p - q > 1) Pages.Add(PagerPage.Ellipsis());
+            var n = p;
+            Pages.Add(new PagerPage(n, n == cur, new RelayCommand(_ => GoToPage(n))));
+            prev = p;
+        }
+    }
+
+    public string CountText    => $"{_total:N0} records";
+
+    public ICommand PrevPageCommand    { get; }
+    public ICommand NextPageCommand    { get; }
+    public ICommand RefreshCommand     { get; }
+
+    private void GoToPage(int page)
+    {
+        var p = Math.Clamp(page, 1, _lastPage);
+        if (p == _page) return;
+        _page = p;
+        _ = LoadAsync();
+    }
+
+    public async Task LoadAsync(CancellationToken ct = default)
+    {
+        IsLoading = true;
+        LoadError = "";
+        OnPropertyChanged(nameof(IsEmpty));
+        try
+        {
+            ProductCategoryListResponse r = await _api.ListProductCategoriesAsync(null, page: _page, perPage: PageSize, ct);
+            if (ct.IsCancellationRequested) return;
+
+            _total    = r.Total;
+            _lastPage = Math.Max(1, r.LastPage);
+            // A page left empty by a delete falls back into the list's range.
+            _page     = Math.Clamp(r.CurrentPage <= 0 ? _page : r.CurrentPage, 1, _lastPage);
+
+            Rows.Clear();
+            foreach (ProductCategory c in r.Data) Rows.Add(new ProductCategoryRow(c));
+        }
+        catch (OperationCanceledException) { }
+        catch (SeldarixApiException ex)
+        {
+            LoadError = ex.StatusCode == System.Net.HttpStatusCode.Forbidden
+                ? "You don't have permission to view product categories."
+                : ex.Message;
+        }
+        catch (Exception)
+        {
+            LoadError = "Couldn't reach the server to load categories. Check the connection and try again.";
+        }
+        finally
+        {
+            IsLoading = false;
+            RaiseListChanged();
+        }
+    }
+
+    private void RaiseListChanged()
+    {
+        RebuildPages();
+        OnPropertyChanged(nameof(IsEmpty));
+        OnPropertyChanged(nameof(HasPages));
+        OnPropertyChanged(nameof(CanPrevPage));
+        OnPropertyChanged(nameof(CanNextPage));
+        OnPropertyChanged(nameof(PageInfoText));
+        OnPropertyChanged(nameof(CountText));
+        CommandManager.InvalidateRequerySuggested();
+    }
+
+    // ── Delete (red-confirm) ──────────────────────────────────────────────────
+    private ProductCategoryRow? _deleteTarget;
+    public ProductCategoryRow? DeleteTarget
+    {
+        get => _deleteTarget;
+        private set
+        {
+            if (!SetProperty(ref _deleteTarget, value)) return;
+            OnPropertyChanged(nameof(HasDeleteTarget));
+            DeleteError = "";
+            CommandManager.InvalidateRequerySuggested();
+        }
+    }
+    public bool HasDeleteTarget => _deleteTarget is not null;
+
+    public ICommand AskDeleteCommand     { get; }
+    public ICommand CancelDeleteCommand  { get; }
+    public ICommand ConfirmDeleteCommand { get; }
+
+    private bool _isDeleting;
+    public bool IsDeleting
+    {
+        get => _isDeleting;
+        private set { if (SetProperty(ref _isDeleting, value)) CommandManager.InvalidateRequerySuggested(); }
+    }
+
+    private string _deleteError = "";
+    public string DeleteError { get => _deleteError; private set { if (SetProperty(ref _deleteError, value)) OnPropertyChanged(nameof(HasDeleteError)); } }
+    public bool HasDeleteError => !string.IsNullOrEmpty(_deleteError);
+
+    private void AskDelete(ProductCategoryRow? row) { if (row is not null) DeleteTarget = row; }
+
+    private async Task ConfirmDeleteAsync()
+    {
+        var target = DeleteTarget;
+        if (target is null || IsDeleting) return;
+        IsDeleting  = true;
+        DeleteError = "";
+        try
+        {
+            await _api.DeleteProductCategoryAsync(target.Category.Id);
+            // The confirm closes only once the server accepts the delete.
+            DeleteTarget = null;
+            await LoadAsync();
+        }
+        catch (SeldarixApiException ex)
+        {
+            DeleteError = ex.Message;
+        }
+        catch (Exception)
+        {
+            DeleteError = "Couldn't reach the server to delete this category.";
+        }
+        finally
+        {
+            IsDeleting = false;
+        }
+    }
+}
+
+/// <summary>One product category as a display row (Active green / Inactive neutral).</summary>
+public class ProductCategoryRow
+{
+    public ProductCategoryRow(ProductCategory category)
+    {
+        Category    = category;
+        Name        = string.IsNullOrWhiteSpace(category.Name)        ? "—" : category.Name;
+        Description = string.IsNullOrWhiteSpace(category.Description) ? "—" : category.Description;
+        StatusLabel = category.IsActive ? "Active" : "Inactive";
+        StatusToken = category.IsActive ? "green" : "neutral";
+    }
+
+    public ProductCategory Category    { get; }
+    public string          Name        { get; }
+    public string          Description { get; }
+    public string          StatusLabel { get; }
+    public string          StatusToken { get; }
+}
+
+/// <summary>The create/edit form as its own dialog object, pre-populated on edit:
+/// name / description / active.</summary>
+public class ProductCategoryFormViewModel : ViewModelBase
+{
+    private readonly SeldarixApiClient _api;
+
+    /// <summary>Raised with the saved category's ID once the server accepts it.</summary>
+    public Action<string>? Applied;
+    public Action?         Cancelled;
+
+    public ProductCategoryFormViewModel(SeldarixApiClient api, string? categoryId)
+    {
+        _api   = api;
+        Id     = categoryId;
+        IsEdit = !string.IsNullOrEmpty(categoryId);
+
+        SaveCommand   = new RelayCommand(_ => _ = SaveAsync(), _ => CanSave);
+        CancelCommand = new RelayCommand(_ => Cancelled?.Invoke());
+    }
+
+    public string? Id     { get; }
+    public bool    IsEdit { get; }
+    public bool    IsNew  => !IsEdit;
+
+    public string Title             => IsEdit ? "Edit Category" : "New Category";
+    public string PrimaryActionText => IsEdit ? "Save Changes"   : "Create Category";
+    public string BusyActionText    => IsEdit ? "Saving…"        : "Creating…";
+
+    public RelayCommand SaveCommand   { get; }
+    public RelayCommand CancelCommand { get; }
+
+    /// <summary>Edit mode: loads the category's current state before anything is edited.</summary>
+    public async Task InitializeAsync()
+    {
+        if (!IsEdit) { RaiseSaveDependents(); return; }
+
+        IsLoading = true;
+        try
+        {
+            ProductCategory c = await _api.GetProductCategoryAsync(Id!);
+            _name        = c.Name ?? "";
+            _description = c.Description ?? "";
+            _isActive    = c.IsActive;
+            OnPropertyChanged(nameof(Name));
+            OnPropertyChanged(nameof(Description));
+            OnPropertyChanged(nameof(IsActive));
+        }
+        catch (Exception)
+        {
+            ErrorMessage = "Couldn't load the category. Check the connection and try again.";
+        }
+        finally
+        {
+            IsLoading = false;
+            RaiseSaveDependents();
+        }
+    }
+
+    private string _name        = "";
+    private string _description = "";
+    private bool   _isActive    = true;
+
+    /// <summary>Required — the only blocking client-side validation for this form.</summary>
+    public string Name { get => _name; set { if (SetProperty(ref _name, value)) { OnPropertyChanged(nameof(NameError)); OnPropertyChanged(nameof(HasNameError)); RaiseSaveDependents(); } } }
+    public string Description { get => _description; set => SetProperty(ref _description, value); }
+    public bool   IsActive    { get => _isActive; set => SetProperty(ref _isActive, value); }
+
+    public string? NameError    => string.IsNullOrWhiteSpace(Name) ? "Name is required." : null;
+    public bool    HasNameError => NameError is not null;
+    public bool    CanSave      => !IsSaving && !IsLoading && NameError is null;
+
+    private void RaiseSaveDependents()
+    {
+        OnPropertyChanged(nameof(CanSave));
+    }
+
+    private bool _isLoading;
+    private bool _isSaving;
+    public bool IsLoading { get => _isLoading; private set { if (SetProperty(ref _isLoading, value)) { RaiseSaveDependents(); RaiseBusy(); } } }
+    public bool IsSaving  { get => _isSaving;  private set { if (SetProperty(ref _isSaving, value)) { RaiseSaveDependents(); RaiseBusy(); } } }
+    public bool IsBusy => IsLoading || IsSaving;
+    public string BusyCaption => IsSaving ? BusyActionText : "Loading…";
+    private void RaiseBusy() { OnPropertyChanged(nameof(IsBusy)); OnPropertyChanged(nameof(BusyCaption)); }
+
+    private string _errorMessage = "";
+    public string ErrorMessage { get => _errorMessage; set { if (SetProperty(ref _errorMessage, value)) OnPropertyChanged(nameof(HasError)); } }
+    public bool   HasError     => !string.IsNullOrEmpty(ErrorMessage);
+
+    private async Task SaveAsync()
+    {
+        if (!CanSave) return;
+        IsSaving = true;
+        ErrorMessage = "";
+
+        try
+        {
+            var req = new UpsertProductCategoryRequest
+            {
+                Name        = Name.Trim(),
+                Description = string.IsNullOrWhiteSpace(Description) ? null : Description.Trim(),
+                IsActive    = IsActive,
+            };
+
+            ProductCategory saved = IsEdit
+                ? await _api.UpdateProductCategoryAsync(Id!, req)
+                : await _api.CreateProductCategoryAsync(req);
+
+            Applied?.Invoke(saved.Id);
+        }
+        catch (SeldarixApiException ex)
+        {
+            // Field validation messages are joined into one line; otherwise the server's message.
+            if (ex.ValidationErrors is { Count: > 0 } ve)
+                ErrorMessage = string.Join(" ", ve.SelectMany(kv => kv.Value));
+            else
+                ErrorMessage = ex.Message;
+        }
+        catch (Exception)
+        {
+            ErrorMessage = "Couldn't reach the server to save this category.";
+        }
+        finally
+        {
+            IsSaving = false;
+        }
+    }
+}
