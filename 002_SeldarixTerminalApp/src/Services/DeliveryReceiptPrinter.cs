@@ -19,7 +19,7 @@ public class DeliveryReceiptPrinter : IDeliveryReceiptPrinter
     private static readonly FontFamily Sans = new("IBM Plex Sans, Segoe UI, Arial");
     private static readonly FontFamily Serif = new("Georgia, Times New Roman");
     private static readonly MediaBrush Ink = Rgb(26, 26, 26);
-    private static readonly MediaBrush Micro = Rgb(138, 138, 138);
+    internal static readonly MediaBrush Micro = Rgb(138, 138, 138);
     private static readonly MediaBrush Soft = Rgb(85, 85, 85);
     private static readonly MediaBrush BodyGrey = Rgb(51, 51, 51);
     private static readonly MediaBrush RowLine = Rgb(207, 207, 207);
@@ -331,7 +331,7 @@ public class DeliveryReceiptPrinter : IDeliveryReceiptPrinter
         return table;
     }
 
-    private static Paragraph SectionHead(string text, MediaBrush color) => new(
+    internal static Paragraph SectionHead(string text, MediaBrush color) => new(
         new Run(Tracked(text, "\u2009")))
     {
         FontSize = 8.5,
@@ -463,7 +463,7 @@ public class DeliveryReceiptPrinter : IDeliveryReceiptPrinter
         return cell;
     }
 
-    private static TableCell HeadCell(string text, bool right = false) => new(
+    internal static TableCell HeadCell(string text, bool right = false) => new(
         new Paragraph(new Run(text))
         {
             Margin = new Thickness(0),
@@ -479,7 +479,7 @@ public class DeliveryReceiptPrinter : IDeliveryReceiptPrinter
         BorderThickness = new Thickness(0, 1, 0, 1)
     };
 
-    private static TableCell BodyCell(string text, bool right = false) => new(
+    internal static TableCell BodyCell(string text, bool right = false) => new(
         new Paragraph(new Run(text))
         {
             Margin = new Thickness(0),
@@ -519,12 +519,12 @@ public class DeliveryReceiptPrinter : IDeliveryReceiptPrinter
                 = t.Style switch
                 {
                     DeliveryReceiptTotalStyle.Grand
-                        => (13, FontWeights.Bold, 6, 1.5, Ink),
+                        => (13.0, FontWeights.Bold, 6.0, 1.5, Ink),
                     DeliveryReceiptTotalStyle.Balance
-                        => (12.5, FontWeights.Bold, 2, 0, Ink),
+                        => (12.5, FontWeights.Bold, 2.0, 0.0, Ink),
                     DeliveryReceiptTotalStyle.Paid
-                        => (11.5, FontWeights.Bold, 3, 0, Ink),
-                    _ => (11.5, FontWeights.Normal, 2, 0, Soft)
+                        => (11.5, FontWeights.Bold, 3.0, 0.0, Ink),
+                    _ => (11.5, FontWeights.Normal, 2.0, 0.0, Soft)
                 };
             Thickness ruleTop = new(0, rt, 0, 0);
 
@@ -642,7 +642,7 @@ public class DeliveryReceiptPrinter : IDeliveryReceiptPrinter
         doc.Blocks.Add(foot);
     }
 
-    private static Table TwoColLine(
+    internal static Table TwoColLine(
         string label, string value, double size, FontWeight weight,
         double topMargin, double leftIndent = 0)
     {
@@ -910,7 +910,7 @@ public class DeliveryReceiptPrinter : IDeliveryReceiptPrinter
     /// Same hairline technique as HeaderRule, with a larger top margin for use under the plain
     /// title.
     /// </summary>
-    private static Paragraph ThickRule() => new()
+    internal static Paragraph ThickRule() => new()
     {
         Margin = new Thickness(0, 12, 0, 0),
         Padding = new Thickness(0),
@@ -924,7 +924,7 @@ public class DeliveryReceiptPrinter : IDeliveryReceiptPrinter
     /// Spreads letters apart by inserting the spacer between every character. For example, "ABC"
     /// with a space becomes "A B C". The thin-space variant (U+2009) gives tighter tracking.
     /// </summary>
-    private static string Tracked(string text, string spacer = " ")
+    internal static string Tracked(string text, string spacer = " ")
         => string.Join(spacer, text.ToCharArray());
 
     private static SolidColorBrush Rgb(byte r, byte g, byte b)

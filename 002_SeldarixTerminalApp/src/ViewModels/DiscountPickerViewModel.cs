@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Collections.ObjectModel;
 using Seldarix.Terminal.Core.Api;
 using Seldarix.Terminal.Core.Cart;
