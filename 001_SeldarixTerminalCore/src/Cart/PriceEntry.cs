@@ -14,6 +14,9 @@ public sealed record PriceEntry(
     /// Error is the only validity signal; a valid entry carries exactly one of Tier or CustomPrice.
     /// </summary>
     public bool IsValid => Error is null;
+
+    /// <summary>The line takes a typed manual price rather than a listed tier.</summary>
+    public bool IsCustom => CustomPrice is not null;
 }
 
 public static class PriceEntryResolver

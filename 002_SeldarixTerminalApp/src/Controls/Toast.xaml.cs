@@ -5,8 +5,6 @@ using DpMeta = System.Windows.PropertyMetadata;
 
 namespace Seldarix.Terminal.App.Controls;
 
-public enum ToastSeverity { Error, Success, Warning, Info }
-
 /// <summary>
 /// Dismissible alert strip. Bind <see cref="Message"/>; clearing it (empty string) hides the bar.
 /// The Dismiss button clears the message, which flows back to the binding source.

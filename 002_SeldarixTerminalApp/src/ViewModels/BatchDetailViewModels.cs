@@ -215,7 +215,7 @@ namespace Seldarix.Terminal.App.ViewModels
                 new StatusFilterOption("", "All Statuses"),
                 new StatusFilterOption("true", "Active"),
                 new StatusFilterOption("false", "Inactive"),
-            }, _ =>
+            }, k =>
             {
                 // A filter change resets to page 1, because the old page number may exceed the new
                 // result's page count.

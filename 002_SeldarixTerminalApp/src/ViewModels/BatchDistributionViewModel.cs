@@ -390,12 +390,12 @@ public sealed class BatchDistributionViewModel : ViewModelBase, IDialogHost
                 Lot: string.IsNullOrWhiteSpace(b.LotNumber) ? "—" : b.LotNumber!,
                 Expiry: b.ExpiryDate is null ? "—" : DateFmt.Date(b.ExpiryDate, "—"),
                 Supplier: string.IsNullOrWhiteSpace(b.Supplier) ? "—" : b.Supplier!,
-                Received: b.ReceivedDate is null ? "—" : DateFmt.Date(b.ReceivedDate, "—"),
-                ReceivedQtyLine: Q(b.ReceivedQuantity) + uSuffix,
-                NetLine: Q(net) + uSuffix,
-                CountLine: dists.Count == 1 ? "1 distribution" : $"{dists.Count} distributions",
-                BalanceLine: Q(b.ReceivedQuantity - net) + uSuffix,
-                ExceedsWarning: net > b.ReceivedQuantity
+                ReceivedDate: b.ReceivedDate is null ? "—" : DateFmt.Date(b.ReceivedDate, "—"),
+                Received: Q(b.ReceivedQuantity) + uSuffix,
+                Distributed: Q(net) + uSuffix,
+                DistributionCount: dists.Count == 1 ? "1 distribution" : $"{dists.Count} distributions",
+                Remaining: Q(b.ReceivedQuantity - net) + uSuffix,
+                CheckNote: net > b.ReceivedQuantity
                     ? "Distributed exceeds received by " + Q(net - b.ReceivedQuantity) + uSuffix
                       + " — verify the receiving record for this lot."
                     : null),

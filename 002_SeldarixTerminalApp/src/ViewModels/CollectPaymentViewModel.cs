@@ -508,6 +508,23 @@ public partial class CollectPaymentViewModel : CustomerDialogBase
         PaymentIds = !string.IsNullOrWhiteSpace(applied2.Id) ? new[] { applied2.Id } : Array.Empty<string>();
     }
 
+    // Cheque fields count only for cheque payments; an all-blank panel is sent as null.
+    BankDetailsPayload? BuildBankDetails()
+    {
+        var details = new BankDetailsPayload
+        {
+            BankName = Blank(BankName),
+            AccountName = Blank(AccountName),
+            AccountNumber = Blank(AccountNumber),
+            CheckNumber = IsCheck ? Blank(CheckNumber) : null,
+            CheckDate = IsCheck ? CheckDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : null,
+        };
+        return details.BankName == null && details.AccountName == null && details.AccountNumber == null
+               && details.CheckNumber == null && details.CheckDate == null
+            ? null
+            : details;
+    }
+
     static string? Blank(string? v) => string.IsNullOrWhiteSpace(v) ? null : v.Trim();
 }
 

@@ -79,9 +79,12 @@ public class CreateCreditNoteViewModel : CustomerDialogBase
     public string Notes { get => _notes; set => SetProperty(ref _notes, value); }
 
     /// <summary>
-    /// CanSave is inherited here; the null-forgiving IssueDate read relies on the date being set
-    /// before save, and a cleared date would throw.
+    /// Save needs a reason, a positive amount and an issue date; the null-forgiving IssueDate read
+    /// below relies on that.
     /// </summary>
+    public override bool CanSave =>
+        !IsSaving && !string.IsNullOrEmpty(Reason) && ParseDecimal(Amount) is > 0m && IssueDate.HasValue;
+
     private async Task SaveImpl() =>
         await _api.CreateCreditNoteAsync(new CreateCreditNoteRequest
         {

@@ -317,9 +317,9 @@ public class CustomerDetailViewModel : ViewModelBase, IDialogHost
         {
             Tabs.Add(new CustomerCreditTabViewModel(_api, _user, CustomerId,
                 onChanged: OnCreditChanged,
-                reprintLabel: ReprintPayment,
-                printStatement: PrintStatement,
-                toast: ShowToast));
+                onReprintPayment: ReprintPayment,
+                onPrintStatement: PrintStatement,
+                notify: ShowToast));
         }
 
         Tabs.Add(new CustomerCheckPaymentsTabViewModel(_api, CustomerId));
@@ -328,7 +328,7 @@ public class CustomerDetailViewModel : ViewModelBase, IDialogHost
         {
             Tabs.Add(new CustomerCreditNotesTabViewModel(_api, _user, CustomerId,
                 onChanged: OnCreditChanged,
-                toast: ShowToast));
+                notify: ShowToast));
         }
 
         if (_user.HasModule("loyalty") && _user.HasPermission("loyalty.read"))

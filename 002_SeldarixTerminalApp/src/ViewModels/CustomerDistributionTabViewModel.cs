@@ -165,6 +165,23 @@ public class CustomerDistributionTabViewModel : CustomerTabBase
 
 public class DistributionRowVm
 {
+    public DistributionRowVm(DistributionRow r)
+    {
+        ProductName = string.IsNullOrWhiteSpace(r.ProductName) ? "—" : r.ProductName;
+        VariantName = r.VariantName?.Trim() ?? "";
+        HasVariant = VariantName.Length > 0;
+        LotNumber = string.IsNullOrWhiteSpace(r.LotNumber) ? "—" : r.LotNumber;
+        HasExpiry = r.ExpiryDate.HasValue;
+        ExpiryDate = CustFmt.Date(r.ExpiryDate);
+        IsRecalled = r.IsRecalled;
+        var qty = r.Quantity.ToString("#,0.####", System.Globalization.CultureInfo.InvariantCulture);
+        Quantity = string.IsNullOrWhiteSpace(r.Unit) ? qty : $"{qty} {r.Unit.Trim()}";
+        Channel = (r.Channel ?? "").Trim().ToLowerInvariant();
+        ChannelLabel = DistributionListRow.ChannelLabel(Channel);
+        ReferenceNo = string.IsNullOrWhiteSpace(r.ReferenceNo) ? "—" : r.ReferenceNo;
+        Date = CustFmt.Date(r.DistributedAt);
+    }
+
     public string ProductName { get; }
     public string VariantName { get; }
     public bool HasVariant { get; }

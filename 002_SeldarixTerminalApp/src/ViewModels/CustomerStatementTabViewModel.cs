@@ -65,6 +65,9 @@ public class CustomerStatementTabViewModel : CustomerTabBase, IDialogHost
         set { if (SetProperty(ref _toDate, value)) ApplyFilters(); } }
     public ReportFilterDropdown StatusFilter { get; }
 
+    public bool HasFilters =>
+        _searchText.Trim().Length > 0 || StatusFilter.IsActive || _fromDate.HasValue || _toDate.HasValue;
+
     public ICommand ClearFiltersCommand { get; }
 
     private bool Matches(StatementInvoiceRow r)

@@ -845,10 +845,10 @@ namespace Seldarix.Terminal.App.ViewModels
             if (_customersVm == null)
             {
                 _customersVm = new CustomersViewModel(_api, _user);
-                _customersVm.BackRequested = ShowHome;
-                _customersVm.OpenDetailRequested = OpenCustomerDetail;
-                _customersVm.OpenFormRequested = OpenCustomerForm;
-                _customersVm.Notify = ShowNotice;
+                _customersVm.BackRequested += ShowHome;
+                _customersVm.OpenDetailRequested += OpenCustomerDetail;
+                _customersVm.OpenFormRequested += OpenCustomerForm;
+                _customersVm.Notify += ShowNotice;
             }
             CurrentSection = _customersVm;
             _ = _customersVm.LoadAsync();

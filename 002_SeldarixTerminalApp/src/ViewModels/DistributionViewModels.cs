@@ -1,6 +1,8 @@
+using System.Globalization;
 using System.Windows;
 using System.Windows.Input;
 using Seldarix.Terminal.Core.Api;
+using Seldarix.Terminal.Core.Formatting;
 
 namespace Seldarix.Terminal.App.ViewModels;
 
@@ -62,6 +64,49 @@ public sealed class DistributionListRow
     public bool          HasAbcMeta       { get; }
     /// <summary>See <see cref="BranchOf"/>.</summary>
     public string        BranchName       { get; }
+
+    public DistributionListRow(DistributionRecord r, GridLength categoryColumnWidth)
+    {
+        Id = r.Id;
+        ProductBatchId = r.ProductBatchId ?? "";
+        Channel = (r.Channel ?? "").Trim().ToLowerInvariant();
+        IsRecalled = r.IsRecalled;
+        Quantity = r.Quantity;
+        DateText = DateFmt.Date(r.DistributedAt?.ToLocalTime(), "—");
+        ProductName = string.IsNullOrWhiteSpace(r.ProductName) ? "—" : r.ProductName;
+        VariantName = r.VariantName?.Trim() ?? "";
+        HasVariant = VariantName.Length > 0;
+        GenericName = r.ProductGenericName?.Trim() ?? "";
+        HasGenericName = GenericName.Length > 0;
+        CategoryName = string.IsNullOrWhiteSpace(r.CategoryName) ? "—" : r.CategoryName;
+        CategoryColumnWidth = categoryColumnWidth;
+        LotText = string.IsNullOrWhiteSpace(r.LotNumber) ? "—" : r.LotNumber;
+        ExpiryText = r.ExpiryDate is null ? null : DateFmt.Date(r.ExpiryDate);
+        HasExpiry = ExpiryText is not null;
+        ExpiryToken = ExpiryTokenFor(r.ExpiryDate);
+        UnitText = r.Unit?.Trim() ?? "";
+        // A negative quantity shows a typographic minus before the absolute value.
+        var abs = Math.Abs(r.Quantity).ToString("#,0.####", CultureInfo.InvariantCulture);
+        QuantityText = r.Quantity < 0 ? "−" + abs : abs;
+        QuantityWithUnitText = UnitText.Length > 0 ? QuantityText + " " + UnitText : QuantityText;
+        IsNegative = r.Quantity < 0;
+        ChannelToken = ChannelTokenFor(Channel);
+        ChannelText = ChannelLabel(Channel);
+        RecipientName = string.IsNullOrWhiteSpace(r.RecipientName) ? "—" : r.RecipientName;
+        RecipientContact = string.IsNullOrWhiteSpace(r.RecipientContact) ? null : r.RecipientContact.Trim();
+        HasRecipientContact = RecipientContact is not null;
+        var idLine = RecipientIdLine(r);
+        RecipientLicense = idLine.Length > 0 ? idLine : null;
+        HasRecipientLicense = RecipientLicense is not null;
+        IsAbc = Channel == "abc_session";
+        ReferenceText = string.IsNullOrWhiteSpace(r.ReferenceNo) ? "—" : r.ReferenceNo;
+        BiteCategoryText = string.IsNullOrWhiteSpace(r.BiteCategory) ? null : "Category " + r.BiteCategory.Trim();
+        HasBiteCategory = BiteCategoryText is not null;
+        SessionDayText = r.SessionDay is int day ? "Day " + day.ToString(CultureInfo.InvariantCulture) : null;
+        HasSessionDay = SessionDayText is not null;
+        HasAbcMeta = IsAbc && (!string.IsNullOrWhiteSpace(r.ReferenceNo) || HasBiteCategory || HasSessionDay);
+        BranchName = BranchOf(r);
+    }
 
     /// <summary>
     /// The channel is trimmed and lower-cased before matching, so " POS " and "pos" share one

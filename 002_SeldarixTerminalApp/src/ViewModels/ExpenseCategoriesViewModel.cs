@@ -66,7 +66,7 @@ public class ExpenseCategoriesViewModel : ViewModelBase, IDialogHost
         var dialog = new ExpenseCategoryFormViewModel(_api, categoryId)
         {
             Cancelled = () => CategoryDialog = null,
-            Applied   = _ => { CategoryDialog = null; _ = LoadAsync(); },
+            Applied   = id => { CategoryDialog = null; _ = LoadAsync(); },
         };
         CategoryDialog = dialog;
         _ = dialog.InitializeAsync();

@@ -194,7 +194,7 @@ public sealed class GlobalSearchViewModel : ViewModelBase
             var label = Types.FirstOrDefault(t => t.Key == g.Type).Label ?? g.Type;
             // Types missing from Look get no icon and the accent tone; types missing from Types
             // use their raw key as the label.
-            var look = Look.GetValueOrDefault(g.Type, ("", "accent"));
+            var look = Look.GetValueOrDefault(g.Type, (Icon: "", Tone: "accent"));
             Groups.Add(new SearchGroupVm(g, label, look.Icon, look.Tone, q,
                 showMore: _tab == "all", showAll: () => SetTab(g.Type)));
         }

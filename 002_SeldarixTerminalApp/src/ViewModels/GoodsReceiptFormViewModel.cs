@@ -413,7 +413,7 @@ public sealed class GoodsReceiptFormViewModel : ViewModelBase, IDialogHost
             var product = await _api.GetProductAsync(row.ProductId).ConfigureAwait(true);
             _editIndex = null;
             OpenEntry(AddStockEntryViewModel.ForProduct(
-                _api, product, _levels, _categories, _units, prefill: null));
+                _api, product, _levels, _categories, _units, editing: null));
         }
         catch (Exception)
         {
@@ -440,7 +440,7 @@ public sealed class GoodsReceiptFormViewModel : ViewModelBase, IDialogHost
             // when the dialog opens.
             _editIndex = Items.IndexOf(row);
             OpenEntry(AddStockEntryViewModel.ForProduct(
-                _api, product, _levels, _categories, _units, prefill: row.Item));
+                _api, product, _levels, _categories, _units, editing: row.Item));
         }
         catch (Exception)
         {
@@ -450,8 +450,8 @@ public sealed class GoodsReceiptFormViewModel : ViewModelBase, IDialogHost
 
     private void OpenEntry(AddStockEntryViewModel dialog)
     {
-        dialog.Committed = CommitEntry;
-        dialog.Cancelled = CloseDialog;
+        dialog.Committed += CommitEntry;
+        dialog.Cancelled += CloseDialog;
         ActiveDialog = dialog;
     }
 

@@ -361,7 +361,7 @@ public class LoginViewModel : ViewModelBase
             _api.Context.TenantSlug = TenantSlug.Trim().ToLowerInvariant();
             var plans = await _api.GetSubscriptionPlansAsync();
             RenewalPlans.Clear();
-            foreach (var row in PlanOptionRow.From(plans, currentPlanId: null, periodEndsAt: null))
+            foreach (var row in PlanOptionRow.From(plans, currentPlanId: null, switchStartsAt: null))
                 RenewalPlans.Add(row);
             // A single plan is preselected so Renew is enabled at once; with several plans the
             // user must pick one.

@@ -8,7 +8,7 @@ namespace Seldarix.Terminal.App.ViewModels
     /// box's unit picker can track it.</summary>
     public class UnitOption
     {
-        public UnitOption(string value, string label, string defaultContentUnit)
+        public UnitOption(string value, string label, string? defaultContentUnit = null)
         {
             Value = value;
             Label = label;
@@ -17,13 +17,13 @@ namespace Seldarix.Terminal.App.ViewModels
 
         public string Value { get; }
         public string Label { get; }
-        public string DefaultContentUnit { get; }
+        public string? DefaultContentUnit { get; }
     }
 
     /// <summary>Content / Pack choice card row.</summary>
     public class ChoiceRow : ViewModelBase
     {
-        public ChoiceRow(string value, string title, string desc, string? eg, bool comingSoon)
+        public ChoiceRow(string value, string title, string desc, string? eg, bool comingSoon = false)
         {
             Value = value;
             Title = title;

@@ -49,6 +49,19 @@ public sealed class OrderItemRow
     {
     }
 
+    /// <summary>
+    /// An invoice line without a product name shows its free-text description. Invoice lines carry
+    /// their own lot and expiry, and no returned quantity.
+    /// </summary>
+    public OrderItemRow(InvoiceItem it)
+        : this(string.IsNullOrWhiteSpace(it.Product?.Name) && !string.IsNullOrWhiteSpace(it.Description)
+                  ? it.Description!.Trim()
+                  : ProductName(it.Product, it.Variant),
+              it.Quantity, it.Unit, it.UnitPrice, it.DiscountAmount, it.LineTotal, it.Batch?.BatchNo,
+              it.LotNumber ?? it.Batch?.LotNumber, it.ExpiryDate ?? it.Batch?.ExpiryDate, null)
+    {
+    }
+
     private OrderItemRow(string name, decimal qty, string unit, decimal unitPrice, decimal discount, decimal lineTotal,
         string? batchNo, string? lot, DateTime? expiry, decimal? returned)
     {

@@ -36,7 +36,7 @@ public sealed class PosSessionsViewModel : PagedListBase, IDialogHost
 
         // Changing the status resets to page 1, since the old page number may not exist in the
         // filtered list.
-        StatusFilter = new ReportFilterDropdown("", new[] { new StatusFilterOption("", "All Statuses"), new("open", "Open"), new("closed", "Closed") }, _ => { Page = 1; OnPropertyChanged(nameof(HasFilters)); _ = LoadAsync(); });
+        StatusFilter = new ReportFilterDropdown("", new[] { new StatusFilterOption("", "All Statuses"), new("open", "Open"), new("closed", "Closed") }, k => { Page = 1; OnPropertyChanged(nameof(HasFilters)); _ = LoadAsync(); });
     }
 
     // Closing a session is corrective, not routine — leave it to those
@@ -259,6 +259,30 @@ public class PosSessionListRow : ViewModelBase
 /// ICollection-fed DataTemplate binds only to top-level strings.</summary>
 public class PosSessionSummaryView
 {
+    public PosSessionSummaryView(PosSessionRow session, PosSessionSummary summary)
+    {
+        Summary = summary;
+        TotalSalesText = PosMoney.Format(summary.TotalSales);
+        TransactionsText = summary.TransactionCount.ToString("N0", System.Globalization.CultureInfo.InvariantCulture);
+        VoidAmountText = PosMoney.Format(summary.VoidAmount);
+        VoidSub = summary.VoidCount == 1 ? "1 voided transaction" : $"{summary.VoidCount:N0} voided transactions";
+        // A closed session keeps the expected figure it was closed against; an open one has none
+        // yet and shows the live figure.
+        ExpectedCashText = PosMoney.Format(session.ExpectedCash ?? summary.ExpectedCash);
+        OpeningCashText = PosMoney.Format(summary.OpeningCash);
+        CashExpensesText = PosMoney.Format(summary.CashExpenses);
+        RefundText = PosMoney.Format(summary.RefundAmount);
+        HasClosing = session.ClosingCash.HasValue;
+        ClosingCashText = session.ClosingCash is { } closing ? PosMoney.Format(closing) : "—";
+        (VariantText, VariantToken) = PosMoney.Variance(session.CashVariance);
+        OpenedText = DateFmt.DateTime(session.OpenedAt, "—");
+        ClosedText = DateFmt.DateTime(session.ClosedAt, "—");
+        Methods = summary.SalesByMethod
+            .Select(m => new PosMethodLine(string.IsNullOrWhiteSpace(m.Name) ? "Other" : m.Name, PosMoney.Format(m.Amount)))
+            .ToList();
+        HasMethods = Methods.Count > 0;
+    }
+
     public PosSessionSummary Summary { get; }
 
     public string TotalSalesText { get; }

@@ -22,12 +22,12 @@ public class DiscountsReportTabViewModel : ReportTabViewModel
         TypeFilter = new ReportFilterDropdown("all",
             new[] { new StatusFilterOption("all", "All discount types"),
                     new StatusFilterOption("manual", "Manual (no type)") },
-            _ => _ = LoadAsync(reset: true));
+            k => _ = LoadAsync(1));
         SourceFilter = new ReportFilterDropdown("all",
             new[] { new StatusFilterOption("all", "All sources"),
                     new StatusFilterOption("pos", "POS"),
                     new StatusFilterOption("order", "Orders") },
-            _ => _ = LoadAsync(reset: true));
+            k => _ = LoadAsync(1));
     }
 
     public ObservableCollection<ReportDiscountRow> Rows { get; } = new();
@@ -96,7 +96,7 @@ public class DiscountsReportTabViewModel : ReportTabViewModel
             options.AddRange(types.Select(t => new StatusFilterOption(t.Id, t.Name)));
             // Replaced through the setter so the view rebinds to the new dropdown; the old one's
             // callback stays wired to the same reload.
-            TypeFilter = new ReportFilterDropdown("all", options, _ => _ = LoadAsync(reset: true));
+            TypeFilter = new ReportFilterDropdown("all", options, k => _ = LoadAsync(1));
         }
         catch (Exception)
         {
@@ -126,11 +126,11 @@ public class DiscountsReportTabViewModel : ReportTabViewModel
 
         var summaryKv = new List<PrintKv>
         {
-            new("Total Discounts", Money(summary.TotalDiscount), bold: true),
-            new("Times Used", Int(summary.Uses), bold: false),
+            new("Total Discounts", Money(summary.TotalDiscount), Emphasize: true),
+            new("Times Used", Int(summary.Uses), Emphasize: false),
         };
         summaryKv.AddRange(summary.ByType.Select(t =>
-            new PrintKv($"{t.Name} ({t.Uses}×)", Money(t.Amount), bold: false)));
+            new PrintKv($"{t.Name} ({t.Uses}×)", Money(t.Amount), Emphasize: false)));
 
         var body = all.Select(r => new ReportDiscountRow(r)).Select(r => new[]
         {
@@ -215,7 +215,7 @@ public class ExpensesReportTabViewModel : ReportTabViewModel
                 new StatusFilterOption("rejected", "Rejected"),
                 new StatusFilterOption("paid", "Paid"),
             },
-            _ => _ = LoadAsync(reset: true));
+            k => _ = LoadAsync(1));
     }
 
     public ObservableCollection<ReportExpenseRow> Rows { get; } = new();
@@ -285,7 +285,7 @@ public class ExpensesReportTabViewModel : ReportTabViewModel
             var cats = await Api.ListExpenseCategoriesAsync(true, 1, 100, ct).ConfigureAwait(true);
             var options = new List<StatusFilterOption> { new("all", "All categories") };
             options.AddRange(cats.Data.Select(c => new StatusFilterOption(c.Id, c.Name)));
-            CategoryFilter = new ReportFilterDropdown("all", options, _ => _ = LoadAsync(reset: true));
+            CategoryFilter = new ReportFilterDropdown("all", options, k => _ = LoadAsync(1));
         }
         catch (Exception)
         {
@@ -334,10 +334,10 @@ public class ExpensesReportTabViewModel : ReportTabViewModel
             TableTitle = "EXPENSES",
             Summary = new List<PrintKv>
             {
-                new("Total (approved + paid)", Money(summary.TotalAmount), bold: true),
-                new("Pending", Money(summary.PendingAmount), bold: false),
-                new("Approved Count", Int(summary.ApprovedCount), bold: false),
-                new("Average per Day", Money(summary.AvgPerDay), bold: false),
+                new("Total (approved + paid)", Money(summary.TotalAmount), Emphasize: true),
+                new("Pending", Money(summary.PendingAmount), Emphasize: false),
+                new("Approved Count", Int(summary.ApprovedCount), Emphasize: false),
+                new("Average per Day", Money(summary.AvgPerDay), Emphasize: false),
             },
             Columns = new List<PrintColumn>
             {

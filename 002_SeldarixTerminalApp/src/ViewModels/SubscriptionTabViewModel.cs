@@ -68,7 +68,7 @@ public class SubscriptionTabViewModel : SettingsTabBase, IDialogHost
     void OpenContactForm()
     {
         var vm = new ContactSupportViewModel(_api, _settings, "subscription",
-            "Subscription inquiry", source: "Settings → Subscription");
+            "Subscription inquiry", page: "Settings → Subscription");
         vm.Cancelled = () => SetContactForm(null);
         vm.Sent = message => {
             SetContactForm(null);

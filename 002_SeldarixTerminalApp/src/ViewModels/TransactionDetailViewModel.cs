@@ -332,7 +332,7 @@ public class TransactionDetailViewModel : ViewModelBase, IDialogHost
     {
         _detailPos = t;
         foreach (PosTransactionItem it in t.Items)
-            DetailItems.Add(new TransactionDetailLine(LineName(it.ProductName, it.VariantName), it.Quantity, it.UnitPrice, it.LineTotal, LotNumber: it.LotNumber, ExpiryDate: it.ExpiryDate));
+            DetailItems.Add(new TransactionDetailLine(LineName(it.ProductName, it.VariantName), it.Quantity, it.UnitPrice, it.LineTotal, lotNumber: it.LotNumber, expiryDate: it.ExpiryDate));
         DetailSubtotalText = Money(t.Subtotal);
         DetailDiscountText = Money(t.DiscountAmount);
         DetailDiscountLabel = EscPosReceiptBuilder.DiscountCaption(t);
@@ -363,7 +363,7 @@ public class TransactionDetailViewModel : ViewModelBase, IDialogHost
         foreach (OrderItem it in o.Items)
             DetailItems.Add(new TransactionDetailLine(
                 LineName(it.Product?.Name, it.Variant?.Name), it.Quantity, it.UnitPrice, it.LineTotal,
-                BatchNo: it.Batch?.BatchNo, LotNumber: it.Batch?.LotNumber, ExpiryDate: it.Batch?.ExpiryDate));
+                batchNo: it.Batch?.BatchNo, lotNumber: it.Batch?.LotNumber, expiryDate: it.Batch?.ExpiryDate));
         DetailSubtotalText = Money(o.Subtotal);
         DetailDiscountText = Money(o.DiscountAmount);
         DetailDiscountLabel = "Discount";
@@ -878,8 +878,8 @@ public class TransactionDetailViewModel : ViewModelBase, IDialogHost
             {
                 // Per-print head off the head on the delivery receipt (PR 7361).
                 DeliveryReceiptModel doc = headerChoice is { } h && !h
-                    ? delivery.Value with { ShowHeader = false, ShowBirNotice = false }
-                    : delivery.Value;
+                    ? delivery with { ShowHeader = false, ShowBirNotice = false }
+                    : delivery;
                 // A document-mode profile gets the full delivery receipt. Any other mode, or no
                 // profile, falls back to the thermal receipt built from the same order.
                 if (profile?.Mode == PrintMode.Driver)

@@ -9,7 +9,10 @@ using Seldarix.Terminal.Core.Api;
 namespace Seldarix.Terminal.App.ViewModels;
 
 /// <summary>One assignable role — the id plus the display name.</summary>
-public sealed record UserRoleOption(string Id, string Name);
+public sealed record UserRoleOption(string Id, string Name)
+{
+    public override string ToString() => Name;
+}
 
 /// <summary>One checkbox in the multi-branch picker.</summary>
 public sealed class UserBranchOption : ViewModelBase
@@ -30,6 +33,8 @@ public sealed class UserBranchOption : ViewModelBase
         get => _isSelected;
         set => SetProperty(ref _isSelected, value);
     }
+
+    public override string ToString() => Name;
 }
 
 /// <summary>Shared state + save pipeline for the Users popups (invite / edit / POS PIN).</summary>

@@ -84,6 +84,7 @@ public sealed class UsersViewModel : ViewModelBase, IDialogHost
     public string SeatText => _seatInfo?.SeatLimit is { } limit
         ? $"{_seatInfo.SeatsUsed} of {limit} seats used"
         : "";
+    public bool HasSeatText => SeatText.Length > 0;
 
     // The status dropdown. The "" key is "All Statuses"; "true"/"false" map
     // to the active/inactive filter.
@@ -720,22 +721,4 @@ public sealed class UsersViewModel : ViewModelBase, IDialogHost
         // doesn't watch, so it is asked to re-query here.
         System.Windows.Input.CommandManager.InvalidateRequerySuggested();
     }
-}
-
-// Id+Name pairs for the role select.
-public sealed class UserRoleOption
-{
-    public UserRoleOption(string id, string name) { Id = id; Name = name; }
-    public string Id { get; }
-    public string Name { get; }
-    public override string ToString() => Name;
-}
-
-// Id+Name pairs for the branch select.
-public sealed class UserBranchOption
-{
-    public UserBranchOption(string id, string name) { Id = id; Name = name; }
-    public string Id { get; }
-    public string Name { get; }
-    public override string ToString() => Name;
 }

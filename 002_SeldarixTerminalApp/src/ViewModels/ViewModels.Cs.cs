@@ -498,6 +498,41 @@ public class CustomerCreditNotesTabViewModel : CustomerTabBase, IDialogHost
 /// Credit note display row — mapped once from the DTO; UI binds to these strings/props.
 public class CreditNoteRow
 {
+    public CreditNoteRow(CreditNote c)
+    {
+        Id = c.Id;
+        CreditNoteNo = string.IsNullOrWhiteSpace(c.CreditNoteNo) ? "—" : c.CreditNoteNo;
+        CustomerId = c.CustomerId ?? c.Customer?.Id ?? "";
+        CustomerName = c.Customer?.DisplayName is { Length: > 0 } name ? name : "—";
+        Status = c.Status?.Trim().ToLowerInvariant() ?? "";
+        // The service's expiry flag wins over a status that still reads active.
+        IsExpired = c.IsExpired || Status == "expired";
+        var shown = IsExpired && Status != "voided" ? "expired" : Status;
+        (StatusLabel, StatusTitle, StatusToken) = shown switch
+        {
+            "active" => ("Active", "Active", "green"),
+            "partially_applied" => ("Partial", "Partially Applied", "amber"),
+            "fully_applied" => ("Applied", "Fully Applied", "neutral"),
+            "expired" => ("Expired", "Expired", "neutral"),
+            "voided" => ("Voided", "Voided", "red"),
+            "" => ("—", "—", "neutral"),
+            _ => (char.ToUpperInvariant(shown[0]) + shown[1..].Replace('_', ' '),
+                  char.ToUpperInvariant(shown[0]) + shown[1..].Replace('_', ' '), "blue"),
+        };
+        AmountValue = c.Amount;
+        RemainingValue = c.RemainingAmount;
+        Reason = CreditNoteReasons.Label(c.Reason ?? "");
+        IssueDate = CustFmt.Date(c.IssueDate);
+        HasExpiry = c.ExpiryDate.HasValue;
+        ExpiryDate = CustFmt.Date(c.ExpiryDate);
+        Amount = CustFmt.Money(c.Amount);
+        Remaining = CustFmt.Money(c.RemainingAmount);
+        HasRemaining = c.RemainingAmount > 0;
+        // Only an unexpired active or partly applied note with money left can still be applied.
+        IsUsable = !IsExpired && Status is ("active" or "partially_applied") && HasRemaining;
+        CanVoid = Status != "voided";
+    }
+
     public string Id { get; }
     public string CreditNoteNo { get; }
     public string CustomerId { get; }

@@ -1,0 +1,3 @@
+namespace Seldarix.Terminal.App.Controls;
+
+public enum ToastSeverity { Error, Success, Warning, Info }
