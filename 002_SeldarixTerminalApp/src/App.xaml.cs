@@ -14,6 +14,8 @@ public partial class App : Application
 {
     protected override async void OnStartup(StartupEventArgs e)
     {
+        // Velopack's install/update hooks run first and may end the process.
+        Velopack.VelopackApp.Build().Run();
         base.OnStartup(e);
         var dataFolder = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SeldarixTerminal");
