@@ -67,6 +67,14 @@ public partial class GoodsReceiptFormView : UserControl
         if (DataContext is GoodsReceiptFormViewModel vm) vm.ReopenSearchResults();
     }
 
+    // SearchFocusTrigger bumps once the form has loaded and whenever a dialog closes; the search box
+    // takes focus again then, after pending layout.
+    private void SearchInput_FocusTriggered(object sender, System.Windows.Data.DataTransferEventArgs e)
+    {
+        if (sender is TextBox box)
+            Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input, new Action(() => box.Focus()));
+    }
+
     private void SupplierInput_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         // Enter only closes the supplier list when it is open; otherwise it reaches the form as
