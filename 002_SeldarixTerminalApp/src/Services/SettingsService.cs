@@ -25,6 +25,9 @@ public class SettingsService : ISettingsService
         Settings = File.Exists(_path)
             ? JsonSerializer.Deserialize<TerminalSettings>(File.ReadAllText(_path), Json) ?? new TerminalSettings()
             : new TerminalSettings();
+        // A terminal saved before printers became a list carries its single printer over.
+        if (PrinterSelection.Migrate(Settings.Printers, Settings.PrinterName, Settings.PaperWidth) is { } migrated)
+            Settings.ReceiptPrinterId = migrated;
     }
 
     public TerminalSettings Settings { get; }
@@ -53,8 +56,7 @@ public class SettingsService : ISettingsService
 
     // The shared receipt printer falls to the only printer when none is picked; the POS and order
     // printers fall back to the shared one.
-    public PrinterProfile ReceiptPrinter =>
-        Find(Settings.ReceiptPrinterId) ?? (Settings.Printers.Count == 1 ? Settings.Printers[0] : null)!;
+    public PrinterProfile ReceiptPrinter => PrinterSelection.Resolve(Settings.Printers, Settings.ReceiptPrinterId)!;
     public PrinterProfile PosReceiptPrinter => Find(Settings.PosReceiptPrinterId) ?? ReceiptPrinter;
     public PrinterProfile OrderReceiptPrinter => Find(Settings.OrderReceiptPrinterId) ?? ReceiptPrinter;
 

@@ -191,48 +191,8 @@ public class ProductDetailViewModel : ViewModelBase, IDialogHost
 }
 
 /// <summary>
-/// A tab of the product detail page. Tabs are lazy: a tab's data loads the first time the
-/// tab is selected.
+/// A tab of the product detail page: the customer tabs' shape, loaded the first time it is selected.
 /// </summary>
-public abstract class ProductTabBase : ViewModelBase
+public abstract class ProductTabBase : CustomerTabBase
 {
-    public abstract string Title { get; }
-
-    public bool IsSelected
-    {
-        get => _isSelected;
-        set => SetProperty(ref _isSelected, value);
-    }
-    private bool _isSelected;
-
-    public bool IsLoading
-    {
-        get => _isLoading;
-        protected set => SetProperty(ref _isLoading, value);
-    }
-    private bool _isLoading;
-
-    public string Error
-    {
-        get => _error;
-        protected set { if (SetProperty(ref _error, value)) OnPropertyChanged(nameof(HasError)); }
-    }
-    private string _error = "";
-
-    public bool HasError => !string.IsNullOrEmpty(_error);
-
-    /// <summary>Runs on the first activation only, so a tab loads its data once.</summary>
-    public async Task EnsureActivatedAsync()
-    {
-        if (_activated) return;
-        _activated = true;
-        await LoadAsync();
-    }
-
-    private bool _activated;
-
-    /// <summary>Fetches this tab's data again, for example after a batch is edited.</summary>
-    public async Task ReloadAsync() => await LoadAsync();
-
-    protected virtual Task LoadAsync() => Task.CompletedTask;
 }

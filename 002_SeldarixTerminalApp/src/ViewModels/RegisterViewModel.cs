@@ -624,6 +624,7 @@ public class RegisterViewModel : ViewModelBase
                 line.Line.DiscountTypeId == null && line.Line.DiscountPercent == null && line.Line.DiscountAmount > 0m
                     ? line.Line.DiscountAmount
                     : null));
+        modal.BatchCreated = RefreshProductAfterBatchKeyed;
         modal.Applied = result =>
         {
             ApplyEdit(line, result);
