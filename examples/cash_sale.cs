@@ -4,7 +4,7 @@
 // A cash sale through the real SeldarixApiClient, against the stand-in server
 // (dotnet run --project stubs/SeldarixServer) or any server given as the first argument:
 //   dotnet run examples/cash_sale.cs [http://127.0.0.1:8000/api/v1]
-// Signs in, opens a till session, syncs the catalog into an OfflineStore (a temp file), sells two
+// Signs in (an unpaid workspace, as the stand-in's is, is refused here and the example stops), opens a till session, syncs the catalog into an OfflineStore (a temp file), sells two
 // items for cash, reads the sale back and builds its ESC/POS receipt; the session is closed at the end.
 
 using Seldarix.Terminal.Core.Api;
@@ -19,7 +19,17 @@ var context = new TerminalContext
 using var http = new HttpClient();
 var api = new SeldarixApiClient(http, context);
 
-var login = await api.LoginAsync("admin@example.com", "admin1234");
+LoginResponse login;
+try
+{
+    login = await api.LoginAsync("admin@example.com", "admin1234");
+}
+catch (SeldarixApiException ex) when (ex.ErrorCode == "TRIAL_EXPIRED")
+{
+    // The workspace's subscription check stays in force: nothing runs past an unpaid workspace.
+    Console.WriteLine($"Sign-in refused: {ex.Message} ({ex.ErrorCode})");
+    return;
+}
 var branch = login.User.Branches.First();
 context.BranchId = branch.Id;
 Console.WriteLine($"Signed in as {login.User.FullName} ({login.User.Tenant?.Name}, {branch.Name})");

@@ -25,6 +25,7 @@ static class Auth
         {
             return Reply.Error(403, "This account has been deactivated.", "ACCOUNT_INACTIVE");
         }
+        if (Unpaid(call.Store) is { } unpaid) return unpaid;
 
         return Reply.Json(new LoginResponse { Token = SignIn(call.Store, user, "password"), User = UserView(call.Store, user) });
     }
@@ -94,6 +95,7 @@ static class Auth
         {
             return Reply.Error(401, "The PIN is incorrect.", "INVALID_PIN");
         }
+        if (Unpaid(call.Store) is { } unpaid) return unpaid;
 
         return Reply.Json(new LoginResponse
         {
@@ -188,6 +190,20 @@ static class Auth
         var daysLeft = (int)Math.Floor((ends.Value - DateTimeOffset.UtcNow).TotalDays);
         if (daysLeft > store.Tenant.Dec("notice_days")) return null;
         return new SubscriptionNotice { DaysLeft = daysLeft, EndsAt = ends.Value.UtcDateTime, Kind = trial ? "trial" : "subscription" };
+    }
+
+    /// <summary>
+    /// This stand-in is no billing service: nothing here marks the workspace paid, so once the trial
+    /// or plan end in the seed has passed, sign-in is refused the way the client expects.
+    /// </summary>
+    private static IResult? Unpaid(Store store)
+    {
+        var trial = store.Tenant.Str("status") == "trial";
+        var ends = store.Tenant.Time(trial ? "trial_ends_at" : "subscription_ends_at");
+        return ends is null || ends.Value <= DateTimeOffset.UtcNow
+            ? Reply.Error(403, trial ? "This workspace's free trial has ended." : "This workspace's subscription has ended.",
+                "TRIAL_EXPIRED")
+            : null;
     }
 
     /// <summary>The workspace a request names in X-Tenant must be the seeded one.</summary>
