@@ -39,6 +39,13 @@ public class DeliveryReceiptPrinter : IDeliveryReceiptPrinter
             throw new InvalidOperationException(
                 $"\"{profile.Label}\" has no Windows printer assigned.");
 
+        Send(profile, "Delivery Receipt " + model.OrderNo,
+            (width, height) => BuildDocument(model, width, height));
+    }
+
+    /// <summary>Lays out a document for the profile's printer and spools it as one job.</summary>
+    internal static void Send(PrinterProfile profile, string jobName, Func<double, double, FlowDocument> build)
+    {
         using LocalPrintServer server = new();
         PrintQueue queue = PrintQueueLocator.Resolve(
             server, profile.WindowsPrinter);
@@ -46,11 +53,10 @@ public class DeliveryReceiptPrinter : IDeliveryReceiptPrinter
         // Assigning the queue before reading the printable area makes the page size follow the
         // chosen printer.
         PrintDialog dialog = new() { PrintQueue = queue };
-        FlowDocument document = BuildDocument(
-            model, dialog.PrintableAreaWidth, dialog.PrintableAreaHeight);
+        FlowDocument document = build(dialog.PrintableAreaWidth, dialog.PrintableAreaHeight);
         dialog.PrintDocument(
             ((IDocumentPaginatorSource)document).DocumentPaginator,
-            "Delivery Receipt " + model.OrderNo);
+            jobName);
     }
 
     private static FlowDocument BuildDocument(

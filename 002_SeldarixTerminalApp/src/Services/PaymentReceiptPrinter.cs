@@ -1,9 +1,7 @@
 namespace Seldarix.Terminal.App.Services;
 
 using System.Globalization;
-using System.Printing;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Documents;
 
 using Seldarix.Terminal.Core.Api;
@@ -23,11 +21,8 @@ public class PaymentReceiptPrinter : IPaymentReceiptPrinter
         if (string.IsNullOrWhiteSpace(profile.WindowsPrinter)) return false;
         try
         {
-            using LocalPrintServer server = new();
-            PrintDialog dialog = new() { PrintQueue = PrintQueueLocator.Resolve(server, profile.WindowsPrinter) };
-            FlowDocument document = BuildDocument(model, dialog.PrintableAreaWidth, dialog.PrintableAreaHeight);
-            dialog.PrintDocument(((IDocumentPaginatorSource)document).DocumentPaginator,
-                "Payment Acknowledgement " + model.Receipt.Number);
+            D.Send(profile, "Payment Acknowledgement " + model.Receipt.Number,
+                (width, height) => BuildDocument(model, width, height));
             return true;
         }
         catch (Exception)

@@ -57,11 +57,10 @@ public class SettingsService : ISettingsService
     // The shared receipt printer falls to the only printer when none is picked; the POS and order
     // printers fall back to the shared one.
     public PrinterProfile ReceiptPrinter => PrinterSelection.Resolve(Settings.Printers, Settings.ReceiptPrinterId)!;
-    public PrinterProfile PosReceiptPrinter => Find(Settings.PosReceiptPrinterId) ?? ReceiptPrinter;
-    public PrinterProfile OrderReceiptPrinter => Find(Settings.OrderReceiptPrinterId) ?? ReceiptPrinter;
-
-    private PrinterProfile? Find(string id) =>
-        string.IsNullOrEmpty(id) ? null : Settings.Printers.FirstOrDefault(p => p.Id == id);
+    public PrinterProfile PosReceiptPrinter =>
+        PrinterSelection.Resolve(Settings.Printers, Settings.PosReceiptPrinterId) ?? ReceiptPrinter;
+    public PrinterProfile OrderReceiptPrinter =>
+        PrinterSelection.Resolve(Settings.Printers, Settings.OrderReceiptPrinterId) ?? ReceiptPrinter;
 
     public void ApplyTenantPreferences(ApiTenant tenant)
     {

@@ -27,24 +27,15 @@ public class UpdateService : IUpdateService
         return _manager.IsInstalled ? _manager : null;
     }
 
-    public async Task<bool> CheckAndStageAsync(CancellationToken ct = default)
-    {
-        try
-        {
-            return await CheckForUpdatesAsync(ct) == UpdateCheckOutcome.Staged;
-        }
-        catch
-        {
-            return false;
-        }
-    }
+    public async Task<bool> CheckAndStageAsync(CancellationToken ct = default) =>
+        await CheckForUpdatesAsync(ct) == UpdateCheckOutcome.Staged;
 
     public async Task<UpdateCheckOutcome> CheckForUpdatesAsync(CancellationToken ct = default)
     {
-        var manager = Manager();
-        if (manager == null) return UpdateCheckOutcome.NotConfigured;
         try
         {
+            var manager = Manager();
+            if (manager == null) return UpdateCheckOutcome.NotConfigured;
             var info = await manager.CheckForUpdatesAsync();
             if (info == null) return UpdateCheckOutcome.AlreadyCurrent;
             if (_staged != null && _staged.Version == info.TargetFullRelease.Version)
