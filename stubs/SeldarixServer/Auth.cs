@@ -1,3 +1,4 @@
+// Part of the stand-in for the shop's backend server (see Program.cs).
 using System.Text.Json.Nodes;
 using Seldarix.Terminal.Core.Api;
 

@@ -1,3 +1,4 @@
+// Part of the stand-in for the shop's backend server (see Program.cs).
 namespace Seldarix.Stub.Server;
 
 /// <summary>How the reply is wrapped — the shape the client's method reads it in.</summary>

@@ -1,3 +1,4 @@
+// Part of the stand-in for the shop's backend server (see Program.cs).
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
