@@ -103,6 +103,27 @@ public class ApiClientTests
             (await Assert.ThrowsAsync<SeldarixApiException>(() => _api.GetBranchAsync("b1"))).Message);
     }
 
+    [Fact]
+    public async Task SignOut_ClearsTokenOnlyOnceServerAccepts_PinSignOutAlsoEndsPinSession()
+    {
+        _handler.Respond = _ => Reply(HttpStatusCode.InternalServerError, "{}");
+        await Assert.ThrowsAsync<SeldarixApiException>(() => _api.LogoutAsync());
+        Assert.Equal("session", _context.Token);
+        _handler.Respond = _ => Reply(HttpStatusCode.OK, "{}");
+        await _api.LogoutAsync();
+        Assert.Equal((HttpMethod.Post, "/api/v1/auth/logout"), (_handler.Requests[^1].Method, _handler.Requests[^1].RequestUri!.AbsolutePath));
+        Assert.Null(_context.Token);
+
+        (_context.Token, _context.IsPinSession) = ("pin", true);
+        _handler.Respond = _ => Reply(HttpStatusCode.InternalServerError, "{}");
+        await Assert.ThrowsAsync<SeldarixApiException>(() => _api.PinLogoutAsync());
+        Assert.Equal(("pin", true), (_context.Token, _context.IsPinSession));
+        _handler.Respond = _ => Reply(HttpStatusCode.OK, "{}");
+        await _api.PinLogoutAsync();
+        Assert.Equal((HttpMethod.Post, "/api/v1/pos/pin-logout"), (_handler.Requests[^1].Method, _handler.Requests[^1].RequestUri!.AbsolutePath));
+        Assert.Equal(((string?)null, false), (_context.Token, _context.IsPinSession));
+    }
+
     private static HttpResponseMessage Reply(HttpStatusCode status, string body) =>
         new(status) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
 

@@ -29,7 +29,7 @@ public class CoreBasicsTests
     public async Task ReturnsList_ReadsPageRowsAndPagingTrio()
     {
         var handler = new CannedHandler("""
-            {"data":[{"id":"r1","return_no":"RET-1","total_return_value":"49.80",
+            {"data":[{"id":"r1","return_no":"RET-1","total_return_value":"1,049.80",
                       "requested_at":"2025-03-14T02:30:00Z"}],
              "total":31,"current_page":2,"last_page":3}
             """);
@@ -41,7 +41,7 @@ public class CoreBasicsTests
         Assert.Equal((31, 2, 3), (page.Total, page.CurrentPage, page.LastPage));
         var row = Assert.Single(page.Data);
         Assert.Equal("RET-1", row.ReturnNo);
-        Assert.Equal(49.80m, row.TotalReturnValue);
+        Assert.Equal(1049.80m, row.TotalReturnValue);
         Assert.Equal(new DateTime(2025, 3, 14, 2, 30, 0, DateTimeKind.Utc), row.RequestedAt);
         Assert.Equal(DateTimeKind.Utc, row.RequestedAt!.Value.Kind);
     }

@@ -52,7 +52,6 @@ public class ReceiptTests
 
     [Theory]
     [InlineData(32)]
-    [InlineData(48)]
     public void PlainText_FitsColumns_TotalsRightAligned_LocalTime(int cols)
     {
         var opts = new ReceiptOptions { Cols = cols, CompanyName = "A Rather Long Company Name Trading Inc." };

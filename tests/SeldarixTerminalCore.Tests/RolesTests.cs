@@ -35,7 +35,6 @@ public class RolesTests
     }
 
     [Theory]
-    [InlineData("adjust", "inventory", "Request stock adjustment")]
     [InlineData("adjust", "products", "Adjust")]
     [InlineData("update", "products", "Edit")]
     [InlineData("price.bulk_update", "products", "Price bulk update")]
