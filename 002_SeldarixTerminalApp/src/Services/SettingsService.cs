@@ -34,9 +34,9 @@ public class SettingsService : ISettingsService
 
     public event Action? CompanyLogoChanged;
 
-    // Nothing manages the server URL or the update feed on this terminal.
+    // Nothing manages the server URL on this terminal; the update feed is read from settings.json.
     public bool IsServerUrlManaged => false;
-    public string UpdateFeedUrl => "";
+    public string UpdateFeedUrl => Settings.UpdateFeedUrl;
 
     public void Save()
     {

@@ -19,6 +19,10 @@ public class TerminalSettings
     public string LocalServerUrl { get; set; } = "";
     public string ServerMode    { get; set; } = "main";
     public string TenantSlug    { get; set; } = "";
+    /// <summary>
+    /// Update feed (a Velopack feed URL or folder); empty means updates are not checked.
+    /// </summary>
+    public string UpdateFeedUrl { get; set; } = "";
 
     public string BranchId   { get; set; } = "";
     public string BranchName { get; set; } = "";
