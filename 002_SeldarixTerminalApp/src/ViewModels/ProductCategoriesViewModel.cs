@@ -7,16 +7,10 @@ namespace Seldarix.Terminal.App.ViewModels;
 /// <summary>Product category management: paginated list, a small create/rename form
 /// shown through the dialog overlay (<see cref="IDialogHost"/>), and a confirmed
 /// delete.</summary>
-public class ProductCategoriesViewModel : ViewModelBase, IDialogHost
+public class ProductCategoriesViewModel : PagedListBase, IDialogHost
 {
-    private const int PageSize = 15;
-
     private readonly SeldarixApiClient _api;
     private readonly ApiUser          _user;
-
-    private int _total;
-    private int _page = 1;
-    private int _lastPage = 1;
 
     public ProductCategoriesViewModel(SeldarixApiClient api, ApiUser user)
     {
@@ -28,8 +22,6 @@ public class ProductCategoriesViewModel : ViewModelBase, IDialogHost
         AskDeleteCommand     = new RelayCommand(p => AskDelete(p as ProductCategoryRow), _ => CanDelete);
         CancelDeleteCommand  = new RelayCommand(_ => DeleteTarget = null);
         ConfirmDeleteCommand = new RelayCommand(_ => _ = ConfirmDeleteAsync(), _ => DeleteTarget != null && !IsDeleting);
-        PrevPageCommand      = new RelayCommand(_ => GoToPage(_page - 1), _ => CanPrevPage);
-        NextPageCommand      = new RelayCommand(_ => GoToPage(_page + 1), _ => CanNextPage);
         RefreshCommand       = new RelayCommand(_ => _ = LoadAsync());
     }
 
@@ -65,86 +57,25 @@ public class ProductCategoriesViewModel : ViewModelBase, IDialogHost
         _ = dialog.InitializeAsync();
     }
 
-    // ── List ──────────────────────────────────────────────────────────────────
-    private bool _isLoading;
-    public bool IsLoading { get => _isLoading; private set => SetProperty(ref _isLoading, value); }
-
+    // ── List (paging from PagedListBase) ──────────────────────────────────────
     public ObservableCollection<ProductCategoryRow> Rows { get; } = new();
 
-    private string _loadError = "";
-    public string LoadError { get => _loadError; private set { if (SetProperty(ref _loadError, value)) OnPropertyChanged(nameof(HasLoadError)); } }
-    public bool HasLoadError => !string.IsNullOrEmpty(_loadError);
-
-    public bool IsEmpty => !IsLoading && _total == 0;
-
-    public ObservableCollection<PagerPage> Pages { get; } = new();
-
-    public bool HasPages => _lastPage > 1;
-    public bool CanPrevPage => _page > 1;
-    public bool CanNextPage => _page < _lastPage;
-
-    public string PageInfoText
-    {
-        get
-        {
-            if (_total == 0) return "No results";
-            var first = (_page - 1) * PageSize + 1;
-            var last  = first + Rows.Count - 1;
-            return $"Showing {first:N0}–{last:N0} of {_total:N0} results";
-        }
-    }
-
-    /// <summary>First, last and the current page with one neighbour each side; an ellipsis
-    /// marks each gap.</summary>
-    private void RebuildPages()
-    {
-        Pages.Clear();
-        var total = _lastPage;
-        var cur   = _page;
-        var show  = new SortedSet<int>();
-        for (var p = 1; p <= total; p++)
-            if (p == 1 || p == total || (p >= cur - 1 && p <= cur + 1)) show.Add(p);
-        int? prev = null;
-        foreach (var p in show)
-        {
-            if (prev is { } q && p - q > 1) Pages.Add(PagerPage.Ellipsis());
-            var n = p;
-            Pages.Add(new PagerPage(n, n == cur, new RelayCommand(_ => GoToPage(n))));
-            prev = p;
-        }
-    }
-
-    public string CountText    => $"{_total:N0} records";
-
-    public ICommand PrevPageCommand    { get; }
-    public ICommand NextPageCommand    { get; }
     public ICommand RefreshCommand     { get; }
 
-    private void GoToPage(int page)
-    {
-        var p = Math.Clamp(page, 1, _lastPage);
-        if (p == _page) return;
-        _page = p;
-        _ = LoadAsync();
-    }
-
-    public async Task LoadAsync(CancellationToken ct = default)
+    public override async Task LoadAsync(CancellationToken ct = default)
     {
         IsLoading = true;
         LoadError = "";
         OnPropertyChanged(nameof(IsEmpty));
         try
         {
-            ProductCategoryListResponse r = await _api.ListProductCategoriesAsync(null, page: _page, perPage: PageSize, ct);
+            ProductCategoryListResponse r = await _api.ListProductCategoriesAsync(null, page: Page, perPage: PageSize, ct);
             if (ct.IsCancellationRequested) return;
-
-            _total    = r.Total;
-            _lastPage = Math.Max(1, r.LastPage);
-            // A page left empty by a delete falls back into the list's range.
-            _page     = Math.Clamp(r.CurrentPage <= 0 ? _page : r.CurrentPage, 1, _lastPage);
 
             Rows.Clear();
             foreach (ProductCategory c in r.Data) Rows.Add(new ProductCategoryRow(c));
+            // A page left empty by a delete falls back into the list's range.
+            ApplyPaging(r.Total, r.LastPage, r.CurrentPage, Rows.Count);
         }
         catch (OperationCanceledException) { }
         catch (SeldarixApiException ex)
@@ -160,20 +91,8 @@ public class ProductCategoriesViewModel : ViewModelBase, IDialogHost
         finally
         {
             IsLoading = false;
-            RaiseListChanged();
+            RaisePagingChanged();
         }
-    }
-
-    private void RaiseListChanged()
-    {
-        RebuildPages();
-        OnPropertyChanged(nameof(IsEmpty));
-        OnPropertyChanged(nameof(HasPages));
-        OnPropertyChanged(nameof(CanPrevPage));
-        OnPropertyChanged(nameof(CanNextPage));
-        OnPropertyChanged(nameof(PageInfoText));
-        OnPropertyChanged(nameof(CountText));
-        CommandManager.InvalidateRequerySuggested();
     }
 
     // ── Delete (red-confirm) ──────────────────────────────────────────────────
