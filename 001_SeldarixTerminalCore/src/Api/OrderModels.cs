@@ -128,7 +128,7 @@ public class OrderCreatedByConverter : JsonConverter<OrderUser?>
         // Returning null without reading past a scalar token is enough here, because the
         // serializer itself steps over a single-token value after a converter returns. For an
         // array, the reader must be skipped or deserialization fails.
-        if (reader.TokenType != JsonTokenType.StartObject) return null;
+        if (reader.TokenType != JsonTokenType.StartObject) { reader.Skip(); return null; }
         return JsonSerializer.Deserialize<OrderUser>(ref reader, options);
     }
 
