@@ -197,8 +197,8 @@ public sealed class AdjustStockViewModel : ViewModelBase
             // changes.
             foreach (var b in CountRows) b.ResetSilently();
             SelectedBatchId = "";
-            // The reload is started and not awaited. If two reloads overlap, the one that finishes
-            // last sets CountRows and BatchOptions.
+            // The reload is started and not awaited. If two reloads overlap, only the latest sets
+            // CountRows, and the one that finishes last sets BatchOptions.
             if (HasProduct) _ = ReloadBatchDataAsync();
             RaiseCountView();
             RaiseSubmit();
@@ -207,13 +207,17 @@ public sealed class AdjustStockViewModel : ViewModelBase
 
     private async System.Threading.Tasks.Task EnsureWarehousesAsync()
     {
-        // The flag is set before the await, so a failed load is never retried and the list stays
-        // empty for this view model.
+        // The flag is set only after a successful load, so a failed load is retried on the next
+        // pick.
         if (_warehousesLoaded) return;
-        _warehousesLoaded = true;
-        var list = await _api.ListWarehousesAsync(activeOnly: true).ConfigureAwait(true);
-        Warehouses.Clear();
-        foreach (var w in list) Warehouses.Add(w);
+        try
+        {
+            var list = await _api.ListWarehousesAsync(activeOnly: true).ConfigureAwait(true);
+            Warehouses.Clear();
+            foreach (var w in list) Warehouses.Add(w);
+            _warehousesLoaded = true;
+        }
+        catch (Exception) { }
     }
 
     /// <summary>
@@ -221,6 +225,7 @@ public sealed class AdjustStockViewModel : ViewModelBase
     /// </summary>
     public ObservableCollection<AdjustBatchCountRow> CountRows { get; } = new();
     private bool _batchesLoading;
+    private int _batchLoadVersion;
     public bool BatchesLoading
     {
         get => _batchesLoading;
@@ -296,20 +301,22 @@ public sealed class AdjustStockViewModel : ViewModelBase
     // ---------- Loads ----------
     private async System.Threading.Tasks.Task ReloadBatchDataAsync()
     {
+        var version = ++_batchLoadVersion;
         if (!HasProduct)
         {
-            CountRows.Clear(); BatchOptions.Clear(); HasBatches = false; RaiseTotals(); return;
+            CountRows.Clear(); BatchOptions.Clear(); HasBatches = false; BatchesLoading = false; RaiseTotals(); return;
         }
 
         if (IsCountMode)
         {
             // Count mode needs a warehouse. Without one, the rows are cleared so no counts from
             // another warehouse stay behind.
-            if (!HasWarehouse) { CountRows.Clear(); HasBatches = false; RaiseTotals(); RaiseCountView(); return; }
+            if (!HasWarehouse) { CountRows.Clear(); HasBatches = false; BatchesLoading = false; RaiseTotals(); RaiseCountView(); return; }
             BatchesLoading = true; RaiseCountView();
             try
             {
                 var resp = await _api.GetBatchesForAdjustmentAsync(SelectedProductId, _warehouseId).ConfigureAwait(true);
+                if (version != _batchLoadVersion) return;
                 // The inventory total is only refreshed on a successful load. After a failure it
                 // keeps the previous value.
                 _inventoryTotal = resp.InventoryTotal;
@@ -322,8 +329,8 @@ public sealed class AdjustStockViewModel : ViewModelBase
                 // HasBatches comes from the server flag, not from how many rows were returned.
                 HasBatches = resp.HasBatches;
             }
-            catch (Exception) { CountRows.Clear(); HasBatches = false; }
-            finally { BatchesLoading = false; RaiseTotals(); RaiseCountView(); }
+            catch (Exception) { if (version == _batchLoadVersion) { CountRows.Clear(); HasBatches = false; } }
+            finally { if (version == _batchLoadVersion) { BatchesLoading = false; RaiseTotals(); RaiseCountView(); } }
         }
         else
         {
