@@ -141,6 +141,7 @@ public sealed class AdjustmentsViewModel : ViewModelBase, IDialogHost
     private int _total;
     private int _page = 1;
     private int _lastPage = 1;
+    private int _loadSeq;
     public bool CanPrevPage => _page > 1;
     public bool CanNextPage => _page < _lastPage;
 
@@ -193,6 +194,7 @@ public sealed class AdjustmentsViewModel : ViewModelBase, IDialogHost
 
     public async Task LoadAsync(CancellationToken ct = default)
     {
+        var seq = ++_loadSeq;
         IsLoading = true;
         LoadError = "";
         OnPropertyChanged(nameof(IsEmpty));
@@ -201,8 +203,8 @@ public sealed class AdjustmentsViewModel : ViewModelBase, IDialogHost
             // An empty filter key means all statuses and is sent as null.
             var status = string.IsNullOrEmpty(_statusFilter) ? null : _statusFilter;
             var result = await _api.ListStockAdjustmentsAsync(status, _page, PageSize, ct);
-            // A cancelled load leaves the current rows and counts untouched.
-            if (ct.IsCancellationRequested) return;
+            // A cancelled or superseded load leaves the current rows and counts untouched.
+            if (ct.IsCancellationRequested || seq != _loadSeq) return;
 
             _total = result.Total;
             // LastPage is at least 1 so Math.Clamp below always gets min ≤ max, even when the
@@ -218,11 +220,11 @@ public sealed class AdjustmentsViewModel : ViewModelBase, IDialogHost
             if (SelectedRow is not null && Rows.All(r => r.Id != SelectedRow.Id)) SelectRow(null);
         }
         catch (OperationCanceledException) { }
-        catch (SeldarixApiException ex) { LoadError = ex.Message; }
-        catch (Exception) { LoadError = "Couldn't reach the server to load adjustments. Check the connection and try again."; }
+        catch (SeldarixApiException ex) { if (seq == _loadSeq) LoadError = ex.Message; }
+        catch (Exception) { if (seq == _loadSeq) LoadError = "Couldn't reach the server to load adjustments. Check the connection and try again."; }
         finally
         {
-            IsLoading = false;
+            if (seq == _loadSeq) IsLoading = false;
             // Runs after both success and failure so the pager, counts and command states always
             // match the final state.
             RaiseListChanged();
