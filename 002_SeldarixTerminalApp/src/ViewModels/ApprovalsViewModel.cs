@@ -22,6 +22,7 @@ public sealed class ApprovalsViewModel : ViewModelBase, IDialogHost
     public Action? CountsChanged;
 
     private bool _isLoading;
+    private int _loadVersion;
     private int _page = 1;
     private int _lastPage = 1;
 
@@ -249,6 +250,7 @@ public sealed class ApprovalsViewModel : ViewModelBase, IDialogHost
 
     public async Task LoadAsync(CancellationToken ct = default)
     {
+        var version = ++_loadVersion;
         IsLoading = true;
         LoadError = "";
         OnPropertyChanged(nameof(IsEmpty));
@@ -262,9 +264,9 @@ public sealed class ApprovalsViewModel : ViewModelBase, IDialogHost
             // ConfigureAwait(true) resumes on the UI thread, which the Rows, Pages and
             // property-change updates below depend on.
             var list = await _api.GetApprovalsAsync(status, type, query, null, null, null, _page, PageSize, ct).ConfigureAwait(true);
-            // A cancelled call that still returns leaves the previous page, total and rows
-            // untouched.
-            if (ct.IsCancellationRequested)
+            // A cancelled or superseded call that still returns leaves the previous page, total
+            // and rows untouched.
+            if (ct.IsCancellationRequested || version != _loadVersion)
             {
                 return;
             }
@@ -301,18 +303,21 @@ public sealed class ApprovalsViewModel : ViewModelBase, IDialogHost
         }
         catch (SeldarixApiException ex)
         {
-            LoadError = ex.Message;
+            if (version == _loadVersion) LoadError = ex.Message;
         }
         catch (Exception)
         {
-            LoadError = "Couldn't reach the server to load approvals. Check the connection and try again.";
+            if (version == _loadVersion) LoadError = "Couldn't reach the server to load approvals. Check the connection and try again.";
         }
         finally
         {
-            IsLoading = false;
-            // Runs in finally so the pager, empty state and command buttons update after errors
-            // and cancellations too.
-            RaiseListChanged();
+            if (version == _loadVersion)
+            {
+                IsLoading = false;
+                // Runs in finally so the pager, empty state and command buttons update after errors
+                // and cancellations too.
+                RaiseListChanged();
+            }
         }
     }
 
