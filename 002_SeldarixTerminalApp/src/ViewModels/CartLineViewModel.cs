@@ -97,6 +97,8 @@ public class CartLineViewModel : ViewModelBase
         decimal packSize, string? lotNumber, DateTime? expiryDate, string? priceLevelId,
         string? priceLevelName, decimal? maxQty, bool isPriceOverride)
     {
+        // Gross is read before the line changes, as the base the discount is rescaled from.
+        var oldGross = _line.Gross;
         _line.BatchId = batchId;
         _line.Unit = unit;
         _line.SellUom = sellUom;
@@ -111,6 +113,8 @@ public class CartLineViewModel : ViewModelBase
         _line.Qty = Seldarix.Terminal.Core.Cart.CartMath.CapQty(qty, maxQty);
 
         _line.UnitPrice = unitPrice;
+        _line.DiscountAmount = Seldarix.Terminal.Core.Cart.CartMath.RescaleDiscount(
+            _line.DiscountAmount, oldGross, _line.Gross);
         OnPropertyChanged(nameof(QtyText));
         OnPropertyChanged(nameof(UnitPrice));
         OnPropertyChanged(nameof(PriceText));
