@@ -207,6 +207,7 @@ namespace Seldarix.Terminal.App.ViewModels
                 OnPropertyChanged(nameof(ShowsCheckFields));
                 OnPropertyChanged(nameof(IsPosRoute));
                 OnPropertyChanged(nameof(RequiresCustomer));
+                OnPropertyChanged(nameof(ShowAddCustomer));
                 OnPropertyChanged(nameof(Title));
                 OnPropertyChanged(nameof(ConfirmLabel));
 
@@ -319,6 +320,7 @@ namespace Seldarix.Terminal.App.ViewModels
             OnPropertyChanged(nameof(BalanceText));
             OnPropertyChanged(nameof(AccountWarning));
             OnPropertyChanged(nameof(HasAccountWarning));
+            OnPropertyChanged(nameof(ValidationMessage));
             OnPropertyChanged(nameof(CanConfirm));
         }
 
