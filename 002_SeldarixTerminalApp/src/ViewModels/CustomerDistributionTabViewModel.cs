@@ -18,6 +18,7 @@ public class CustomerDistributionTabViewModel : CustomerTabBase
     private CategoryRef? _selectedCategory;
     private int _page = 1;
     private int _lastPage = 1;
+    private int _loadVersion;
 
     public ObservableCollection<DistributionRowVm> Rows { get; } = new();
 
@@ -122,6 +123,7 @@ public class CustomerDistributionTabViewModel : CustomerTabBase
 
     protected override async Task LoadAsync()
     {
+        var version = ++_loadVersion;
         IsLoading = true;
         Error = "";
         try
@@ -129,6 +131,8 @@ public class CustomerDistributionTabViewModel : CustomerTabBase
             await EnsureCategoriesAsync();
             var category = string.IsNullOrEmpty(_selectedCategory?.Id) ? null : _selectedCategory!.Id;
             var resp = await _api.GetDistributionByCustomerAsync(_customerId, _page, PageSize, category);
+            // A newer load has started since this one; its result is the one to show.
+            if (version != _loadVersion) return;
             Rows.Clear();
             foreach (var r in resp.Data) Rows.Add(new DistributionRowVm(r));
             // Without paging metadata the total falls back to the number of rows on this page.
@@ -150,15 +154,15 @@ public class CustomerDistributionTabViewModel : CustomerTabBase
         }
         catch (SeldarixApiException e)
         {
-            Error = e.Message;
+            if (version == _loadVersion) Error = e.Message;
         }
         catch (Exception)
         {
-            Error = "Couldn't load distribution history.";
+            if (version == _loadVersion) Error = "Couldn't load distribution history.";
         }
         finally
         {
-            IsLoading = false;
+            if (version == _loadVersion) IsLoading = false;
         }
     }
 }
