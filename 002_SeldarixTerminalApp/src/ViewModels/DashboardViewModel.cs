@@ -68,6 +68,7 @@ namespace Seldarix.Terminal.App.ViewModels
         private bool _paymentCollectionOpen;
         private bool _paymentCollectionLoading;
         private string _paymentCollectionError = "";
+        private int _paymentCollectionRequest;
         private ICommand _closePaymentCollectionDetail;
         private ICommand _reprintPaymentCollection;
         private ViewModelBase _currentSection;
@@ -674,13 +675,22 @@ namespace Seldarix.Terminal.App.ViewModels
             PaymentCollectionError = "";
             IsPaymentCollectionLoading = true;
             PaymentCollectionOpen = true;
+            int request = ++_paymentCollectionRequest;
             try
             {
                 CheckCollection collection = await _api.GetPaymentCollectionForPaymentAsync(paymentId).ConfigureAwait(true);
+                if (request != _paymentCollectionRequest)
+                {
+                    return;
+                }
                 PaymentCollectionDetail = new CheckCollectionRow(collection);
             }
             catch (SeldarixApiException ex)
             {
+                if (request != _paymentCollectionRequest)
+                {
+                    return;
+                }
                 // A 403 gets a permission message. Any other API error gets a generic one.
                 PaymentCollectionError = ex.StatusCode == HttpStatusCode.Forbidden
                     ? "You don't have permission to view this payment."
@@ -688,11 +698,18 @@ namespace Seldarix.Terminal.App.ViewModels
             }
             catch (Exception)
             {
+                if (request != _paymentCollectionRequest)
+                {
+                    return;
+                }
                 PaymentCollectionError = "Couldn't load the payment details. Check the connection and try again.";
             }
             finally
             {
-                IsPaymentCollectionLoading = false;
+                if (request == _paymentCollectionRequest)
+                {
+                    IsPaymentCollectionLoading = false;
+                }
                 // The reprint button's CanExecute depends on PaymentIds, so WPF is asked to
                 // re-query it once the data lands or fails.
                 CommandManager.InvalidateRequerySuggested();
