@@ -159,8 +159,8 @@ public class DiscountTypesViewModel : ViewModelBase, IDialogHost
     private async Task ToggleActiveAsync(DiscountTypeRow? row)
     {
         if (row is null || IsToggling || !CanManage) return;
-        // The row's position is taken before the await so the replacement keeps the same place in
-        // the list. A row that is no longer listed is ignored.
+        // The row's position is looked up again after the await so the replacement keeps the same
+        // place in the list. A row that is no longer listed is ignored.
         var index = Rows.IndexOf(row);
         if (index < 0) return;
 
@@ -171,14 +171,16 @@ public class DiscountTypesViewModel : ViewModelBase, IDialogHost
             var updated = await _api.UpdateDiscountTypeAsync(row.Record.Id, request);
             // Rows are immutable snapshots, so the server's returned record replaces the whole
             // item rather than being patched.
-            Rows[index] = new DiscountTypeRow(updated);
+            index = Rows.IndexOf(row);
+            if (index >= 0) Rows[index] = new DiscountTypeRow(updated);
             Notify?.Invoke("Discount type updated.");
         }
         catch (Exception ex)
         {
             // A fresh row over the unchanged record makes bound controls re-read IsActive, which
             // undoes any optimistic change shown in the UI.
-            Rows[index] = new DiscountTypeRow(row.Record); // revert
+            index = Rows.IndexOf(row);
+            if (index >= 0) Rows[index] = new DiscountTypeRow(row.Record); // revert
             Notify?.Invoke(ex is SeldarixApiException dex ? dex.Message : "Failed to update discount type.");
         }
         finally
