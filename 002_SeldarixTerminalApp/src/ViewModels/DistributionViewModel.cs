@@ -417,6 +417,7 @@ public sealed class DistributionViewModel : ViewModelBase
     }
 
     // ----- load state -----
+    private int _loadGen;
     private bool _isLoading;
     public bool IsLoading
     {
@@ -514,6 +515,7 @@ public sealed class DistributionViewModel : ViewModelBase
 
     public async Task LoadAsync(CancellationToken ct = default)
     {
+        var gen = ++_loadGen;
         IsLoading = true;
         LoadError = "";
         OnPropertyChanged(nameof(IsEmpty));
@@ -531,9 +533,9 @@ public sealed class DistributionViewModel : ViewModelBase
                 ShowAbcFilters ? NullIfEmpty(_incidentNo) : null,
                 ShowPatientSearch ? NullIfEmpty(_recipientSearch) : null,
                 _page, PageSize, ct);
-            // A load that is cancelled after the server responds must not overwrite Rows or the
-            // pager with results for an outdated filter.
-            if (ct.IsCancellationRequested) return;
+            // A load that is cancelled or superseded after the server responds must not overwrite
+            // Rows or the pager with results for an outdated filter.
+            if (ct.IsCancellationRequested || gen != _loadGen) return;
 
             _total = page.Total;
             // LastPage is never below 1 even for an empty result, so the clamp ranges in GoToPage
@@ -549,12 +551,15 @@ public sealed class DistributionViewModel : ViewModelBase
                 Rows.Add(new DistributionListRow(r, CategoryColumnWidth));
         }
         catch (OperationCanceledException) { }
-        catch (SeldarixApiException ex) { LoadError = ex.Message; }
-        catch (Exception) { LoadError = "Couldn't reach the server to load distribution records. Check the connection and try again."; }
+        catch (SeldarixApiException ex) { if (gen == _loadGen) LoadError = ex.Message; }
+        catch (Exception) { if (gen == _loadGen) LoadError = "Couldn't reach the server to load distribution records. Check the connection and try again."; }
         finally
         {
-            IsLoading = false;
-            RaiseListChanged();
+            if (gen == _loadGen)
+            {
+                IsLoading = false;
+                RaiseListChanged();
+            }
         }
     }
 
