@@ -344,22 +344,25 @@ public class ExpenseCategoryFormViewModel : ViewModelBase
         try
         {
             ExpenseCategory c = await _api.GetExpenseCategoryAsync(Id!);
-            // The backing fields are set directly, so the Name setter's validation notifications
-            // are skipped here; RaiseSaveDependents in the finally block refreshes CanSave
-            // instead.
+            // The backing fields are set directly, so the Name setter is bypassed; its validation
+            // notifications are raised here, and RaiseSaveDependents in the finally block
+            // refreshes CanSave.
             _name        = c.Name ?? "";
             _description = c.Description ?? "";
             _color       = string.IsNullOrWhiteSpace(c.Color) ? "#64748b" : c.Color!;
             _isActive    = c.IsActive;
             OnPropertyChanged(nameof(Name));
+            OnPropertyChanged(nameof(NameError));
+            OnPropertyChanged(nameof(HasNameError));
             OnPropertyChanged(nameof(Description));
             OnPropertyChanged(nameof(Color));
             OnPropertyChanged(nameof(IsActive));
         }
         catch (Exception)
         {
-            // On a failed load the fields keep their defaults and Save stays enabled only if a
-            // name is typed, so saving could overwrite the server row with blank values.
+            // On a failed load the fields keep their defaults, so Save stays disabled rather than
+            // overwrite the server row with blank values.
+            _loadFailed  = true;
             ErrorMessage = "Couldn't load the category. Check the connection and try again.";
         }
         finally
@@ -382,7 +385,8 @@ public class ExpenseCategoryFormViewModel : ViewModelBase
 
     public string? NameError    => string.IsNullOrWhiteSpace(Name) ? "Name is required." : null;
     public bool    HasNameError => NameError is not null;
-    public bool    CanSave      => !IsSaving && !IsLoading && NameError is null;
+    private bool   _loadFailed;
+    public bool    CanSave      => !IsSaving && !IsLoading && !_loadFailed && NameError is null;
 
     private void RaiseSaveDependents()
     {
