@@ -121,6 +121,12 @@ public class ExpenseFormViewModel : ViewModelBase
         OnPropertyChanged(nameof(Description));
         OnPropertyChanged(nameof(Notes));
         OnPropertyChanged(nameof(ExpenseDate));
+        OnPropertyChanged(nameof(AmountError));
+        OnPropertyChanged(nameof(HasAmountError));
+        OnPropertyChanged(nameof(TotalError));
+        OnPropertyChanged(nameof(HasTotalError));
+        OnPropertyChanged(nameof(DescriptionError));
+        OnPropertyChanged(nameof(HasDescriptionError));
     }
 
     // ------------------------------------------------------------------ form
