@@ -13,6 +13,7 @@ public sealed class ExpiryTrackingViewModel : ViewModelBase, IDialogHost
     private bool _warehousesLoaded;
     private bool _disposalsLoadedOnce;
     private CancellationTokenSource? _productSearchCts;
+    private int _neLoadSeq;
     private const int NePageSize = 50;
     private const int DispPageSize = 30;
 
@@ -504,6 +505,7 @@ public sealed class ExpiryTrackingViewModel : ViewModelBase, IDialogHost
     /// <summary>Near Expiry feed: summary + paginated batches, with query/urgency/warehouse filters.</summary>
     private async Task LoadNearExpiryAsync(CancellationToken ct = default)
     {
+        var seq = ++_neLoadSeq;
         IsNeLoading = true;
         NeLoadError = "";
         OnPropertyChanged(nameof(IsNeEmpty));
@@ -517,7 +519,7 @@ public sealed class ExpiryTrackingViewModel : ViewModelBase, IDialogHost
                 page: _nePage,
                 perPage: NePageSize,
                 ct: ct).ConfigureAwait(true);
-            if (ct.IsCancellationRequested) return;
+            if (ct.IsCancellationRequested || seq != _neLoadSeq) return;
             ApplySummary(r.Summary);
             var page = r.Data;
             _neTotal = page.Total;
@@ -532,8 +534,11 @@ public sealed class ExpiryTrackingViewModel : ViewModelBase, IDialogHost
         catch (Exception) { NeLoadError = "Couldn't reach the server to load expiring batches. Check the connection and try again."; }
         finally
         {
-            IsNeLoading = false;
-            RaiseNeChanged();
+            if (seq == _neLoadSeq)
+            {
+                IsNeLoading = false;
+                RaiseNeChanged();
+            }
         }
     }
 
