@@ -16,7 +16,8 @@ namespace Seldarix.Terminal.App.ViewModels;
 public sealed class InvoicesViewModel : PagedListBase {
     private readonly SeldarixApiClient _api;
     /// <summary>
-    /// Holds only the latest search's token; each keystroke cancels the previous pending search.
+    /// Holds only the latest load's token; each keystroke, filter change or refresh cancels the
+    /// previous pending load.
     /// </summary>
     private CancellationTokenSource? _searchCts;
     public System.Action? BackRequested;
@@ -29,7 +30,7 @@ public sealed class InvoicesViewModel : PagedListBase {
         _api = api;
         // Only rows of the list type open the detail; any other command parameter is ignored.
         ViewRowCommand = new RelayCommand(p => { if (p is InvoiceListRow r) InvoiceDetailRequested?.Invoke(r.Id); });
-        RefreshCommand = new RelayCommand(_ => _ = LoadAsync());
+        RefreshCommand = new RelayCommand(_ => _ = LoadAsync(NewLoadToken()));
         ClearFiltersCommand = new RelayCommand(_ => ClearFilters());
         // The empty key means no status filter and is sent to the server as null.
         StatusFilter = new ReportFilterDropdown("", new[] {
@@ -74,7 +75,14 @@ public sealed class InvoicesViewModel : PagedListBase {
         } catch (OperationCanceledException) { }
     }
 
-    private void Reload() { Page = 1; OnPropertyChanged(nameof(HasFilters)); _ = LoadAsync(); }
+    private void Reload() { Page = 1; OnPropertyChanged(nameof(HasFilters)); _ = LoadAsync(NewLoadToken()); }
+
+    private CancellationToken NewLoadToken() {
+        _searchCts?.Cancel();
+        var cts = new CancellationTokenSource();
+        _searchCts = cts;
+        return cts.Token;
+    }
 
     private void ClearFilters() {
         // The backing field is set directly so the setter does not start a debounced search on top
