@@ -99,9 +99,12 @@ public sealed class OrdersViewModel : PagedListBase
 
     private void Reload()
     {
+        _searchCts?.Cancel();
+        var cts = new CancellationTokenSource();
+        _searchCts = cts;
         Page = 1;
         OnPropertyChanged(nameof(HasFilters));
-        _ = LoadAsync();
+        _ = LoadAsync(cts.Token);
     }
 
     private void ClearFilters()
