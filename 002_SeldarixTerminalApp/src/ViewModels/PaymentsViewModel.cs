@@ -96,7 +96,7 @@ public class PaymentsViewModel : ViewModelBase
         {
             // Any date change restarts at page 1 and reloads; both dates are sent as invariant
             // yyyy-MM-dd text.
-            if (SetProperty(ref _fromDate, value)) { _page = 1; _ = LoadAsync(); }
+            if (SetProperty(ref _fromDate, value)) { _page = 1; StartLoad(); }
         }
     }
 
@@ -106,7 +106,7 @@ public class PaymentsViewModel : ViewModelBase
         get => _toDate;
         set
         {
-            if (SetProperty(ref _toDate, value)) { _page = 1; _ = LoadAsync(); }
+            if (SetProperty(ref _toDate, value)) { _page = 1; StartLoad(); }
         }
     }
 
@@ -286,7 +286,16 @@ public class PaymentsViewModel : ViewModelBase
         var target = Math.Clamp(page, 1, _lastPage);
         if (target == _page) return;
         _page = target;
-        _ = LoadAsync();
+        StartLoad();
+    }
+
+    private void StartLoad()
+    {
+        // Cancels any pending load or search so only the newest request updates the list.
+        _searchCts?.Cancel();
+        var cts = new CancellationTokenSource();
+        _searchCts = cts;
+        _ = LoadAsync(cts.Token);
     }
 
     public async Task LoadAsync(CancellationToken ct = default)
@@ -367,6 +376,7 @@ public class PaymentsViewModel : ViewModelBase
         var paymentId = row.PaymentIds.FirstOrDefault(id => !string.IsNullOrWhiteSpace(id));
         if (string.IsNullOrWhiteSpace(paymentId))
         {
+            _detailCts?.Cancel();
             Detail = row;
             DetailError = "";
             IsDetailLoading = false;
