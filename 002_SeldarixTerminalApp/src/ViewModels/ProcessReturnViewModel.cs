@@ -236,6 +236,8 @@ public class ProcessReturnViewModel : ViewModelBase
     private bool _isSubmitting;
     public bool IsSubmitting { get => _isSubmitting; private set => SetProperty(ref _isSubmitting, value); }
 
+    private string? _idempotencyKey;
+
     private string _errorMessage = "";
     public string ErrorMessage
     {
@@ -252,9 +254,9 @@ public class ProcessReturnViewModel : ViewModelBase
         {
             // Notes that are blank or whitespace are sent as null. Otherwise they are trimmed.
             var notes = string.IsNullOrWhiteSpace(_notes) ? null : _notes.Trim();
-            // A fresh key is generated on every call, so each click of Submit, including a retry
-            // after an error, is sent as a separate request with its own key.
-            string idempotencyKey = Guid.NewGuid().ToString();
+            // The key is generated once for this wizard and reused on every click of Submit, so a
+            // retry after an error is recognised by the server as the same request.
+            string idempotencyKey = _idempotencyKey ??= Guid.NewGuid().ToString();
             ProcessReturnResult result = _isPos
                 ? await _api.ProcessPosReturnAsync(_sourceId, new ProcessPosReturnRequest
                 {
