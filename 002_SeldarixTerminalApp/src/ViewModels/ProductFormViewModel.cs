@@ -678,10 +678,14 @@ public partial class ProductFormViewModel : ViewModelBase
     /// Any absolute URI passes here. The preview further restricts itself to http and https.
     /// </summary>
     private bool ImageInvalid => !string.IsNullOrWhiteSpace(ImageUrl) && !Uri.TryCreate(ImageUrl.Trim(), UriKind.Absolute, out _);
+    /// <summary>
+    /// A tier left blank is fine. One with text must be a number ≥ 0. The default tier uses the selling price.
+    /// </summary>
+    private bool TierPriceInvalid => PriceLevels.Any(r => !r.IsDefault && !string.IsNullOrWhiteSpace(r.Price) && (ParseNullable(r.Price) ?? -1) < 0);
 
     /// <summary>The one gate. Saving re-reads it — disabling the button alone is not validation.</summary>
     private bool IsValid => !NameMissing && !IsDuplicate && !CostInvalid && !SellInvalid && !MrpInvalid
-        && !BaseUnitMissing && !PackUnitMissing && !PackSizeInvalid && !ImageInvalid;
+        && !BaseUnitMissing && !PackUnitMissing && !PackSizeInvalid && !ImageInvalid && !TierPriceInvalid;
 
     public string NameError => IsSubmitted && NameMissing ? "Give the product a name so staff can find it" : null;
     public bool HasNameError => NameError is not null;
@@ -720,6 +724,7 @@ public partial class ProductFormViewModel : ViewModelBase
                 if (SellInvalid) list.Add(new IssueChip("red", "Enter a selling price"));
                 if (MrpInvalid) list.Add(new IssueChip("red", "Enter a valid MRP"));
                 if (ImageInvalid) list.Add(new IssueChip("red", "Enter a valid image URL"));
+                if (TierPriceInvalid) list.Add(new IssueChip("red", "Enter valid tier prices"));
             }
             var cost = ParseNullable(CostPrice) ?? 0m;
             var sell = ParseNullable(SellingPrice) ?? 0m;
