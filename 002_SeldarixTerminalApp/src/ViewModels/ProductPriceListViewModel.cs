@@ -34,6 +34,7 @@ namespace Seldarix.Terminal.App.ViewModels
         private bool _tiersLoaded;
 
         private CancellationTokenSource? _searchCts;
+        private int _loadVersion;
 
         public System.Action? BackRequested;
 
@@ -164,9 +165,18 @@ namespace Seldarix.Terminal.App.ViewModels
 
             // Without the price_levels module, no request is made and the table shows no tier
             // columns.
-            List<PriceLevelRef> priceLevels = _user.HasModule("price_levels")
-                ? await _api.GetPriceLevelsAsync(ct).ConfigureAwait(true)
-                : new List<PriceLevelRef>();
+            List<PriceLevelRef> priceLevels;
+            try
+            {
+                priceLevels = _user.HasModule("price_levels")
+                    ? await _api.GetPriceLevelsAsync(ct).ConfigureAwait(true)
+                    : new List<PriceLevelRef>();
+            }
+            catch
+            {
+                _tiersLoaded = false;
+                throw;
+            }
 
             TierColumns.Clear();
             // Rebuilds the column list from scratch, so each row's Tiers stay aligned by index
@@ -311,6 +321,7 @@ namespace Seldarix.Terminal.App.ViewModels
 
         public async Task LoadAsync(CancellationToken ct = default)
         {
+            int version = ++_loadVersion;
             IsLoading = true;
             LoadError = "";
             OnPropertyChanged(nameof(IsEmpty));
@@ -336,9 +347,9 @@ namespace Seldarix.Terminal.App.ViewModels
                     null,
                     ct);
 
-                // A newer search has cancelled this one. Returning here keeps a stale response
-                // from overwriting the grid the newer search will fill.
-                if (ct.IsCancellationRequested) return;
+                // A newer search has cancelled this one, or a newer load has started. Returning
+                // here keeps a stale response from overwriting the grid the newer load will fill.
+                if (ct.IsCancellationRequested || version != _loadVersion) return;
 
                 _total = response.Total;
                 // A zero or negative LastPage from the server, as with an empty result, still
