@@ -30,6 +30,9 @@ public class ProductsViewModel : ViewModelBase, IDialogHost
     /// so rapid typing collapses into one request.</summary>
     private CancellationTokenSource? _searchCts;
 
+    /// <summary>Bumped by each <see cref="LoadAsync"/>, so only the latest load applies its results.</summary>
+    private int _loadVersion;
+
     /// <summary>
     /// Raised when the user asks to leave the Products screen. The shell handles
     /// where they land and how focus is restored.
@@ -326,6 +329,7 @@ public class ProductsViewModel : ViewModelBase, IDialogHost
 
     public async Task LoadAsync(CancellationToken ct = default)
     {
+        int version = ++_loadVersion;
         IsLoading = true;
         // Clears any earlier error so the retry shows as loading rather than as failed.
         LoadError = "";
@@ -344,7 +348,7 @@ public class ProductsViewModel : ViewModelBase, IDialogHost
 
             // A superseded request drops its results, so a slower older response can't overwrite a
             // newer one.
-            if (ct.IsCancellationRequested) return;
+            if (ct.IsCancellationRequested || version != _loadVersion) return;
 
             _total = response.Total;
             // The server may report 0 pages for an empty result; 1 keeps paging and the clamp
@@ -374,7 +378,7 @@ public class ProductsViewModel : ViewModelBase, IDialogHost
         }
         finally
         {
-            IsLoading = false;
+            if (version == _loadVersion) IsLoading = false;
             // Runs on success, failure and cancellation alike, so the pager and counts always
             // match the latest state.
             RaiseListChanged();
