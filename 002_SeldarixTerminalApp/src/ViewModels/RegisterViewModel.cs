@@ -1979,7 +1979,7 @@ public class RegisterViewModel : ViewModelBase
             // _saleKey is fixed when the first line is added and cleared only when the cart
             // clears, so every retry of this cart, including one after a failed response, reuses
             // the same key.
-            var key = _saleKey ?? Guid.NewGuid().ToString();
+            var key = _saleKey ??= Guid.NewGuid().ToString();
             PosTransaction txn;
             try
             {
@@ -2110,7 +2110,7 @@ public class RegisterViewModel : ViewModelBase
 
         try
         {
-            var key = _saleKey ?? Guid.NewGuid().ToString();
+            var key = _saleKey ??= Guid.NewGuid().ToString();
             var completion = await _api.CompleteOrderAsync(request, key);
             var order = completion.Order;
             var invoice = completion.Invoice;
