@@ -556,11 +556,12 @@ public sealed class RolePermissionsViewModel : ViewModelBase, IDialogHost
             // hidden here. Without _hiddenHeld the server would revoke every grant for a
             // switched-off feature. Distinct guards against a key landing in both lists, though
             // the split in InitializeAsync keeps them apart.
-            var save = _sel.Concat(_hiddenHeld).Distinct().ToList();
+            var sent = new HashSet<string>(_sel);
+            var save = sent.Concat(_hiddenHeld).Distinct().ToList();
             await _api.UpdateRolePermissionsAsync(_role.Id, save);
             // Only after the server accepts does the saved selection become the new baseline; on
             // failure _base stays put, so the edits remain dirty and can be retried.
-            _base = new HashSet<string>(_sel);
+            _base = sent;
             // Changed-only is switched off after a save because nothing differs from the new
             // baseline, so the filter would otherwise hide every row.
             _changedOnly = false;
