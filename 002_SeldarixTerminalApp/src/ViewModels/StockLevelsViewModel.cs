@@ -29,6 +29,8 @@ public class StockLevelsViewModel : ViewModelBase, IDialogHost
     private bool _lowStockLoaded;
     private bool _categoriesLoaded;
     private CancellationTokenSource? _searchCts;
+    private int _loadSeq;
+    private int _batchesSeq;
 
     public ObservableCollection<StockLevelRow> Rows { get; } = new();
 
@@ -518,6 +520,7 @@ public class StockLevelsViewModel : ViewModelBase, IDialogHost
 
     public async Task LoadAsync(CancellationToken ct = default)
     {
+        int seq = ++_loadSeq;
         IsLoading = true;
         LoadError = "";
         // IsEmpty depends on IsLoading, so it must be re-raised here. This hides the empty state
@@ -553,10 +556,10 @@ public class StockLevelsViewModel : ViewModelBase, IDialogHost
                 outOfStock: outOfStockOnly,
                 ct: ct);
 
-            // A cancelled load must not touch Rows, _total or the paging state, because a newer
-            // load owns them. The finally block still clears IsLoading and re-raises the list
+            // A cancelled or superseded load must not touch Rows, _total or the paging state,
+            // because a newer load owns them. The finally block still re-raises the list
             // properties.
-            if (ct.IsCancellationRequested)
+            if (ct.IsCancellationRequested || seq != _loadSeq)
             {
                 return;
             }
@@ -593,7 +596,10 @@ public class StockLevelsViewModel : ViewModelBase, IDialogHost
         }
         finally
         {
-            IsLoading = false;
+            if (seq == _loadSeq)
+            {
+                IsLoading = false;
+            }
             // This runs in finally, so the pager, counts and command states refresh after errors
             // and cancellations too.
             RaiseListChanged();
@@ -727,10 +733,15 @@ public class StockLevelsViewModel : ViewModelBase, IDialogHost
         BatchesLoading = true;
         BatchesOpen = true;
         OnPropertyChanged(nameof(BatchesShowContent));
+        int seq = ++_batchesSeq;
 
         try
         {
             var page = await _api.GetProductBatchesAsync(row.ProductId, 1, 100, row.WarehouseId);
+            if (seq != _batchesSeq)
+            {
+                return;
+            }
             Batches.Clear();
             foreach (var b in page.Data)
             {
@@ -740,15 +751,24 @@ public class StockLevelsViewModel : ViewModelBase, IDialogHost
         }
         catch (SeldarixApiException ex)
         {
-            BatchesError = ex.Message;
+            if (seq == _batchesSeq)
+            {
+                BatchesError = ex.Message;
+            }
         }
         catch (Exception)
         {
-            BatchesError = "Couldn't load the batch breakdown for this item.";
+            if (seq == _batchesSeq)
+            {
+                BatchesError = "Couldn't load the batch breakdown for this item.";
+            }
         }
         finally
         {
-            BatchesLoading = false;
+            if (seq == _batchesSeq)
+            {
+                BatchesLoading = false;
+            }
             OnPropertyChanged(nameof(BatchesShowContent));
         }
     }
@@ -758,7 +778,9 @@ public class StockLevelsViewModel : ViewModelBase, IDialogHost
     private void CloseBatches()
     {
         // SelectedRow is left as it was. Only the panel and its list are reset.
+        _batchesSeq++;
         BatchesOpen = false;
+        BatchesLoading = false;
         Batches.Clear();
     }
 
