@@ -54,7 +54,7 @@ public class SupplierFormViewModel : ViewModelBase
         {
             var s = await _api.GetSupplierAsync(Id!);
             // Writes to the backing fields on purpose. Going through the setters would fire Name's
-            // side effects once per field. The eight notifications that follow refresh the view in
+            // side effects once per field. The notifications that follow refresh the view in
             // one pass.
             _name = s.Name;
             _contactPerson = s.ContactPerson ?? "";
@@ -67,6 +67,8 @@ public class SupplierFormViewModel : ViewModelBase
             _notes = s.Notes ?? "";
             _isActive = s.IsActive;
             OnPropertyChanged(nameof(Name));
+            OnPropertyChanged(nameof(NameError));
+            OnPropertyChanged(nameof(HasNameError));
             OnPropertyChanged(nameof(ContactPerson));
             OnPropertyChanged(nameof(Phone));
             OnPropertyChanged(nameof(Email));
