@@ -264,6 +264,7 @@ public class TransactionDetailViewModel : ViewModelBase, IDialogHost
             if (source == "pos")
             {
                 PosTransaction t = await _api.GetPosTransactionAsync(id, cts.Token);
+                cts.Token.ThrowIfCancellationRequested();
                 PopulateFromPos(t);
                 // The history loads fire-and-forget, so the body shows without waiting for it. It
                 // shares the detail token, so a later Open or Close drops its result.
@@ -272,6 +273,7 @@ public class TransactionDetailViewModel : ViewModelBase, IDialogHost
             else if (source == "order")
             {
                 Order o = await _api.GetOrderAsync(id, cts.Token);
+                cts.Token.ThrowIfCancellationRequested();
                 PopulateFromOrder(o);
                 _ = LoadReturnHistoryAsync(o, cts.Token);
             }
