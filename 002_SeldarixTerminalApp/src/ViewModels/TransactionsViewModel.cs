@@ -30,6 +30,7 @@ public class TransactionsViewModel : ViewModelBase, IDialogHost
     private int _total;
     private System.Threading.CancellationTokenSource? _searchCts;
     private System.Threading.CancellationTokenSource? _detailCts;
+    private System.Threading.CancellationTokenSource? _loadCts;
 
     public TransactionsViewModel(SeldarixApiClient api, ApiUser user,
         IReceiptPrintService printer, IDeliveryReceiptPrinter deliveryPrinter,
@@ -365,6 +366,11 @@ public class TransactionsViewModel : ViewModelBase, IDialogHost
 
     public async Task LoadAsync(System.Threading.CancellationToken ct = default)
     {
+        // Each load supersedes the previous one, so an older response can't overwrite newer rows.
+        _loadCts?.Cancel();
+        var loadCts = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(ct);
+        _loadCts = loadCts;
+        ct = loadCts.Token;
         // Any reload drops the open detail, pickers and dialogs first. The rows they refer to are
         // about to be replaced, and _detailCts is cancelled so a late detail response can't
         // repopulate the panel.
