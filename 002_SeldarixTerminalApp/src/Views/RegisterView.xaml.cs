@@ -54,6 +54,12 @@ public partial class RegisterView : UserControl
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
         SearchInput.Focus();
+        if (_hookedVm is null && Vm is not null)
+        {
+            _hookedVm = Vm;
+            _hookedVm.PropertyChanged += OnVmOverlayChanged;
+        }
+
         // Loaded can fire again without Unloaded in between; this guard stops a second
         // PreviewKeyDown subscription.
         if (_shortcutHost is not null)
