@@ -18,6 +18,7 @@ public abstract class PagedListBase : ViewModelBase
     private int _total;
     private int _shown;
     private bool _isLoading;
+    private CancellationTokenSource? _pageCts;
 
     public ObservableCollection<PagerPage> Pages { get; } = new();
     public ICommand PrevPageCommand { get; }
@@ -103,7 +104,11 @@ public abstract class PagedListBase : ViewModelBase
         // last page.
         if (target == Page) return;
         Page = target;
-        _ = LoadAsync();
+        // A newer page click cancels the previous page load, so its late response can't replace
+        // the rows of the page now shown.
+        _pageCts?.Cancel();
+        _pageCts = new CancellationTokenSource();
+        _ = LoadAsync(_pageCts.Token);
     }
 
     public abstract Task LoadAsync(CancellationToken ct = default);
