@@ -307,6 +307,7 @@ namespace Seldarix.Terminal.App.ViewModels
         // ── Pagination ────────────────────────────────────────
         private int _page = 1;
         private int _lastPage = 1;
+        private int _loadVersion;
 
         public ObservableCollection<PagerPage> Pages { get; } = new();
         public bool HasPages => _lastPage > 1;
@@ -362,6 +363,7 @@ namespace Seldarix.Terminal.App.ViewModels
 
         public async Task LoadAsync(CancellationToken ct = default)
         {
+            var version = ++_loadVersion;
             IsLoading = true;
             LoadError = "";
             OnPropertyChanged(nameof(IsEmpty));
@@ -378,7 +380,7 @@ namespace Seldarix.Terminal.App.ViewModels
                 var result = await _api.ListBranchesAsync(name, active, _page, PageSize, ct);
                 // A cancelled search returns without touching rows or totals, leaving the newer
                 // request's results in place.
-                if (ct.IsCancellationRequested) return;
+                if (ct.IsCancellationRequested || version != _loadVersion) return;
 
                 _total = result.Total;
                 // The server's page values are clamped so _lastPage is at least 1 and _page stays

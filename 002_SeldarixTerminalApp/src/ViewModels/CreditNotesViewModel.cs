@@ -179,6 +179,7 @@ public sealed class CreditNotesViewModel : ViewModelBase, IDialogHost
 
     private int _page = 1;
     private int _lastPage = 1;
+    private int _loadVersion;
     public bool HasPages => _lastPage > 1;
     public bool CanPrevPage => _page > 1;
     public bool CanNextPage => _page < _lastPage;
@@ -267,6 +268,7 @@ public sealed class CreditNotesViewModel : ViewModelBase, IDialogHost
 
     public async Task LoadAsync(CancellationToken ct = default)
     {
+        var version = ++_loadVersion;
         IsLoading = true;
         LoadError = "";
         // IsEmpty depends on IsLoading, so it must be re-raised when loading starts.
@@ -280,7 +282,7 @@ public sealed class CreditNotesViewModel : ViewModelBase, IDialogHost
             var result = await _api.ListCreditNotesAsync(search, status, reason, _page, PageSize, ct);
             // A cancelled load leaves Rows, totals and the page untouched, so results from a
             // superseded search never replace newer ones.
-            if (ct.IsCancellationRequested) return;
+            if (ct.IsCancellationRequested || version != _loadVersion) return;
             _total = result.Total;
             // The server may report LastPage 0 when nothing matches. Flooring it at 1 keeps the
             // clamp range valid, because Math.Clamp throws when min exceeds max.

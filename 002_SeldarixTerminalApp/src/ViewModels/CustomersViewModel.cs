@@ -38,6 +38,7 @@ public class CustomersViewModel : ViewModelBase
     private string _loadError = "";
     private int _page = 1;
     private int _lastPage = 1;
+    private int _loadVersion;
     private int _total;
     private string _searchText = "";
     /// <summary>
@@ -300,6 +301,7 @@ public class CustomersViewModel : ViewModelBase
 
     public async Task LoadAsync(CancellationToken ct = default)
     {
+        var version = ++_loadVersion;
         IsLoading = true;
         LoadError = "";
         // IsEmpty depends on IsLoading, so it must be raised again after IsLoading changes.
@@ -315,7 +317,7 @@ public class CustomersViewModel : ViewModelBase
                 search, _page, PageSize, status: status, sortBy: _sortKey, sortDir: sortDir, ct: ct);
             // A superseded search returns here without touching the rows, so a stale response
             // never overwrites newer results.
-            if (ct.IsCancellationRequested) return;
+            if (ct.IsCancellationRequested || version != _loadVersion) return;
 
             Advanced = result.Features?.AdvancedCustomers ?? false;
             _total = result.Total;

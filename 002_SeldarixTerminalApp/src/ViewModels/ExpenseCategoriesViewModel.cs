@@ -17,6 +17,7 @@ public class ExpenseCategoriesViewModel : ViewModelBase, IDialogHost
     private int _total;
     private int _page = 1;
     private int _lastPage = 1;
+    private int _loadVersion;
 
     public ExpenseCategoriesViewModel(SeldarixApiClient api, ApiUser user)
     {
@@ -151,6 +152,7 @@ public class ExpenseCategoriesViewModel : ViewModelBase, IDialogHost
 
     public async Task LoadAsync(CancellationToken ct = default)
     {
+        var version = ++_loadVersion;
         IsLoading = true;
         LoadError = "";
         OnPropertyChanged(nameof(IsEmpty));
@@ -160,7 +162,7 @@ public class ExpenseCategoriesViewModel : ViewModelBase, IDialogHost
             );
             // A cancelled call leaves the old rows and totals in place; the finally block still
             // clears the loading flag.
-            if (ct.IsCancellationRequested) return;
+            if (ct.IsCancellationRequested || version != _loadVersion) return;
 
             _total    = r.Total;
             // A LastPage of zero or less is treated as one page, so the clamp below always has a

@@ -25,6 +25,7 @@ public class ExpensesViewModel : ViewModelBase, IDialogHost
     private int _total;
     private int _page = 1;
     private int _lastPage = 1;
+    private int _loadVersion;
     private string _statusFilter = "all";
 
     private CancellationTokenSource? _searchCts;
@@ -294,6 +295,7 @@ public class ExpensesViewModel : ViewModelBase, IDialogHost
 
     public async Task LoadAsync(CancellationToken ct = default)
     {
+        var version = ++_loadVersion;
         // Any reload closes the drawer and any open review dialog, since the selected row object
         // is about to be replaced.
         ClearSelection();
@@ -315,7 +317,7 @@ public class ExpensesViewModel : ViewModelBase, IDialogHost
             var response = await _api.ListExpensesAsync(query, status, from, to, _page, PageSize, ct);
             // A cancelled load leaves Rows and totals as they were. The finally block still clears
             // IsLoading and re-raises the list properties.
-            if (ct.IsCancellationRequested) return;
+            if (ct.IsCancellationRequested || version != _loadVersion) return;
 
             _total    = response.Total;
             // Guarded so an empty result still behaves as a single page.

@@ -135,6 +135,7 @@ public sealed class GoodsReceiptsViewModel : ViewModelBase, IDialogHost
     private readonly ApiUser _user;
     private int _page = 1;
     private int _lastPage = 1;
+    private int _loadVersion;
     private int _total;
     private CancellationTokenSource? _searchCts;
 
@@ -400,6 +401,7 @@ public sealed class GoodsReceiptsViewModel : ViewModelBase, IDialogHost
     /// </summary>
     public async Task LoadAsync(CancellationToken ct = default)
     {
+        var version = ++_loadVersion;
         IsLoading = true;
         LoadError = "";
         // IsEmpty depends on IsLoading, so it is raised here to hide the empty state while the
@@ -414,7 +416,7 @@ public sealed class GoodsReceiptsViewModel : ViewModelBase, IDialogHost
             // A superseded debounced search still finishes its request; returning here keeps the
             // older results from overwriting Rows, but the finally block still clears IsLoading
             // and refreshes the derived properties.
-            if (ct.IsCancellationRequested)
+            if (ct.IsCancellationRequested || version != _loadVersion)
             {
                 return; // stale
             }

@@ -30,6 +30,7 @@ public abstract class ReportTabViewModel : ViewModelBase
     private DateTime _loadedTo;
     private int _page = 1;
     private int _lastPage = 1;
+    private int _loadVersion;
 
     // Debounce timer for search - cancels the previous fetch if query changes rapidly.
     private CancellationTokenSource? _searchCts;
@@ -256,6 +257,7 @@ public abstract class ReportTabViewModel : ViewModelBase
 
     protected async Task LoadAsync(int page, CancellationToken ct = default)
     {
+        var version = ++_loadVersion;
         IsLoading = true;
         LoadError = "";
         try
@@ -264,7 +266,7 @@ public abstract class ReportTabViewModel : ViewModelBase
             // A cancelled token means a newer search has taken over; returning here keeps a stale
             // response from overwriting totals, but finally still clears IsLoading and rebuilds
             // the pager.
-            if (ct.IsCancellationRequested) { return; }
+            if (ct.IsCancellationRequested || version != _loadVersion) { return; }
             _total = result.Total;
             // LastPage is floored at 1 so an empty result (LastPage 0) still leaves a valid page 1
             // for Clamp, which throws if its max is below its min.

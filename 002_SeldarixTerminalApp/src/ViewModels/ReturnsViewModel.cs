@@ -32,6 +32,7 @@ public class ReturnsViewModel : ViewModelBase, IDialogHost
     private DateTime? _fromDate;
     private int _page = 1;
     private int _lastPage = 1;
+    private int _loadVersion;
     private int _total;
     private bool _isLoading;
     private string _loadError = "";
@@ -308,6 +309,7 @@ public class ReturnsViewModel : ViewModelBase, IDialogHost
 
     public async Task LoadAsync(CancellationToken ct = default)
     {
+        var version = ++_loadVersion;
         // Any open detail is closed first, since its row may not be on the reloaded page.
         TransactionDrawer.CloseDetailCommand.Execute(null);
         IsLoading = true;
@@ -323,7 +325,7 @@ public class ReturnsViewModel : ViewModelBase, IDialogHost
             var result = await _api.ListAllReturnsAsync(keyword, status, fromDate, toDate, _page, PageSize, ct);
             // A superseded search leaves the rows as they are rather than overwriting them with
             // stale results.
-            if (ct.IsCancellationRequested)
+            if (ct.IsCancellationRequested || version != _loadVersion)
             {
                 return;
             }

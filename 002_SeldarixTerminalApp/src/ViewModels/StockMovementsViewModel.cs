@@ -17,6 +17,7 @@ public sealed class StockMovementsViewModel : ViewModelBase
     private readonly ApiUser _user;
     private int _page = 1;
     private int _lastPage = 1;
+    private int _loadVersion;
     private int _total;
 
     public StockMovementsViewModel(SeldarixApiClient api, ApiUser user)
@@ -468,6 +469,7 @@ public sealed class StockMovementsViewModel : ViewModelBase
     // --- API ---
     public async Task LoadAsync(CancellationToken ct = default)
     {
+        var version = ++_loadVersion;
         IsLoading = true;
         LoadError = "";
         OnPropertyChanged(nameof(IsEmpty));
@@ -486,7 +488,7 @@ public sealed class StockMovementsViewModel : ViewModelBase
                 ct: ct).ConfigureAwait(true);
             // Results that arrive after cancellation are discarded, so the previous rows stay in
             // place.
-            if (ct.IsCancellationRequested) return;
+            if (ct.IsCancellationRequested || version != _loadVersion) return;
 
             _total = page.Total;
             // A LastPage of 0 on an empty result becomes 1. That keeps the Clamp bounds valid,

@@ -171,6 +171,7 @@ public class SuppliersViewModel : ViewModelBase, IDialogHost
 
     private int _page = 1;
     private int _lastPage = 1;
+    private int _loadVersion;
     private int _total;
 
     public string CountText => _total == 0 ? "0 records" : $"{_total:N0} records";
@@ -185,6 +186,7 @@ public class SuppliersViewModel : ViewModelBase, IDialogHost
 
     public async Task LoadAsync(CancellationToken ct = default)
     {
+        var version = ++_loadVersion;
         IsLoading = true;
         LoadError = "";
         OnPropertyChanged(nameof(IsEmpty));
@@ -193,7 +195,7 @@ public class SuppliersViewModel : ViewModelBase, IDialogHost
             var page = await _api.ListSuppliersAsync(_search.Trim(), false, _page, PageSize, ct);
             // Stops a superseded search from overwriting rows with stale results when the request
             // ignored the token.
-            if (ct.IsCancellationRequested) return;
+            if (ct.IsCancellationRequested || version != _loadVersion) return;
 
             _total = page.Total;
             // The server may report 0 pages for an empty result. It is clamped to 1 so the range
