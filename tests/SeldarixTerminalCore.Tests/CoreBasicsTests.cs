@@ -47,6 +47,22 @@ public class CoreBasicsTests
     }
 
     [Fact]
+    public async Task OrderDetail_CreatedByObjectIsTheUser_AnArrayIsNullAndTheOrderStillReads()
+    {
+        var api = new SeldarixApiClient(new HttpClient(new CannedHandler("""
+            {"id":"o1","order_no":"ORD-7","created_by":{"first_name":"Ana"},"total":"12.50"}
+            """)), new TerminalContext { BaseUrl = "http://till.test/api/v1" });
+        var order = await api.GetOrderAsync("o1");
+        Assert.Equal(("ORD-7", "Ana", 12.50m), (order.OrderNo, order.CreatedBy!.FirstName, order.Total));
+
+        api = new SeldarixApiClient(new HttpClient(new CannedHandler("""
+            {"id":"o1","created_by":[],"order_no":"ORD-7","total":"12.50"}
+            """)), new TerminalContext { BaseUrl = "http://till.test/api/v1" });
+        order = await api.GetOrderAsync("o1");
+        Assert.Equal(("ORD-7", (OrderUser?)null, 12.50m), (order.OrderNo, order.CreatedBy, order.Total));
+    }
+
+    [Fact]
     public void ApiJson_DateTimeKeepsWallTime_NullDateFails_NullableBoolReadsFlags()
     {
         var msg = JsonSerializer.Deserialize<SupportChatMessage>("""{"created_at":"2025-03-14 10:30:00"}""", ApiJson.Options)!;
