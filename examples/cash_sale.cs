@@ -1,4 +1,4 @@
-#:project ../001_SeldarixTerminalCore/SeldarixTerminalCore.csproj
+#:project ../SeldarixTerminalCore/SeldarixTerminalCore.csproj
 #:property PublishAot=false
 
 // A cash sale through the real SeldarixApiClient, against the stand-in server
