@@ -14,7 +14,7 @@ namespace Seldarix.Terminal.App.ViewModels;
 /// The caller hands in the live policy flags
 /// (<paramref name="allowOversell"/>, <paramref name="discountTypes"/>,
 /// the price and batch override permissions and the offline state). In
-/// offline mode only the offline-capable line discounts are offered (QA-2)
+/// offline mode only the offline-capable line discounts are offered
 /// and the custom price and lot override are unavailable. Every flag
 /// defaults to the conservative side — an ungated caller keeps the stock
 /// ceiling, no discount presets, and a read-only price.
@@ -79,8 +79,8 @@ public class AdvancedAddViewModel : ViewModelBase
     /// Builds the dialog over one product. <paramref name="edit"/> seeds every
     /// control from an already-sold line so the whole dialog opens as that line
     /// rather than as a fresh product — used both for editing a cart line
-    /// (QA-19) and for re-opening a pulled-out activity line to re-dispatch
-    /// (QA-65). Absent, it's the normal brand-new add.
+    /// and for re-opening a pulled-out activity line to re-dispatch.
+    /// Absent, it's the normal brand-new add.
     /// </summary>
     public AdvancedAddViewModel(
         ProductRow row,
@@ -206,7 +206,7 @@ public class AdvancedAddViewModel : ViewModelBase
 
     /// <summary>
     /// The flat base price, formatted — the "Priced at" line the dialog
-    /// reinstated (QA-50) so the seller can see the number under the tier
+    /// reinstated so the seller can see the number under the tier
     /// choice without hunting the picker. Read off the SAME
     /// <see cref="ProductRow"/> the rest of the dialog uses.
     /// </summary>
@@ -214,7 +214,7 @@ public class AdvancedAddViewModel : ViewModelBase
 
     /// <summary>
     /// The line-discount picker — always offered so the operator can choose
-    /// "no discount" or pick a configured preset (QA-16). Kept as a named
+    /// "no discount" or pick a configured preset. Kept as a named
     /// property rather than a bare `true` so the gate is greppable.
     /// </summary>
     public bool CanDiscountLine => true;
@@ -229,7 +229,7 @@ public class AdvancedAddViewModel : ViewModelBase
 
     /// <summary>
     /// Whether the line discount is the keypad-entered CUSTOM value rather than
-    /// a configured preset (QA-64). Starts false whenever presets are on offer,
+    /// a configured preset. Starts false whenever presets are on offer,
     /// so the cashier lands on the preset picker; the ✎ toggle flips it to the
     /// keypad and "Presets" flips it back. With no presets on offer it starts
     /// true and the keypad is the only way to discount a line. Going back to
@@ -299,7 +299,7 @@ public class AdvancedAddViewModel : ViewModelBase
     /// <summary>
     /// The number the custom discount kind is read with — a percentage or a
     /// fixed per-line amount, interpreted by <see cref="_discountKind"/>.
-    /// Typed via the custom keypad (QA-16) rather than picked from a preset;
+    /// Typed via the custom keypad rather than picked from a preset;
     /// empty or "0" means no discount.
     /// </summary>
     public string DiscountValueText
@@ -317,14 +317,14 @@ public class AdvancedAddViewModel : ViewModelBase
 
     /// <summary>
     /// True when the seller can choose among more than one price tier, or key
-    /// a custom price (QA-16). When false the dialog collapses to just the
+    /// a custom price. When false the dialog collapses to just the
     /// quantity and Add.
     /// </summary>
     public bool HasTierChoice => Tiers.Count > 1 || _allowCustomPrice;
 
     /// <summary>
     /// True when the product can be sold in more than one unit — base plus a
-    /// pack (QA-25). Hides the selector otherwise: a product with no pack has
+    /// pack. Hides the selector otherwise: a product with no pack has
     /// only one option, so there's nothing to choose between.
     /// </summary>
     public bool HasUnitChoice => UnitChoices.Count > 1;
@@ -335,7 +335,7 @@ public class AdvancedAddViewModel : ViewModelBase
 
     /// <summary>
     /// Selling one PACK reserves <see cref="ProductRow.PackSize"/> base units
-    /// at once (QA-25) — one pack of bottled water is 12 bottles out of stock.
+    /// at once — one pack of bottled water is 12 bottles out of stock.
     /// The unit moves only the amounts that MEAN one unit of that unit:
     /// <see cref="_priceEntryText"/> is the price OF one (per bottle → per
     /// pack) and <see cref="_quantityText"/> is a COUNT of them (3 bottles →
@@ -355,7 +355,7 @@ public class AdvancedAddViewModel : ViewModelBase
             if (value is not null && SetProperty(ref _selectedUnit, value))
             {
                 // Move the price to the new unit; quantity is the separate
-                // COUNT of whole units (QA-25), never rescaled.
+                // COUNT of whole units, never rescaled.
                 RescalePrices(previous);
                 OnPropertyChanged(nameof(UnitLabel));
                 RaiseQuantityDependents();
@@ -365,13 +365,13 @@ public class AdvancedAddViewModel : ViewModelBase
 
     /// <summary>
     /// Base units one of the selected unit is worth — the pack size for a
-    /// pack, 1 for the base unit (QA-25).
+    /// pack, 1 for the base unit.
     /// </summary>
     public decimal Multiplier =>
         _selectedUnit.SellUom == "pack" ? _row.PackSize : 1m;
 
     /// <summary>
-    /// Switching unit moves the price by the unit factor (QA-25). The tier
+    /// Switching unit moves the price by the unit factor. The tier
     /// list is re-derived from the BASE tiers
     /// (<see cref="PackPricing.RescaleAll"/>) rather than converted from
     /// whatever the previous unit's list held, so going back and forth
@@ -445,7 +445,7 @@ public class AdvancedAddViewModel : ViewModelBase
 
     /// <summary>
     /// Cap on a cashier-typed PERCENTAGE discount: one sale cannot discount
-    /// a line by more than half (QA-76). A preset discount is set up by a
+    /// a line by more than half. A preset discount is set up by a
     /// party with authority and is exempt, but a typed number is a one-off
     /// written on the spot, so it gets a ceiling.
     ///
@@ -453,8 +453,8 @@ public class AdvancedAddViewModel : ViewModelBase
     /// discount could otherwise exceed the price and the order-level
     /// subtraction — clamped only at zero — would silently absorb it, so a
     /// line charged ₱5 carrying a ₱200 keyed discount would complete and
-    /// record (the same unearned-cash shape as the exhausted-voucher hole
-    /// QA-77 closed). Capping at half the gross the cashier can SEE in the
+    /// record (the same unearned-cash shape as an exhausted voucher).
+    /// Capping at half the gross the cashier can SEE in the
     /// dialog keeps the entry explainable as "half of the ₱X shown".
     /// </summary>
     public string? CustomDiscountError
@@ -572,14 +572,14 @@ public class AdvancedAddViewModel : ViewModelBase
 
     /// <summary>
     /// Explains why a permitted price entry is read-only — the permission is
-    /// on, but applying a custom price needs the server (QA-2). False when
+    /// on, but applying a custom price needs the server. False when
     /// entry is allowed, or when the branch never permitted it.
     /// </summary>
     public bool ShowCustomPriceOfflineHint => _customPriceNeedsConnection;
 
     /// <summary>
     /// True when the policy disallows entering a price. Editing it is off
-    /// unless the policy explicitly allows it (QA-21).
+    /// unless the policy explicitly allows it.
     /// </summary>
     public bool IsPriceReadOnly => !_allowCustomPrice;
 
@@ -591,7 +591,7 @@ public class AdvancedAddViewModel : ViewModelBase
 
     public bool HasPriceError => PriceError is not null;
 
-    // ── Lot selection (QA-19/QA-60): per-branch pick or new-lot entry ───────
+    // ── Lot selection: per-branch pick or new-lot entry ───────
 
     /// <summary>The selected lot, or null when none is picked.</summary>
     public PosBatch? SelectedBatch
@@ -659,7 +659,7 @@ public class AdvancedAddViewModel : ViewModelBase
     /// <summary>False when this product isn't lot-tracked at all, or the branch hasn't opted in.</summary>
     public bool CanOverrideBatch => _allowBatchOverride;
 
-    /// <summary>True when a lot override is permitted but needs the server, which is out of reach offline (QA-19/QA-60).</summary>
+    /// <summary>True when a lot override is permitted but needs the server, which is out of reach offline.</summary>
     public bool ShowBatchOfflineHint => _batchOverrideNeedsConnection;
 
     /// <summary>
@@ -744,7 +744,7 @@ public class AdvancedAddViewModel : ViewModelBase
 
     /// <summary>
     /// The unit price — a custom keyed amount, the chosen tier's price, or
-    /// else the row's base price × the selected unit's multiplier (QA-25).
+    /// else the row's base price × the selected unit's multiplier.
     /// </summary>
     public decimal UnitPrice
     {
@@ -795,7 +795,7 @@ public class AdvancedAddViewModel : ViewModelBase
 
     /// <summary>
     /// Gross minus the line discount, clamped at zero — the figure the picker
-    /// row owns from QA-76 on (the separate "Line total" row was removed).
+    /// row owns (there is no separate "Line total" row).
     /// </summary>
     public string LineTotalText =>
         Math.Max(0m, Gross - DiscountAmount).ToString("N2", System.Globalization.CultureInfo.InvariantCulture);
@@ -860,7 +860,7 @@ public class AdvancedAddViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// QA-60: the keyed lot is checked or recorded server-side for the branch
+    /// The keyed lot is checked or recorded server-side for the branch
     /// while both buttons are held, then the server's batch is selected.
     /// Returns whether the line may go ahead.
     /// </summary>
@@ -981,7 +981,7 @@ public class AdvancedAddViewModel : ViewModelBase
     public enum LineDiscountKind { Fixed, Percent }
 
     /// <summary>One choice on the preset line-discount picker — carries its
-    /// IN-DIALOG preview (QA-16/QA-76) against the line's live gross.
+    /// IN-DIALOG preview against the line's live gross.
     /// null <see cref="Type"/> is the "No discount" entry.</summary>
     public class DiscountChoice : ViewModelBase
     {

@@ -8,7 +8,7 @@ namespace Seldarix.Terminal.App.ViewModels;
 
 /// <summary>
 /// Payment row with check details. Shared domain display logic, so it lives in the
-/// App layer rather than in Views (UI-3: row models must not expose Core.Api types or
+/// App layer rather than in Views (row models must not expose Core.Api types or
 /// compute domain text in code-behind).
 /// </summary>
 public class PaymentRow
