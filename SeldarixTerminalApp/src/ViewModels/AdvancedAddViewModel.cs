@@ -5,7 +5,7 @@ using Seldarix.Terminal.Core.Cart;
 namespace Seldarix.Terminal.App.ViewModels;
 
 /// <summary>
-/// Drives the Advanced add dialog. Per D-04 this only ADJUSTS a
+/// Drives the Advanced add dialog. This only ADJUSTS a
 /// product — the cart routes the result into the SAME standard line a
 /// plain add produces.
 ///

@@ -40,7 +40,7 @@ public class LoginViewModel : ViewModelBase
     private PlanOptionRow? _selectedRenewalPlan;
     public ObservableCollection<PlanOptionRow> RenewalPlans { get; } = [];
 
-    // Desktop auto-update state surfaced on the sign-in screen (#2969).
+    // Desktop auto-update state surfaced on the sign-in screen.
     private bool _updateAvailable;
 
     public LoginViewModel(
@@ -92,7 +92,7 @@ public class LoginViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// A new version has been downloaded and is pending restart (#2969). Hooked to the sign-in
+    /// A new version has been downloaded and is pending restart. Hooked to the sign-in
     /// screen so the banner can show even when the till boots straight to a PIN sign-in and the
     /// boot-time notification is never seen.
     /// </summary>
@@ -499,7 +499,7 @@ public class LoginViewModel : ViewModelBase
     /// <summary>
     /// Sign in with Google: the browser opens Google's authorize URL directly, then
     /// exchanges the code at the server for the same Terminal session a password
-    /// login returns (#2828). No global system credentials are touched.
+    /// login returns. No global system credentials are touched.
     /// </summary>
     private Task GoogleLoginAsync() => SignInAsync(isGoogle: true, async () =>
     {
@@ -676,7 +676,7 @@ public class LoginViewModel : ViewModelBase
     /// <summary>
     /// Adopts a freshly issued Terminal session: server URL, the recorded tenant slug, staff
     /// identity, local-desktop branch context and tenant branding. Shared by the login screen
-    /// and the renewal return on the register (#2837) so both stamp a session identically.
+    /// and the renewal return on the register so both stamp a session identically.
     /// </summary>
     internal static void ApplySession(
         SeldarixApiClient api, ISettingsService settings, LoginResponse login, string sessionKind)
@@ -690,7 +690,7 @@ public class LoginViewModel : ViewModelBase
         s.ServerUrl = api.Context.BaseUrl;
 
         // Keep each server mode's address current so switching between the logged-in
-        // mode and its counterpart does not reapply a stale address (#2737).
+        // mode and its counterpart does not reapply a stale address.
         if (string.Equals(s.ServerMode, "local", StringComparison.OrdinalIgnoreCase))
         {
             s.LocalServerUrl = s.ServerUrl;
@@ -702,7 +702,7 @@ public class LoginViewModel : ViewModelBase
 
         s.TenantSlug = api.Context.TenantSlug;
         s.UserFullName = user.FullName;
-        // The open shift is resolved after login so it can be switched per cashier (#2728).
+        // The open shift is resolved after login so it can be switched per cashier.
         s.SessionKind = sessionKind;
         // Only the "pin" kind marks the client as a PIN session; every other value, including the
         // "password" used for Google, counts as a password session.

@@ -237,7 +237,7 @@ public class SalesReportTabViewModel : ReportTabViewModel, IDialogHost
         }
     }
 
-    // ── A/R transaction detail panel (#362) ───────────────────────────────────
+    // ── A/R transaction detail panel ───────────────────────────────────
     private ArPaymentRow? _selectedArPayment;
     public ArPaymentRow? SelectedArPayment
     {
@@ -277,7 +277,7 @@ public class SalesReportTabViewModel : ReportTabViewModel, IDialogHost
     {
         var summary = await Api.GetSalesReportSummaryAsync(FromParam, ToParam, ct).ConfigureAwait(true);
 
-        // Net profit = collected revenue − business expenses (#351). Fetched
+        // Net profit = collected revenue − business expenses. Fetched
         // best-effort: a failure shouldn't blank out the whole sales report, so a
         // missing figure just falls back to treating net as gross (expenses = 0 below).
         var expenses = 0m;
@@ -295,7 +295,7 @@ public class SalesReportTabViewModel : ReportTabViewModel, IDialogHost
         // fields or rows below are touched.
         if (ct.IsCancellationRequested) return default;
 
-        // Summary (#350: the A/R collection transparency figures — collected =
+        // Summary (the A/R collection transparency figures — collected =
         // AR collections + POS sales, never clamped down by outstanding).
         var s = summary.Summary;
         // Net comes from collected revenue, not gross. If the expense fetch failed, expenses stay
@@ -451,7 +451,7 @@ public class SalesReportTabViewModel : ReportTabViewModel, IDialogHost
         PaymentLegend.Clear();
 
         // Drop zero-amount methods: a 0% wedge adds nothing,
-        // and with small amounts it printed as a stray "0%" (#311).
+        // and with small amounts it printed as a stray "0%".
         var methods = data.Methods.Where(m => m.TotalAmount > 0).ToList();
 
         // The centre total is the server's total, so it still counts any zero-amount methods
@@ -491,12 +491,12 @@ public class SalesReportTabViewModel : ReportTabViewModel, IDialogHost
         }
     }
 
-    // ── A/R collection payments (collection history, not previous sales — #323) ──
+    // ── A/R collection payments (collection history, not previous sales) ──
 
     private async Task BuildArPaymentsAsync(CancellationToken ct)
     {
         // Fetch EVERY page (API caps at 200 per request) — stopping at the first
-        // page undercounted the total and the "All payments" list (#371).
+        // page undercounted the total and the "All payments" list.
         try
         {
             _arAll.Clear();
@@ -558,7 +558,7 @@ public class SalesReportTabViewModel : ReportTabViewModel, IDialogHost
         ArCountText  = $"{n:N0} {(n == 1 ? "payment" : "payments")}";
         HasArPayments = n > 0;
 
-        // "Showing X-Y of Z results" — matches the transactions grid (#340 A/R polish).
+        // "Showing X-Y of Z results" — matches the transactions grid.
         if (n == 0)
         {
             ArPageInfoText = "No results";
@@ -571,7 +571,7 @@ public class SalesReportTabViewModel : ReportTabViewModel, IDialogHost
         }
 
         // Compact page-number strip ("‹ 1 … 4 5 6 … 33 ›"), same as Transaction History's and
-        // the Users & Roles list (#328 A/R polish). Prev/next are enabled-checked by the bindings.
+        // the Users & Roles list. Prev/next are enabled-checked by the bindings.
         ArPages.Clear();
         var nums = new SortedSet<int>();
         for (int i = 1; i <= last; i++)
@@ -655,7 +655,7 @@ public class SalesReportTabViewModel : ReportTabViewModel, IDialogHost
     /// <summary>
     /// Donut wedge as an actual ring-sector PathGeometry (outer arc → inner arc),
     /// so no background-colored separator lines are needed between slices —
-    /// separators looked like missing wedges (#311).
+    /// separators looked like missing wedges.
     /// </summary>
     private static PathGeometry DonutSlice(double cx, double cy, double rOuter, double rInner,
                                            double a0Deg, double a1Deg)

@@ -14,7 +14,7 @@ using Seldarix.Terminal.Core.Printing;
 
 namespace Seldarix.Terminal.App.ViewModels;
 
-/// <summary>The "View Order Details" page (offline_terminal_app_spec.md §4.5):
+/// <summary>The "View Order Details" page:
 /// one transaction's header, line items, and payment summary, with reprint and
 /// permission-gated void/return actions. Opened from a Sales Report row; Close
 /// returns to the report.
@@ -42,7 +42,7 @@ public class TransactionDetailViewModel : ViewModelBase, IDialogHost
     public Action? Refresh;
 
     /// <summary>Raised with an order's id when its row opens, instead of in the
-    /// transaction modal (spec §4.5 — orders get a dedicated page).
+    /// transaction modal (orders get a dedicated page).
     /// </summary>
     public Action<string>? OrderDetailRequested;
 
@@ -57,12 +57,12 @@ public class TransactionDetailViewModel : ViewModelBase, IDialogHost
     private ConfirmDialogViewModel? _voidConfirm;
 
     /// <summary>Picks the printer to reprint to. Null while no choice is offered —
-    /// Reprint then sends straight to the sale printer (spec §4.5).
+    /// Reprint then sends straight to the sale printer.
     /// </summary>
     private PrinterPickerViewModel? _printerPicker;
 
-    /// <summary>Picks which pages of a multi-page invoice's comparison form to print
-    /// (REQUIREMENTS.md item 12). Null while a single-page form prints without a choice.
+    /// <summary>Picks which pages of a multi-page invoice's comparison form to print.
+    /// Null while a single-page form prints without a choice.
     /// </summary>
     private FormPagePickerViewModel? _formPagePicker;
 
@@ -94,7 +94,7 @@ public class TransactionDetailViewModel : ViewModelBase, IDialogHost
     public ObservableCollection<ReturnHistoryRow> ReturnHistory { get; } = new();
 
     /// <summary>Return records for an invoiced order — fed into the delivery-receipt
-    /// reprint's credit-back back-page (PR 7361). Kept alongside <see cref="ReturnHistory"/>
+    /// reprint's credit-back back-page. Kept alongside <see cref="ReturnHistory"/>
     /// (which is UI-only) so the reprint path doesn't have to reconstruct them from display
     /// rows; cleared by <see cref="ResetDetail"/>.</summary>
     private readonly List<OrderReturnRecord> _returnRecords = new();
@@ -126,7 +126,7 @@ public class TransactionDetailViewModel : ViewModelBase, IDialogHost
     }
 
     // The operator's own permission set, gating each action button — the user
-    // endpoint already returns it, so no extra call (spec §4.5).
+    // endpoint already returns it, so no extra call.
     private bool CanReturn => _user.HasPermission("orders.return");
     private bool CanReturnPos => _user.HasPermission("pos.transactions.return");
     private bool CanVoidInvoice => _user.HasPermission("invoices.void");
@@ -185,7 +185,7 @@ public class TransactionDetailViewModel : ViewModelBase, IDialogHost
     public string DetailDiscountText { get => _detailDiscountText; private set => SetProperty(ref _detailDiscountText, value); }
     public string DetailCreatedBy { get => _detailCreatedBy; private set => SetProperty(ref _detailCreatedBy, value); }
 
-    /// <summary>SC/PWD when the sale has a seeded DiscountType (§12.8), else Discount —
+    /// <summary>SC/PWD when the sale has a seeded DiscountType, else Discount —
     /// the detail summary reads the same as the printed receipt.</summary>
     public string DetailDiscountLabel { get => _detailDiscountLabel; private set => SetProperty(ref _detailDiscountLabel, value); }
     public bool HasDetailDiscount { get => _hasDetailDiscount; private set => SetProperty(ref _hasDetailDiscount, value); }
@@ -211,7 +211,7 @@ public class TransactionDetailViewModel : ViewModelBase, IDialogHost
     /// </summary>
     public async Task OpenAsync(SalesTransaction txn)
     {
-        // An invoiced order gets its own page (spec §4.5).
+        // An invoiced order gets its own page.
         if (OrderDetailRequested is not null && OpensOrderPage(txn))
         {
             // The id is non-null here because OpensOrderPage rejected a null or empty id.
@@ -343,7 +343,7 @@ public class TransactionDetailViewModel : ViewModelBase, IDialogHost
         HasDetailDiscount = t.DiscountAmount > 0;
         DetailTotalText = Money(t.TotalAmount);
         // A POS sale paid with credit notes: the amount applied is part of the
-        // TotalAmount above, shown as its own reference row (PR 7415).
+        // TotalAmount above, shown as its own reference row.
         foreach (CreditNoteApplication ca in t.CreditNoteApplications)
             DetailPayments.Add(new TransactionAmountRow(
                 ca.CreditNote?.CreditNoteNo is { Length: > 0 } cnNo ? $"Credit note {cnNo}" : "Credit note",
@@ -370,7 +370,7 @@ public class TransactionDetailViewModel : ViewModelBase, IDialogHost
         DetailDiscountText = Money(o.DiscountAmount);
         DetailDiscountLabel = "Discount";
         // Order detail doesn't carry an item-discount breakdown — at most the order-wide
-        // discount shows, which is the same on every line and not the AR-4.13 signal.
+        // discount shows, which is the same on every line and not a per-line discount.
         string? ordercashier = o.CreatedBy?.FullName;
         DetailCreatedBy = ordercashier is { Length: > 0 } ? $"Created by {ordercashier}" : "";
         HasDetailDiscount = o.DiscountAmount > 0;
@@ -400,7 +400,7 @@ public class TransactionDetailViewModel : ViewModelBase, IDialogHost
         RaiseVoidState();
     }
 
-    /// <summary>Fills the return-history section (spec §11.14). The fetch is skipped
+    /// <summary>Fills the return-history section. The fetch is skipped
     /// when the return status alone rules out any history.
     /// </summary>
     private System.Threading.Tasks.Task LoadReturnHistoryAsync(Order order, CancellationToken ct)
@@ -448,7 +448,7 @@ public class TransactionDetailViewModel : ViewModelBase, IDialogHost
         }
     }
 
-    // ---- action gating (spec §4.5 + ride-out F-4) ----
+    // ---- action gating ----
 
     /// <summary>The two states in which an invoice can't be voided — the invoice has
     /// already been voided or never finalized.
@@ -458,7 +458,7 @@ public class TransactionDetailViewModel : ViewModelBase, IDialogHost
            || string.Equals(status, "draft", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>True when the order has at least one recorded return — voiding such an
-    /// order would strand the return (spec §4.5 suggests a return instead).
+    /// order would strand the return (a return is suggested instead).
     /// </summary>
     private static bool HasReturns(string? returnStatus)
         => string.Equals(returnStatus, "partially_returned", StringComparison.OrdinalIgnoreCase)
@@ -716,7 +716,7 @@ public class TransactionDetailViewModel : ViewModelBase, IDialogHost
 
     public bool HasReprintStatus => !string.IsNullOrEmpty(_reprintStatus);
 
-    /// <summary>Picks which pages of a multi-page invoice's form print (item 12).
+    /// <summary>Picks which pages of a multi-page invoice's form print.
     /// Null when the form is a single page — Print form prints immediately then.
     /// </summary>
     public FormPagePickerViewModel? FormPagePicker
@@ -878,7 +878,7 @@ public class TransactionDetailViewModel : ViewModelBase, IDialogHost
         {
             if (delivery is not null)
             {
-                // Per-print head off the head on the delivery receipt (PR 7361).
+                // Per-print head off the head on the delivery receipt.
                 DeliveryReceiptModel doc = headerChoice is { } h && !h
                     ? delivery with { ShowHeader = false, ShowBirNotice = false }
                     : delivery;

@@ -37,7 +37,7 @@ public class PosProduct
     public decimal? PurchasePackSize { get; set; }
 
     /// <summary>
-    /// Usable stock where it lives on its own, i.e. non-tracked products (LIVE #4);
+    /// Usable stock where it lives on its own, i.e. non-tracked products;
     /// tracked products carry each batch's <see cref="PosBatch.RemainingQuantity"/>
     /// instead until the pool ids below land. Online catalogs only.
     /// </summary>
@@ -204,7 +204,7 @@ public class PosBatch
 }
 
 /// <summary>
-/// Offline R5c FEFO materialization: POST …/products/{productId}/batches/resolve answer.
+/// Offline FEFO batch resolution: POST …/products/{productId}/batches/resolve answer.
 /// The server finds the earliest-expiring open-covering batch (or records a typed opening
 /// stock adjustment when none exists) — so the mirror, and every unadjusted mode, carries
 /// the canonical lot; a tenant setting flips the same call to "Stock needed".
@@ -287,7 +287,7 @@ public class PosTerminal
 
     // --- Read-only online status (server: /pos/terminals?status=1) — offline
     //     PATCH pushes overwrite them on every sweep; offline there is no status
-    //     and the UI says exactly that (honest about data, LIVE #9). ---
+    //     and the UI says exactly that (honest about data). ---
 
     [JsonIgnore]
     public bool IsInUse { get; set; }
