@@ -1,7 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using DpProp = System.Windows.DependencyProperty;
-using DpMeta = System.Windows.PropertyMetadata;
 
 namespace Seldarix.Terminal.App.Controls;
 
@@ -11,15 +9,15 @@ public partial class StatusBadge : UserControl
     /// <summary>
     /// Defaults to an empty string rather than null so the bound label text never receives null.
     /// </summary>
-    public static readonly DpProp LabelProperty =
-        DpProp.Register("Label", typeof(string), typeof(StatusBadge), new DpMeta(""));
+    public static readonly DependencyProperty LabelProperty =
+        DependencyProperty.Register("Label", typeof(string), typeof(StatusBadge), new PropertyMetadata(""));
     /// <summary>
     /// Every change runs ApplyToken, so the colours follow the token without any extra wiring in
     /// XAML.
     /// </summary>
-    public static readonly DpProp TokenProperty =
-        DpProp.Register("Token", typeof(string), typeof(StatusBadge),
-            new DpMeta("", (d, _) => ((StatusBadge)d).ApplyToken()));
+    public static readonly DependencyProperty TokenProperty =
+        DependencyProperty.Register("Token", typeof(string), typeof(StatusBadge),
+            new PropertyMetadata("", (d, _) => ((StatusBadge)d).ApplyToken()));
 
     public StatusBadge()
     {

@@ -1,7 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using DpProp = System.Windows.DependencyProperty;
-using DpMeta = System.Windows.PropertyMetadata;
 
 namespace Seldarix.Terminal.App.Controls;
 
@@ -15,16 +13,16 @@ public partial class Toast : UserControl
     /// Two-way by default, so clearing the message from inside the control writes the empty string
     /// back to the view model.
     /// </summary>
-    public static readonly DpProp MessageProperty =
-        DpProp.Register("Message", typeof(string), typeof(Toast),
+    public static readonly DependencyProperty MessageProperty =
+        DependencyProperty.Register("Message", typeof(string), typeof(Toast),
             new FrameworkPropertyMetadata("", FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
 
     /// <summary>
     /// Defaults to Error, so a toast with no severity set is shown as an error.
     /// </summary>
-    public static readonly DpProp SeverityProperty =
-        DpProp.Register("Severity", typeof(ToastSeverity), typeof(Toast),
-            new DpMeta(ToastSeverity.Error));
+    public static readonly DependencyProperty SeverityProperty =
+        DependencyProperty.Register("Severity", typeof(ToastSeverity), typeof(Toast),
+            new PropertyMetadata(ToastSeverity.Error));
 
     public Toast()
     {

@@ -1,12 +1,5 @@
 using System.Windows;
 using Seldarix.Terminal.Core.Printing;
-using PrintBorder = System.Windows.Controls.Border;
-using PrintDocument = System.Windows.Documents.FlowDocument;
-using PrintOrientation = System.Printing.PageOrientation;
-using PrintPanel = System.Windows.Controls.StackPanel;
-using PrintParagraph = System.Windows.Documents.Paragraph;
-using PrintText = System.Windows.Documents.Run;
-using PrintTextBlock = System.Windows.Controls.TextBlock;
 
 namespace Seldarix.Terminal.App.Services;
 
