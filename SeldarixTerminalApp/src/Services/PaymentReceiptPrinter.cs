@@ -8,7 +8,6 @@ using Seldarix.Terminal.Core.Api;
 using Seldarix.Terminal.Core.Formatting;
 using Seldarix.Terminal.Core.Printing;
 
-using D = DeliveryReceiptPrinter;
 
 /// <summary>
 /// Prints a payment acknowledgement slip on the profile's Windows printer, laid out with the
@@ -21,7 +20,7 @@ public class PaymentReceiptPrinter : IPaymentReceiptPrinter
         if (string.IsNullOrWhiteSpace(profile.WindowsPrinter)) return false;
         try
         {
-            D.Send(profile, "Payment Acknowledgement " + model.Receipt.Number,
+            DeliveryReceiptPrinter.Send(profile, "Payment Acknowledgement " + model.Receipt.Number,
                 (width, height) => BuildDocument(model, width, height));
             return true;
         }
@@ -46,31 +45,31 @@ public class PaymentReceiptPrinter : IPaymentReceiptPrinter
         doc.Blocks.Add(new Paragraph(new Run(c.Name ?? "")) { FontSize = 20, FontWeight = FontWeights.Bold, Margin = new Thickness(0) });
         foreach (var line in new[] { c.Address, Join("Tel. ", c.Phone), c.Email, Join("TIN ", c.Tin) })
             if (!string.IsNullOrWhiteSpace(line)) doc.Blocks.Add(Small(line));
-        doc.Blocks.Add(new Paragraph(new Run(D.Tracked("PAYMENT ACKNOWLEDGEMENT")))
+        doc.Blocks.Add(new Paragraph(new Run(DeliveryReceiptPrinter.Tracked("PAYMENT ACKNOWLEDGEMENT")))
         {
             FontSize = 16, FontWeight = FontWeights.Bold, TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 16, 0, 0)
         });
-        doc.Blocks.Add(D.ThickRule());
+        doc.Blocks.Add(DeliveryReceiptPrinter.ThickRule());
 
         var r = m.Receipt;
         var cu = m.Customer;
-        doc.Blocks.Add(D.TwoColLine("Receipt no.", r.Number ?? "", 11.5, FontWeights.SemiBold, 10));
-        doc.Blocks.Add(D.TwoColLine("Date paid", DateFmt.Date(r.PaidAt) + (string.IsNullOrEmpty(r.PaidAtTime) ? "" : " " + r.PaidAtTime), 11.5, FontWeights.Normal, 2));
-        doc.Blocks.Add(D.TwoColLine("Received from", cu.Name ?? "", 11.5, FontWeights.Normal, 2));
+        doc.Blocks.Add(DeliveryReceiptPrinter.TwoColLine("Receipt no.", r.Number ?? "", 11.5, FontWeights.SemiBold, 10));
+        doc.Blocks.Add(DeliveryReceiptPrinter.TwoColLine("Date paid", DateFmt.Date(r.PaidAt) + (string.IsNullOrEmpty(r.PaidAtTime) ? "" : " " + r.PaidAtTime), 11.5, FontWeights.Normal, 2));
+        doc.Blocks.Add(DeliveryReceiptPrinter.TwoColLine("Received from", cu.Name ?? "", 11.5, FontWeights.Normal, 2));
         foreach (var (label, value) in new[] { ("Address", cu.Address), ("Phone", cu.Phone), ("TIN", cu.Tin),
                      ("Method", r.Method), ("Reference", r.Reference), ("Received by", r.ReceivedBy) })
-            if (!string.IsNullOrWhiteSpace(value)) doc.Blocks.Add(D.TwoColLine(label, value, 11.5, FontWeights.Normal, 2));
-        if (r.CashAmount != 0) doc.Blocks.Add(D.TwoColLine("Cash", Money(r.CashAmount), 11.5, FontWeights.Normal, 2));
+            if (!string.IsNullOrWhiteSpace(value)) doc.Blocks.Add(DeliveryReceiptPrinter.TwoColLine(label, value, 11.5, FontWeights.Normal, 2));
+        if (r.CashAmount != 0) doc.Blocks.Add(DeliveryReceiptPrinter.TwoColLine("Cash", Money(r.CashAmount), 11.5, FontWeights.Normal, 2));
         foreach (var cn in r.CreditNotes)
-            doc.Blocks.Add(D.TwoColLine("Credit note " + cn.Number, Money(cn.Amount), 11.5, FontWeights.Normal, 2));
-        doc.Blocks.Add(D.TwoColLine("AMOUNT RECEIVED", Money(r.Amount), 14, FontWeights.Bold, 8));
+            doc.Blocks.Add(DeliveryReceiptPrinter.TwoColLine("Credit note " + cn.Number, Money(cn.Amount), 11.5, FontWeights.Normal, 2));
+        doc.Blocks.Add(DeliveryReceiptPrinter.TwoColLine("AMOUNT RECEIVED", Money(r.Amount), 14, FontWeights.Bold, 8));
         var words = r.CashInWords ?? r.AmountInWords;
         if (!string.IsNullOrWhiteSpace(words)) doc.Blocks.Add(Small(words));
 
         if (m.Allocations.Count > 0)
         {
             doc.Blocks.Add(new Paragraph { Margin = new Thickness(0, 14, 0, 0) });
-            doc.Blocks.Add(D.SectionHead("APPLIED TO", D.Micro));
+            doc.Blocks.Add(DeliveryReceiptPrinter.SectionHead("APPLIED TO", DeliveryReceiptPrinter.Micro));
             doc.Blocks.Add(Grid(new[] { "Invoice", "Issued", "Due", "Invoice total", "Paid before", "Applied", "Balance" },
                 m.Allocations.Select(a => new[]
                 {
@@ -79,13 +78,13 @@ public class PaymentReceiptPrinter : IPaymentReceiptPrinter
                 })));
         }
 
-        doc.Blocks.Add(D.TwoColLine("Account balance before", Money(m.Account.BalanceBefore), 11.5, FontWeights.Normal, 14));
-        doc.Blocks.Add(D.TwoColLine("Account balance after", Money(m.Account.BalanceAfter), 11.5, FontWeights.SemiBold, 2));
+        doc.Blocks.Add(DeliveryReceiptPrinter.TwoColLine("Account balance before", Money(m.Account.BalanceBefore), 11.5, FontWeights.Normal, 14));
+        doc.Blocks.Add(DeliveryReceiptPrinter.TwoColLine("Account balance after", Money(m.Account.BalanceAfter), 11.5, FontWeights.SemiBold, 2));
 
         if (m.OpenInvoices.Count > 0)
         {
             doc.Blocks.Add(new Paragraph { Margin = new Thickness(0, 14, 0, 0) });
-            doc.Blocks.Add(D.SectionHead("OPEN INVOICES", D.Micro));
+            doc.Blocks.Add(DeliveryReceiptPrinter.SectionHead("OPEN INVOICES", DeliveryReceiptPrinter.Micro));
             doc.Blocks.Add(Grid(new[] { "Invoice", "Due", "Balance" },
                 m.OpenInvoices.Select(o => new[] { o.InvoiceNumber ?? "", DateFmt.Date(o.DueAt), Money(o.Balance) })));
         }
@@ -102,12 +101,12 @@ public class PaymentReceiptPrinter : IPaymentReceiptPrinter
         foreach (var _ in heads) table.Columns.Add(new TableColumn());
         TableRowGroup group = new();
         TableRow head = new();
-        for (int i = 0; i < heads.Length; i++) head.Cells.Add(D.HeadCell(heads[i], i > 0));
+        for (int i = 0; i < heads.Length; i++) head.Cells.Add(DeliveryReceiptPrinter.HeadCell(heads[i], i > 0));
         group.Rows.Add(head);
         foreach (var cells in rows)
         {
             TableRow row = new();
-            for (int i = 0; i < cells.Length; i++) row.Cells.Add(D.BodyCell(cells[i], i > 0));
+            for (int i = 0; i < cells.Length; i++) row.Cells.Add(DeliveryReceiptPrinter.BodyCell(cells[i], i > 0));
             group.Rows.Add(row);
         }
         table.RowGroups.Add(group);

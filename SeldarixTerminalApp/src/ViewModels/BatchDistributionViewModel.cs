@@ -319,9 +319,9 @@ public sealed class BatchDistributionViewModel : ViewModelBase, IDialogHost
             Timeline.Add(new BatchTimelineEvent("Last distributed",
                 DateFmt.Date(last.DistributedAt?.ToLocalTime(), "—")
                 + " · " + (last.RecipientName ?? "—"), "normal"));
-        if (t.Recall is { } trr)
+        if (t.Recall is { } recall)
             Timeline.Add(new BatchTimelineEvent("Recalled",
-                trr.RecalledAt is { } ra ? DateFmt.DateTime(ra) : "", "red"));
+                recall.RecalledAt is { } ra ? DateFmt.DateTime(ra) : "", "red"));
         if (b.ExpiryDate is { } ed)
         {
             // Months and years here are approximations of 30 and 365 days. For example, 400 days

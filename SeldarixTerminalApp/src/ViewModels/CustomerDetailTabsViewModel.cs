@@ -37,11 +37,11 @@ internal static class CustFmt
 /// </summary>
 public class CustomerInfoTabViewModel : CustomerTabBase
 {
-    private readonly Customer _c;
+    private readonly Customer _customer;
 
     public CustomerInfoTabViewModel(Customer c, bool advanced, bool showPriceLevels)
     {
-        _c = c;
+        _customer = c;
         Advanced = advanced;
         ShowPriceLevels = showPriceLevels;
     }
@@ -52,44 +52,44 @@ public class CustomerInfoTabViewModel : CustomerTabBase
 
     public bool ShowPriceLevels { get; }
 
-    public string CustomerNo => _c.CustomerNo ?? "—";
+    public string CustomerNo => _customer.CustomerNo ?? "—";
     /// <summary>
     /// Capitalizes only the first letter. For example, "business" becomes "Business"; the rest is
     /// left unchanged.
     /// </summary>
-    public string TypeText => !string.IsNullOrWhiteSpace(_c.Type) ? char.ToUpperInvariant(_c.Type[0]) + _c.Type[1..] : "—";
-    public string Phone => Dash(_c.Phone);
-    public string Email => Dash(_c.Email);
-    public string Mobile => Dash(_c.Mobile);
+    public string TypeText => !string.IsNullOrWhiteSpace(_customer.Type) ? char.ToUpperInvariant(_customer.Type[0]) + _customer.Type[1..] : "—";
+    public string Phone => Dash(_customer.Phone);
+    public string Email => Dash(_customer.Email);
+    public string Mobile => Dash(_customer.Mobile);
     /// <summary>
     /// Falls back to TaxId when Tin is blank.
     /// </summary>
-    public string Tin => Dash(string.IsNullOrWhiteSpace(_c.Tin) ? _c.TaxId : _c.Tin);
-    public string LtoLicenseNo => Dash(_c.FdaLicenseNo);
+    public string Tin => Dash(string.IsNullOrWhiteSpace(_customer.Tin) ? _customer.TaxId : _customer.Tin);
+    public string LtoLicenseNo => Dash(_customer.FdaLicenseNo);
 
     /// <summary>Full label of the preferred price level, or Default.</summary>
-    public string PriceLevel => _c.PreferredPriceLevel?.Name ?? "Default";
+    public string PriceLevel => _customer.PreferredPriceLevel?.Name ?? "Default";
 
-    public string Notes => Dash(_c.Notes);
+    public string Notes => Dash(_customer.Notes);
 
-    public string Outstanding => CustFmt.Money(_c.OutstandingBalance ?? _c.CurrentBalance);
-    public string AvailableCredit => CustFmt.Money(_c.AvailableCredit);
+    public string Outstanding => CustFmt.Money(_customer.OutstandingBalance ?? _customer.CurrentBalance);
+    public string AvailableCredit => CustFmt.Money(_customer.AvailableCredit);
     /// <summary>
     /// Any limit that is zero, negative or missing reads "No limit".
     /// </summary>
-    public string CreditLimit => _c.CreditLimit is > 0 ? CustFmt.Money(_c.CreditLimit) : "No limit";
+    public string CreditLimit => _customer.CreditLimit is > 0 ? CustFmt.Money(_customer.CreditLimit) : "No limit";
 
-    public string PaymentTerms => CustomerDetailViewModel.TermsLabel(_c.PaymentTerms);
+    public string PaymentTerms => CustomerDetailViewModel.TermsLabel(_customer.PaymentTerms);
 
-    public string AgingCurrent => CustFmt.Money(_c.Aging?.Current);
-    public string Aging31 => CustFmt.Money(_c.Aging?.Days31);
-    public string Aging61 => CustFmt.Money(_c.Aging?.Days61);
-    public string Aging91 => CustFmt.Money(_c.Aging?.Days91);
+    public string AgingCurrent => CustFmt.Money(_customer.Aging?.Current);
+    public string Aging31 => CustFmt.Money(_customer.Aging?.Days31);
+    public string Aging61 => CustFmt.Money(_customer.Aging?.Days61);
+    public string Aging91 => CustFmt.Money(_customer.Aging?.Days91);
 
-    public GridLength AgingCurrentWeight => CustFmt.Weight(_c.Aging?.Current);
-    public GridLength Aging31Weight => CustFmt.Weight(_c.Aging?.Days31);
-    public GridLength Aging61Weight => CustFmt.Weight(_c.Aging?.Days61);
-    public GridLength Aging91Weight => CustFmt.Weight(_c.Aging?.Days91);
+    public GridLength AgingCurrentWeight => CustFmt.Weight(_customer.Aging?.Current);
+    public GridLength Aging31Weight => CustFmt.Weight(_customer.Aging?.Days31);
+    public GridLength Aging61Weight => CustFmt.Weight(_customer.Aging?.Days61);
+    public GridLength Aging91Weight => CustFmt.Weight(_customer.Aging?.Days91);
 
     private static string Dash(string? s) => string.IsNullOrWhiteSpace(s) ? "—" : s!;
 }

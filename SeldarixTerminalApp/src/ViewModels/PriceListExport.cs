@@ -85,7 +85,7 @@ public static class PriceListExport
         // Materialised once because the products are enumerated twice, for the rows and for the
         // count in the header line.
         var productList = products.ToList();
-        var priceHeads = string.Concat(tiers.Select(t => $"<th class=\"num\">{H(t.Name)}</th>"));
+        var priceHeads = string.Concat(tiers.Select(t => $"<th class=\"num\">{HtmlEscape(t.Name)}</th>"));
         string baseHead = includeBasePrice ? "<th class=\"num\">Selling Price</th>" : "";
         var rows = new StringBuilder();
         foreach (var line in Flatten(productList))
@@ -93,8 +93,8 @@ public static class PriceListExport
             if (line.IsHeader)
             {
                 // Multi-variant product: one header row carrying the shared tier prices, then its variants.
-                rows.Append($"<tr class=\"grp\"><td colspan=\"2\" class=\"prod\">{H(line.Name)}</td>")
-                    .Append($"<td class=\"cat\">{H(line.Category)}</td>")
+                rows.Append($"<tr class=\"grp\"><td colspan=\"2\" class=\"prod\">{HtmlEscape(line.Name)}</td>")
+                    .Append($"<td class=\"cat\">{HtmlEscape(line.Category)}</td>")
                     .Append(includeBasePrice ? "<td></td>" : "")
                     .Append(TierCells(line.TierPrices))
                     .Append("</tr>");
@@ -105,17 +105,17 @@ public static class PriceListExport
             var baseCell = includeBasePrice
                 ? $"<td class=\"num\">{(line.Price is decimal bp ? Php(bp) : "—")}</td>"
                 : "";
-            rows.Append($"<tr><td class=\"sku\">{H(line.Barcode)}</td>")
-                .Append($"<td class=\"{nameCls}\">{H(displayName)}</td>")
-                .Append($"<td class=\"cat\">{H(line.Category)}</td>")
+            rows.Append($"<tr><td class=\"sku\">{HtmlEscape(line.Barcode)}</td>")
+                .Append($"<td class=\"{nameCls}\">{HtmlEscape(displayName)}</td>")
+                .Append($"<td class=\"cat\">{HtmlEscape(line.Category)}</td>")
                 .Append(baseCell)
                 .Append(TierCells(line.TierPrices))
                 .Append("</tr>");
         }
         // The timestamp uses the en-PH culture, matching the peso amounts, regardless of the
         // machine's culture.
-        var generated = $"Generated: {H(DateTime.Now.ToString("g", CultureInfo.GetCultureInfo("en-PH")))}";
-        var headerPart = string.IsNullOrWhiteSpace(headerName) ? "" : $" &nbsp;·&nbsp; {H(headerName)}";
+        var generated = $"Generated: {HtmlEscape(DateTime.Now.ToString("g", CultureInfo.GetCultureInfo("en-PH")))}";
+        var headerPart = string.IsNullOrWhiteSpace(headerName) ? "" : $" &nbsp;·&nbsp; {HtmlEscape(headerName)}";
         // The count is of products, not printed rows, so variants do not add to it.
         var meta = $"{generated}{headerPart} &nbsp;·&nbsp; {productList.Count} product{(productList.Count != 1 ? "s" : "")}";
         // B&W report: product cells wrap but the SKU column never does (so the barcode stays on one line);
@@ -151,7 +151,7 @@ public static class PriceListExport
     /// <summary>
     /// Ampersand is replaced first; doing it later would double-escape the entities just inserted.
     /// </summary>
-    private static string H(string s) => (s ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
+    private static string HtmlEscape(string s) => (s ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
     /// <summary>
     /// Thousands separators are added, e.g. 1234.5 becomes ₱1,234.50.
     /// </summary>

@@ -37,7 +37,7 @@ public sealed class SearchRowVm : ViewModelBase
         HasStatus = Status.Length > 0;
         // The tone is matched on a lowercased copy, so the casing of the API's status text does
         // not matter.
-        StatusTone = Tone4(stRaw.ToLowerInvariant());
+        StatusTone = ToneFor(stRaw.ToLowerInvariant());
     }
 
     public string Type { get; }      // order / product / customer — drives graph focus + CEL
@@ -67,7 +67,7 @@ public sealed class SearchRowVm : ViewModelBase
 
     // ---------------- Status tone (React SearchRow.statusTone) ----------------
 
-    private static string Tone4(string s)
+    private static string ToneFor(string s)
     {
         // The order of these checks matters. "unpaid" contains "paid" and would land on "ok" if
         // this came before the "warn" check. "cancelled" is caught here before anything else.

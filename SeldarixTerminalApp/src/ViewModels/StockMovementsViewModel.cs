@@ -550,8 +550,8 @@ public sealed class StockMovementRow
 
         ProductName = string.IsNullOrWhiteSpace(m.Product?.Name) ? "—" : m.Product!.Name!;
         // The barcode is preferred over the SKU whenever it is present.
-        var sky = string.IsNullOrWhiteSpace(m.Product?.Barcode) ? m.Product?.Sku : m.Product!.Barcode;
-        Sku = sky?.Trim() ?? "";
+        var barcodeOrSku = string.IsNullOrWhiteSpace(m.Product?.Barcode) ? m.Product?.Sku : m.Product!.Barcode;
+        Sku = barcodeOrSku?.Trim() ?? "";
         HasSku = Sku.Length > 0;
 
         VariantName = m.Variant?.Name?.Trim() ?? "";

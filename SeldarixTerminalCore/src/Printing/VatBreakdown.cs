@@ -62,7 +62,7 @@ public static class VatBreakdown
                 LessDiscount: invoice.DiscountAmount, LessWht: null, TotalDue: totalSales);
         }
 
-        decimal vat2 = 0m, vatable2 = 0m, zero2 = 0m, exempt2 = 0m;
+        decimal vatSum = 0m, vatableSum = 0m, zeroRatedSum = 0m, exemptSum = 0m;
 
         foreach (var item in invoice.Items)
         {
@@ -76,40 +76,40 @@ public static class VatBreakdown
             if (taxAmt > 0m)
             {
                 // Explicit non-zero line tax amount wins.
-                vatable2 += lineTotal;
-                vat2 += taxAmt;
+                vatableSum += lineTotal;
+                vatSum += taxAmt;
             }
             else if (taxClass == "zero_rated")
             {
-                zero2 += lineTotal;
+                zeroRatedSum += lineTotal;
             }
             else if (taxClass == "vat_exempt")
             {
-                exempt2 += lineTotal;
+                exemptSum += lineTotal;
             }
             else if (vatInclusive)
             {
                 // VAT-inclusive store: reverse-compute.
                 var vatablePart = R2(lineTotal / VatMultiplier);
-                vatable2 += vatablePart;
-                vat2 += R2(lineTotal - vatablePart);
+                vatableSum += vatablePart;
+                vatSum += R2(lineTotal - vatablePart);
             }
             else
             {
                 // Default: treat as vatable amount.
-                vatable2 += lineTotal;
+                vatableSum += lineTotal;
             }
         }
 
         // The totals are rounded only after every line has been added.
-        vat2 = R2(vat2);
-        vatable2 = R2(vatable2);
-        zero2 = R2(zero2);
-        exempt2 = R2(exempt2);
+        vatSum = R2(vatSum);
+        vatableSum = R2(vatableSum);
+        zeroRatedSum = R2(zeroRatedSum);
+        exemptSum = R2(exemptSum);
 
         return new VatBreakdownResult(
-            VatableSales: vatable2, Vat: vat2, ZeroRated: zero2, VatExempt: exempt2,
-            TotalSales: totalSales, LessVat: vat2, NetOfVat: R2(totalSales - vat2),
+            VatableSales: vatableSum, Vat: vatSum, ZeroRated: zeroRatedSum, VatExempt: exemptSum,
+            TotalSales: totalSales, LessVat: vatSum, NetOfVat: R2(totalSales - vatSum),
             LessDiscount: invoice.DiscountAmount, LessWht: null, TotalDue: totalSales);
     }
 
