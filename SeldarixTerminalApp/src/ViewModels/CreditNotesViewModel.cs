@@ -49,9 +49,7 @@ public sealed class CreditNotesViewModel : ViewModelBase, IDialogHost
         ];
         foreach (var opt in StatusOptions)
         {
-            // Each option's command picks that option's own key.
-            var captured = opt;
-            captured.PickCommand = new RelayCommand(_ => PickStatus(captured.Key));
+            opt.PickCommand = new RelayCommand(_ => PickStatus(opt.Key));
         }
 
         ReasonOptions = [new StatusFilterOption("", "All Reasons")];
@@ -61,8 +59,7 @@ public sealed class CreditNotesViewModel : ViewModelBase, IDialogHost
         }
         foreach (var opt in ReasonOptions)
         {
-            var captured = opt;
-            captured.PickCommand = new RelayCommand(_ => PickReason(captured.Key));
+            opt.PickCommand = new RelayCommand(_ => PickReason(opt.Key));
         }
 
         RefreshFilterSelected();

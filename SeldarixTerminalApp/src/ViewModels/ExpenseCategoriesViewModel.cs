@@ -127,9 +127,7 @@ public class ExpenseCategoriesViewModel : ViewModelBase, IDialogHost
         foreach (var p in show)
         {
             if (prev is { } q && p - q > 1) Pages.Add(PagerPage.Ellipsis());
-            // Each page's command captures its own copy of the number, not the loop variable.
-            var n = p;
-            Pages.Add(new PagerPage(n, n == cur, new RelayCommand(_ => GoToPage(n))));
+            Pages.Add(new PagerPage(p, p == cur, new RelayCommand(_ => GoToPage(p))));
             prev = p;
         }
     }

@@ -49,17 +49,15 @@ public sealed class ExpiryTrackingViewModel : ViewModelBase, IDialogHost
             new("", "All (≤ 90 days + expired)"), new("expired", "Expired"), new("critical", "Expiring ≤ 7 days"),
             new("warning", "Expiring ≤ 30 days"), new("monitor", "Expiring ≤ 90 days"),
         };
-        foreach (var o in UrgencyOptions)
+        foreach (var opt in UrgencyOptions)
         {
-            var opt = o;
             opt.PickCommand = new RelayCommand(_ => PickUrgency(opt.Key));
         }
         RefreshUrgencySelected();
 
         WarehouseOptions = new ObservableCollection<CategoryFilterOption> { new("", "All warehouses") };
-        foreach (var o in WarehouseOptions)
+        foreach (var opt in WarehouseOptions)
         {
-            var opt = o;
             opt.PickCommand = new RelayCommand(_ => PickWarehouse(opt.Id));
         }
 
@@ -67,9 +65,8 @@ public sealed class ExpiryTrackingViewModel : ViewModelBase, IDialogHost
         {
             new("", "All statuses"), new("pending", "Pending Approval"), new("approved", "Approved"), new("declined", "Declined"),
         };
-        foreach (var o in StatusOptions)
+        foreach (var opt in StatusOptions)
         {
-            var opt = o;
             opt.PickCommand = new RelayCommand(_ => PickStatus(opt.Key));
         }
         RefreshStatusSelected();
@@ -79,9 +76,8 @@ public sealed class ExpiryTrackingViewModel : ViewModelBase, IDialogHost
             new("", "All reasons"), new("expired", "Expired"), new("near_expiry", "Near Expiry"), new("damaged", "Damaged"),
             new("contaminated", "Contaminated"), new("recalled", "Product Recall"), new("other", "Other"),
         };
-        foreach (var o in ReasonOptions)
+        foreach (var opt in ReasonOptions)
         {
-            var opt = o;
             opt.PickCommand = new RelayCommand(_ => PickReason(opt.Id));
         }
         RefreshReasonSelected();

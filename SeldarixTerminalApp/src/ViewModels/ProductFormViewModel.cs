@@ -19,16 +19,13 @@ public partial class ProductFormViewModel : ViewModelBase
         SaveAndAddCommand = new RelayCommand(async _ => await SaveAsync(true), _ => !IsSaving && !IsLoading);
         CancelCommand = new RelayCommand(_ => Cancelled?.Invoke());
 
-        foreach (var c in TypeChoices)
+        foreach (var choice in TypeChoices)
         {
-            // The copy gives each command its own element to capture.
-            var choice = c;
             choice.SelectCommand = new RelayCommand(_ => SelectType(choice.Value));
         }
 
-        foreach (var c in TaxChoices)
+        foreach (var choice in TaxChoices)
         {
-            var choice = c;
             choice.SelectCommand = new RelayCommand(_ => TaxClass = choice.Value);
         }
 

@@ -403,7 +403,7 @@ public class SalesReportTabViewModel : ReportTabViewModel, IDialogHost
 
         // Y-axis labels: max … 0 (5 rows); X-axis: up to 7 sampled period labels.
         for (int k = 0; k < 5; k++)
-            ChartYLabels.Add(MoneyShort(max * (decimal)(4 - k) / 4m));
+            ChartYLabels.Add(MoneyShort(max * (4 - k) / 4m));
         int labelCount = Math.Min(7, points.Count);
         for (int k = 0; k < labelCount; k++)
         {

@@ -55,10 +55,8 @@ public sealed class StockMovementsViewModel : ViewModelBase
             new("transfer_in", "Transfer In"),
             new("transfer_out", "Transfer Out"),
         };
-        foreach (var opt in typeOptions)
+        foreach (var option in typeOptions)
         {
-            // The lambda captures this option, so each command picks its own key.
-            var option = opt;
             option.PickCommand = new RelayCommand(_ => PickType(option.Key));
         }
         TypeOptions = typeOptions;
@@ -68,9 +66,8 @@ public sealed class StockMovementsViewModel : ViewModelBase
         {
             new("", "All warehouses"),
         };
-        foreach (var opt in warehouseOptions)
+        foreach (var option in warehouseOptions)
         {
-            var option = opt;
             option.PickCommand = new RelayCommand(_ => PickWarehouse(option.Id));
         }
         WarehouseOptions = warehouseOptions;

@@ -940,15 +940,12 @@ public class TransactionsViewModel : ViewModelBase, IDialogHost
                 if (!fromOrder)
                     picker.HeaderChoiceNote = "Off prints the receipt with no company or branch name at the top.";
             }
-            // The transaction is copied to a local so the Confirmed closure holds this exact
-            // receipt even if the selection changes before the user confirms.
-            var capturedTxn = receiptTxn;
             picker.Confirmed = profile =>
             {
                 PrinterPicker = null;
                 // The header choice is passed only when the picker offered it. Null tells the
                 // receipt service to use its own header setting.
-                Dispatch(capturedTxn, delivery, isCash, profile,
+                Dispatch(receiptTxn, delivery, isCash, profile,
                     offerHeaderChoice ? picker.IncludeHeader : null);
             };
             picker.Skipped = () =>

@@ -323,8 +323,7 @@ public sealed class PosPinFormViewModel : UserFormBase
         {
             // The value is always rewritten and announced even when unchanged, so the text box
             // snaps back to the cleaned digits: typing "12a3" leaves "123".
-            var digits = DigitsOnly(value);
-            _pin = digits;
+            _pin = DigitsOnly(value);
             OnPropertyChanged(nameof(Pin));
             OnPropertyChanged(nameof(ConfirmError));
             OnPropertyChanged(nameof(HasConfirmError));
