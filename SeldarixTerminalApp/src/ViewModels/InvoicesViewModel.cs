@@ -101,7 +101,7 @@ public sealed class InvoicesViewModel : PagedListBase {
         OnPropertyChanged(nameof(IsEmpty));
         try {
             var status = StatusFilter.SelectedKey;
-            var page = await _api.ListInvoicesAsync(_searchText, status.Length == 0 ? null : status, Page, 15, ct);
+            var page = await _api.ListInvoicesAsync(_searchText, status.Length == 0 ? null : status, Page, PageSize, ct);
             // A cancelled, superseded search must not replace rows that a newer query has loaded.
             if (ct.IsCancellationRequested) return;
             Rows.Clear();

@@ -61,7 +61,7 @@ public sealed class PosSessionsViewModel : PagedListBase, IDialogHost
         try
         {
             var status = StatusFilter.SelectedKey;
-            var page = await _api.ListPosSessionsAsync(status.Length > 0 ? status : null, Page, 15, ct);
+            var page = await _api.ListPosSessionsAsync(status.Length > 0 ? status : null, Page, PageSize, ct);
             // A cancelled load returns before touching Rows, so the previous list stays on screen.
             if (ct.IsCancellationRequested) return;
             // Keeps the selection highlight across reloads when the selected session is still on

@@ -45,7 +45,7 @@ public sealed class PosTerminalsViewModel : PagedListBase, IDialogHost
         {
             // Page size is fixed at 15; the paging state below is derived from what the API
             // reports back, not from this number.
-            var result = await _api.ListPosTerminalsAsync(Page, 15, ct);
+            var result = await _api.ListPosTerminalsAsync(Page, PageSize, ct);
             // A cancelled load leaves the previous rows in place instead of clearing them to an
             // empty list.
             if (ct.IsCancellationRequested) return;

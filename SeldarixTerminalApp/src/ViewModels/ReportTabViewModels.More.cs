@@ -51,7 +51,7 @@ public class AgingReportTabViewModel : ReportTabViewModel
     {
         // The summary covers every open invoice; only the rows follow the bucket filter and search.
         var summary = await Api.GetAgingReportSummaryAsync(ct).ConfigureAwait(true);
-        var rowsResponse = await Api.ListAgingInvoicesAsync(Search, BucketParam, page, 25, ct).ConfigureAwait(true);
+        var rowsResponse = await Api.ListAgingInvoicesAsync(Search, BucketParam, page, PageSize, ct).ConfigureAwait(true);
         if (ct.IsCancellationRequested) return default;
 
         CurrentText = Money(summary.Current.Amount);
@@ -199,7 +199,7 @@ public class CustomersReportTabViewModel : ReportTabViewModel
     protected override async Task<ReportPageResult> QueryPageAsync(int page, CancellationToken ct)
     {
         var summary = await Api.GetCustomerBalancesSummaryAsync(ct).ConfigureAwait(true);
-        var rowsResponse = await Api.ListCustomerBalancesAsync(Search, page, 25, ct).ConfigureAwait(true);
+        var rowsResponse = await Api.ListCustomerBalancesAsync(Search, page, PageSize, ct).ConfigureAwait(true);
         if (ct.IsCancellationRequested) return default;
 
         TotalOutstandingText = Money(summary.TotalOutstanding);
@@ -373,7 +373,7 @@ public class InventoryReportTabViewModel : ReportTabViewModel
         ReportPageMeta meta;
         if (IsExpiryList)
         {
-            var resp = await Api.ListInventoryNearExpiryAsync(Days, page, 25, ct).ConfigureAwait(true);
+            var resp = await Api.ListInventoryNearExpiryAsync(Days, page, PageSize, ct).ConfigureAwait(true);
             if (ct.IsCancellationRequested) return default;
             ExpiryRows.Clear();
             foreach (var r in resp.Data) ExpiryRows.Add(new ReportInventoryExpiryRow(r));
@@ -382,7 +382,7 @@ public class InventoryReportTabViewModel : ReportTabViewModel
         }
         else
         {
-            var resp = await Api.ListInventoryStockLevelsAsync(Search, StatusParam, page, 25, ct).ConfigureAwait(true);
+            var resp = await Api.ListInventoryStockLevelsAsync(Search, StatusParam, page, PageSize, ct).ConfigureAwait(true);
             if (ct.IsCancellationRequested) return default;
             StockRows.Clear();
             foreach (var r in resp.Data) StockRows.Add(new ReportInventoryStockRow(r));

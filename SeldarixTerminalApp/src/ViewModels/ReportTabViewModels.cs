@@ -57,7 +57,7 @@ public class DiscountsReportTabViewModel : ReportTabViewModel
         await EnsureTypesAsync(ct).ConfigureAwait(true);
 
         var response = await Api.GetDiscountReportAsync(
-            FromParam, ToParam, TypeParam, SourceParam, Search, page, 25, ct).ConfigureAwait(true);
+            FromParam, ToParam, TypeParam, SourceParam, Search, page, PageSize, ct).ConfigureAwait(true);
         // A cancelled query returns the default result and leaves the previous summary and rows on
         // screen instead of mixing in stale data.
         if (ct.IsCancellationRequested) return default;
@@ -257,7 +257,7 @@ public class ExpensesReportTabViewModel : ReportTabViewModel
         var summary = await Api.GetExpenseReportSummaryAsync(
             FromParam, ToParam, StatusParam, CategoryParam, Search, ct).ConfigureAwait(true);
         var rowsResponse = await Api.ListExpenseReportTransactionsAsync(
-            FromParam, ToParam, Search, StatusParam, CategoryParam, page, 25, ct).ConfigureAwait(true);
+            FromParam, ToParam, Search, StatusParam, CategoryParam, page, PageSize, ct).ConfigureAwait(true);
         if (ct.IsCancellationRequested) return default;
 
         TotalText = Money(summary.TotalAmount);

@@ -289,7 +289,7 @@ public class SalesReportTabViewModel : ReportTabViewModel, IDialogHost
         catch (Exception) { /* best-effort */ }
 
         var list = await Api.ListSalesTransactionsAsync(
-            FromParam, ToParam, Search, SourceParam, StatusFilter.SelectedKey, page, 25, ct).ConfigureAwait(true);
+            FromParam, ToParam, Search, SourceParam, StatusFilter.SelectedKey, page, PageSize, ct).ConfigureAwait(true);
 
         // Returning default when cancelled means a newer load has taken over. None of the summary
         // fields or rows below are touched.
