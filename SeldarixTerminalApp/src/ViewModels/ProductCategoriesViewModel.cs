@@ -218,11 +218,16 @@ public class ProductCategoryFormViewModel : ViewModelBase
             _description = c.Description ?? "";
             _isActive    = c.IsActive;
             OnPropertyChanged(nameof(Name));
+            OnPropertyChanged(nameof(NameError));
+            OnPropertyChanged(nameof(HasNameError));
             OnPropertyChanged(nameof(Description));
             OnPropertyChanged(nameof(IsActive));
         }
         catch (Exception)
         {
+            // On a failed load the fields keep their defaults, so Save stays disabled rather than
+            // overwrite the server row with blank values.
+            _loadFailed  = true;
             ErrorMessage = "Couldn't load the category. Check the connection and try again.";
         }
         finally
@@ -243,7 +248,8 @@ public class ProductCategoryFormViewModel : ViewModelBase
 
     public string? NameError    => string.IsNullOrWhiteSpace(Name) ? "Name is required." : null;
     public bool    HasNameError => NameError is not null;
-    public bool    CanSave      => !IsSaving && !IsLoading && NameError is null;
+    private bool   _loadFailed;
+    public bool    CanSave      => !IsSaving && !IsLoading && !_loadFailed && NameError is null;
 
     private void RaiseSaveDependents()
     {
