@@ -15,11 +15,6 @@ namespace Seldarix.Terminal.App.ViewModels;
 /// </summary>
 public sealed class InvoicesViewModel : PagedListBase {
     private readonly SeldarixApiClient _api;
-    /// <summary>
-    /// Holds only the latest load's token; each keystroke, filter change or refresh cancels the
-    /// previous pending load.
-    /// </summary>
-    private CancellationTokenSource? _searchCts;
     public System.Action? BackRequested;
     /// <summary>Invoice-detail drill-down.</summary>
     public System.Action<string>? InvoiceDetailRequested;
@@ -59,30 +54,21 @@ public sealed class InvoicesViewModel : PagedListBase {
     private async Task DebouncedSearchAsync() {
         // Cancelling the previous source stops its delay or in-flight load, so only the last text
         // within 300 ms reaches the server.
-        _searchCts?.Cancel();
-        var cts = new CancellationTokenSource();
-        _searchCts = cts;
+        var token = NewLoadToken();
         try {
-            await Task.Delay(300, cts.Token);
+            await Task.Delay(300, token);
             // Checked again after the delay in case a newer keystroke cancelled this token just as
             // the delay completed.
-            if (cts.Token.IsCancellationRequested) return;
+            if (token.IsCancellationRequested) return;
             // A new search starts from the first page, since the old page number may exceed the
             // new result count.
             Page = 1;
             OnPropertyChanged(nameof(HasFilters));
-            await LoadAsync(cts.Token);
+            await LoadAsync(token);
         } catch (OperationCanceledException) { }
     }
 
     private void Reload() { Page = 1; OnPropertyChanged(nameof(HasFilters)); _ = LoadAsync(NewLoadToken()); }
-
-    private CancellationToken NewLoadToken() {
-        _searchCts?.Cancel();
-        var cts = new CancellationTokenSource();
-        _searchCts = cts;
-        return cts.Token;
-    }
 
     private void ClearFilters() {
         // The backing field is set directly so the setter does not start a debounced search on top

@@ -17,7 +17,6 @@ namespace Seldarix.Terminal.App.ViewModels;
 public sealed class OrdersViewModel : PagedListBase
 {
     private readonly SeldarixApiClient _api;
-    private CancellationTokenSource? _searchCts;
 
     public Action? BackRequested;
     public Action<string>? OrderDetailRequested;  // orderId
@@ -80,31 +79,26 @@ public sealed class OrdersViewModel : PagedListBase
     {
         // Each keystroke cancels the previous wait, so only the last edit within 300 ms triggers a
         // load.
-        _searchCts?.Cancel();
-        var cts = new CancellationTokenSource();
-        _searchCts = cts;
+        var token = NewLoadToken();
         try
         {
-            await Task.Delay(300, cts.Token);
+            await Task.Delay(300, token);
             // Checked again after the delay because a newer keystroke may have cancelled this
             // token right as the delay finished.
-            if (cts.Token.IsCancellationRequested) return;
+            if (token.IsCancellationRequested) return;
             // A new search text can shrink the result set, so paging restarts at the first page.
             Page = 1;
             OnPropertyChanged(nameof(HasFilters));
-            await LoadAsync(cts.Token);
+            await LoadAsync(token);
         }
         catch (OperationCanceledException) { }
     }
 
     private void Reload()
     {
-        _searchCts?.Cancel();
-        var cts = new CancellationTokenSource();
-        _searchCts = cts;
         Page = 1;
         OnPropertyChanged(nameof(HasFilters));
-        _ = LoadAsync(cts.Token);
+        _ = LoadAsync(NewLoadToken());
     }
 
     private void ClearFilters()

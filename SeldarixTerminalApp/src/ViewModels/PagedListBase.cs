@@ -18,7 +18,7 @@ public abstract class PagedListBase : ViewModelBase
     private int _total;
     private int _shown;
     private bool _isLoading;
-    private CancellationTokenSource? _pageCts;
+    private CancellationTokenSource? _loadCts;
 
     public ObservableCollection<PagerPage> Pages { get; } = new();
     public ICommand PrevPageCommand { get; }
@@ -104,11 +104,18 @@ public abstract class PagedListBase : ViewModelBase
         // last page.
         if (target == Page) return;
         Page = target;
-        // A newer page click cancels the previous page load, so its late response can't replace
-        // the rows of the page now shown.
-        _pageCts?.Cancel();
-        _pageCts = new CancellationTokenSource();
-        _ = LoadAsync(_pageCts.Token);
+        _ = LoadAsync(NewLoadToken());
+    }
+
+    /// <summary>
+    /// Cancels the pending load, search or page change and hands out the token for the next, so
+    /// a late response can't replace the rows of the newer request.
+    /// </summary>
+    protected CancellationToken NewLoadToken()
+    {
+        _loadCts?.Cancel();
+        _loadCts = new CancellationTokenSource();
+        return _loadCts.Token;
     }
 
     public abstract Task LoadAsync(CancellationToken ct = default);
